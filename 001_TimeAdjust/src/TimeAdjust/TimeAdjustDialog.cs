@@ -1,0 +1,193 @@
+using System;
+using System.Windows.Forms;
+using valleza.Plugins;
+
+namespace TimeAdjust
+{
+    internal partial class TimeAdjustDialog : CFDialog
+    {
+        /// <summary>
+        /// Holds the full date and time; the buttons only change hour or minute, but AddHours and
+        /// AddMinutes roll the date over at midnight.
+        /// </summary>
+        private DateTime _currentTime;
+
+        /// <summary>
+        /// Read-only. It reflects every step made so far, even if the dialog was cancelled.
+        /// </summary>
+        internal DateTime CurrentTime
+        {
+            get { return _currentTime; }
+        }
+
+        /// <summary>
+        /// Passes 1 as the last argument to the four-argument constructor.
+        /// </summary>
+        internal TimeAdjustDialog(ICFMain PluginParent, String SkinPath, DateTime currentTime)
+            : this(PluginParent, SkinPath, currentTime, 1)
+        {
+        }
+
+        public override void CF_pluginInit()
+        {
+            CF_localskinsetup();
+            // Runs after the skin section and the button handlers are set up, so the first display
+            // fills in the controls that now exist.
+            updateTime();
+        }
+
+        public override void CF_localskinsetup()
+        {
+            CF3_initSection("popupTimeDlg");
+
+            // Create button events
+            CF_createButtonClick("btnHourUp",  new MouseEventHandler(btnHourUp_Click));
+            CF_createButtonClick("btnHourDown",  new MouseEventHandler(btnHourDown_Click));
+            CF_createButtonClick("btnMinuteUp", new MouseEventHandler(btnMinuteUp_Click));
+            CF_createButtonClick("btnMinuteDown", new MouseEventHandler(btnMinuteDown_Click));
+            CF_createButtonClick("btnClose", new MouseEventHandler(btnClose_Click));
+            CF_createButtonClick("btnConfirm", new MouseEventHandler(btnConfirm_Click)); 
+        }
+
+        private void btnHourUp_Click(object sender, MouseEventArgs e)
+        {
+            // Clicks are ignored while _transitions is set. The minute buttons have no such check.
+            if (this._transitions) return;
+
+            try
+            {
+                _currentTime = _currentTime.AddHours(1);
+
+                // In 12-hour mode, hours 13-23 show as 01-11 with one period label, and hour 12
+                // shows as 12. Midnight shows as 00, not 12. For example, 15:00 shows 03.
+                if (CFTools.OSDisplay24Hr() == false)
+                {
+                    if (_currentTime.Hour > 12)
+                    {
+                        // hour greater than 12
+                        CF_updateText("btnHour", (_currentTime.Hour - 12).ToString("00"));
+                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[189]"));
+                    }
+                    else if (_currentTime.Hour == 0)
+                    {
+                        // hour is zero
+                        CF_updateText("btnHour", "00");
+                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[188]"));
+                    }
+                    else
+                    {
+                        // hour is less than 12
+                        CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
+
+                        // Noon falls in the same branch as hours 1-11, but it takes the same
+                        // second label word as the afternoon hours.
+                        if (_currentTime.Hour == 12)
+                        {
+                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[189]"));
+                        }
+                        else
+                        {
+                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[188]"));
+                        }
+                    }
+                }
+                else
+                {
+                    CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
+                }
+            }
+            catch (Exception eX)
+            {
+                CFTools.writeError(eX.Message, eX.StackTrace);
+            }
+        }
+
+        private void btnHourDown_Click(Object sender, MouseEventArgs e)
+        {
+            if (this._transitions) return;
+
+            try
+            {
+                // Stepping back from hour 0 gives 23 on the day before, so the text follows the
+                // same 12-hour mapping as the up button.
+                _currentTime = _currentTime.AddHours(-1);
+
+                if (CFTools.OSDisplay24Hr() == false)
+                {
+                    if (_currentTime.Hour > 12)
+                    {
+                        // hour greater than 12
+                        CF_updateText("btnHour", (_currentTime.Hour - 12).ToString("00"));
+                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[189]"));
+                    }
+                    else if (_currentTime.Hour == 0)
+                    {
+                        // hour is zero
+                        CF_updateText("btnHour", "00");
+                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[188]"));
+                    }
+                    else
+                    {
+                        // hour is less than 12
+                        CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
+
+                        if (_currentTime.Hour == 12)
+                        {
+                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[189]"));
+                        }
+                        else
+                        {
+                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[188]"));
+                        }
+                    }
+                }
+                else
+                {
+                    CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
+                }
+            }
+            catch (Exception eX)
+            {
+                CFTools.writeError(eX.Message, eX.StackTrace);
+            }
+        }
+
+        private void btnMinuteUp_Click(Object sender, MouseEventArgs e)
+        {
+            // AddMinutes carries into the hour. For example, 10:59 plus one minute is 11:00, but
+            // only the minute text is refreshed here, so the hour shown can fall behind the value.
+            _currentTime = _currentTime.AddMinutes(1);
+            CF_updateText("btnMinute", _currentTime.Minute.ToString("00"));
+        }
+
+        private void btnMinuteDown_Click(Object sender, MouseEventArgs e)
+        {
+            _currentTime = _currentTime.AddMinutes(-1);
+            CF_updateText("btnMinute", _currentTime.Minute.ToString("00"));
+        }
+
+        private void btnClose_Click(Object sender, MouseEventArgs e)
+        {
+            // Setting DialogResult on a modal form closes it. CurrentTime is still readable
+            // afterwards, so the caller must check for OK before using it.
+            this.DialogResult = DialogResult.Cancel;
+        }
+
+        private void btnConfirm_Click(Object sender, MouseEventArgs e)
+        {
+            this.DialogResult = DialogResult.OK;
+        }
+
+        /// <summary>
+        /// This handler is not attached in CF_localskinsetup, so it only runs if it is wired up
+        /// somewhere else.
+        /// </summary>
+        private void TimeAdjustDialog_KeyUp(Object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Escape)
+            {
+                this.DialogResult = DialogResult.Cancel;
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace ekwROYC9584GRQ8XIhq
+{
+    /// <summary>
+    /// Both fields start as empty strings, never null, after construction.
+    /// </summary>
+    internal class StringPair
+    {
+        internal string FirstValue;
+        internal string SecondValue;
+
+        public StringPair()
+        {
+            this.FirstValue = "";
+            this.SecondValue = "";
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+
+namespace Constants
+{
+	/// <summary>
+	/// Holds a fixed code string set in the constructor.
+	/// </summary>
+	internal class ModelCode
+	{
+		public String Code;
+		public ModelCode()
+		{
+			Code = "6419F";
+		}
+	}
+}
+
+namespace Capabilities
+{
+	/// <summary>
+	/// Plain field holder with no logic of its own.
+	/// </summary>
+	internal class DeviceCapabilities
+	{
+		public uint SupportedMask;
+		public bool Feature1;
+		public bool Feature2;
+		public bool Feature3;
+		public bool Feature4;
+		public bool Feature5;
+		public bool Feature6;
+		public bool Feature7;
+		public bool Feature8;
+		public bool Feature9;
+		public bool Feature10;
+		public DeviceCapabilities()
+		{
+		}
+	}
+}

@@ -1,0 +1,849 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal partial class Module1
+{
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void Sleep(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* @new(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern byte Btsdk_IsSDKInitialized();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_AVRCP_PassThroughReq(n.bq* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_RegisterA2DPSNKService(ushort p0, byte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_GetPairedDevices(uint* p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* strcpy(sbyte* p0, sbyte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_DeleteRemoteDeviceByHandle(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_UnregisterA2DPSNKService();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint strlen(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* malloc(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void free(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_ConnectEx(uint p0, ushort p1, uint p2, uint* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_Disconnect(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern byte Btsdk_IsBluetoothReady();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_UnPairDevice(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetRemoteDeviceClass(uint p0, uint* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_StartBluetooth();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe byte Btsdk_HFAP_SetWaveOutDevice(byte* p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_StopBluetooth();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe byte Btsdk_HFAP_SetWaveInDevice(byte* p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_ActivateEx(sbyte* p0, int p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_Done();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_SetStatusInfoFlag(ushort p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern byte Btsdk_IsServerConnected();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern byte Btsdk_IsBluetoothHardwareExisted();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetLocalLMPInfo(m.bt* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_Init();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_EndEnumConnection(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_StartEnumConnection();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* memset(void* p0, int p1, uint p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetRemoteDeviceAddress(uint p0, byte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_RegisterCallback4ThirdParty(nINxJ.bv* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_EnumConnection(uint p0, h.bs* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetRemoteDeviceName(uint p0, byte* p1, ushort* p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_IsDevicePaired(uint p0, byte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int CloseHandle(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_StopDeviceDiscovery();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_SetDiscoveryMode(ushort p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_SetLocalName(byte* p0, ushort p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_AuthorizationResponse(uint p0, uint p1, ushort p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetLocalDeviceAddress(byte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* CreateEventA(S1wJUWdUY.ag* p0, int p1, int p2, sbyte* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_StartDeviceDiscovery(uint p0, ushort p1, ushort p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int SetEvent(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint WaitForSingleObject(void* p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_PinCodeReply(uint p0, byte* p1, ushort p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetLocalDeviceClass(uint* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_SetLocalDeviceClass(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_RegisterCallbackEx(nINxJ.bv* p0, uint p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_UpdateRemoteDeviceName(uint p0, byte* p1, ushort* p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetLocalName(byte* p0, ushort* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern int Btsdk_PairDevice(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_HFP_ExtendCmd(uint p0, void* p1, ushort p2, uint p3);
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_HFAP_CancelCall(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_HFAP_AnswerCall(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_HFAP_AcceptHeldIncomingCall(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_HFAP_Dial(uint p0, void* p1, ushort p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_HFAP_GetCurrentCalls(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_HFAP_TxDTMF(uint p0, byte p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_HFAP_AudioConnTrans(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_RegisterHFPService(byte* p0, ushort p1, ushort p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_HFAP_3WayCallingHandler(uint p0, ushort p1, byte p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern uint Btsdk_UnregisterHFPService(uint p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_PBAPPullCardList(uint p0, byte* p1, qNC9lWcErlNPd.da* p2, uint p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* strcat(sbyte* p0, sbyte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetRemoteServiceAttributes(uint p0, d.db* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* FindNextProperty(sbyte* p0, int* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int fclose(SuccUAycJTwSPu3ZZ.br* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int fseek(SuccUAycJTwSPu3ZZ.br* p0, int p1, int p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int FindNextFileA(void* p0, SKJp1ACMYDPrZ.dd* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void FreevCardBuff(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int ftell(SuccUAycJTwSPu3ZZ.br* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_PBAPPullPhoneBook(uint p0, byte* p1, qNC9lWcErlNPd.da* p2, uint p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint fwrite(void* p0, uint p1, uint p2, SuccUAycJTwSPu3ZZ.br* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_PBAPSetPath(uint p0, byte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int FindClose(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_RegisterPBAPService(byte* p0, njhIidnW.de* p1, u.dc* p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* FindFirstFileA(sbyte* p0, SKJp1ACMYDPrZ.dd* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void EndFindProperty(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int strcmp(sbyte* p0, sbyte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint fread(void* p0, uint p1, uint p2, SuccUAycJTwSPu3ZZ.br* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe SuccUAycJTwSPu3ZZ.br* fopen(sbyte* p0, sbyte* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetConnectionProperty(uint p0, h.bs* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* GetProperty(sbyte* p0, sbyte* p1, int* p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_PBAPRegisterFileIORoutines(uint p0, l.df* p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_PBAPPullCardEntry(uint p0, byte* p1, qNC9lWcErlNPd.da* p2, uint p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void Btsdk_FreeMemory(void* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* FindFirstProperty(sbyte* p0, sbyte* p1, sbyte** p2, int* p3);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void Btsdk_PBAPFilterComposer(byte* p0, byte p1);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void vCardClose(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe sbyte* vCardParse(int p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe SuccUAycJTwSPu3ZZ.br* tmpfile();
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_BrowseRemoteServices(uint p0, uint* p1, uint* p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int Btsdk_GetRemoteServices(uint p0, uint* p1, uint* p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_GetActivationInformation(sbyte* p0, sbyte* p1, uint p2);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe uint Btsdk_EnterUnlockCode(sbyte* p0);
+
+    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int vsprintf_s(sbyte* p0, uint p1, sbyte* p2, sbyte* p3);
+
+    internal static unsafe void ForwardA2dpEvent(ushort evt, byte* param)
+    {
+        global::BrinoVio.A2DP.uc(evt, param);
+    }
+
+    internal static void ForwardA2dpState(byte op_id, byte state_flag)
+    {
+        global::BrinoVio.A2DP.ud(op_id, state_flag);
+    }
+
+    internal static uint CloseMmConnection(uint dev_hdl)
+    {
+        global::System.Exception exception = null;
+        int result = global::valleza.Plugins.Bluetooth.BTError.GENERIC;
+        try
+        {
+            result = global::Stack.StackManager.Bluetooth.Close();
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+        }
+        uint status = (uint)result;
+        return status;
+    }
+
+    internal static uint OpenMmConnection(uint dev_hdl)
+    {
+        global::System.Exception exception = null;
+        int result = global::valleza.Plugins.Bluetooth.BTError.GENERIC;
+        try
+        {
+            result = global::Stack.StackManager.Bluetooth.vx("");
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+        }
+        uint status = (uint)result;
+        return status;
+    }
+
+    internal static void StartInquiryCompleteThread()
+    {
+        global::System.Exception exception;
+        global::System.Threading.Thread thread;
+        global::Relay.GapRelay relay = null;
+        thread = null;
+        exception = null;
+        try
+        {
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("GAP:  Inquiry_Complete_Cb()");
+            relay = new global::Relay.GapRelay();
+            thread = new global::System.Threading.Thread(new global::System.Threading.ThreadStart(global::Relay.GapRelay.RelayPairCheck));
+            thread.Start();
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+        }
+    }
+
+    internal static byte OnPinCodeRequest(uint dev_hdl)
+    {
+        global::System.Exception exception = null;
+        byte result;
+        try
+        {
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("GAP:  PinCode_Request_Cb()");
+            fs = true;
+            if (!fq)
+            {
+                fs = false;
+            }
+            fq = true;
+            global::Gap.GapService.PairHandle = dev_hdl;
+            if (global::Gap.GapService.PinCodeProvider != null)
+            {
+                global::Gap.GapService.PinCodeProvider();
+            }
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("GAP:  PinCode_Request_Cb() Exiting");
+            result = 1;
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+            result = 0;
+        }
+        return result;
+    }
+
+    internal static unsafe uint HandleThirdPartyAuth(global::nwRv37rLNN.bx* stru)
+    {
+        global::System.Exception exception = null;
+        uint result;
+        try
+        {
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("ThirdpartyAuthThread()");
+            uint deviceHandle;
+            uint serviceHandle = (uint)(*(int*)((nint)stru + 4));
+            deviceHandle = (uint)(*(int*)stru);
+            SetEvent(fr);
+            Btsdk_AuthorizationResponse(deviceHandle, serviceHandle, 1);
+            result = 1u;
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+            result = (uint)global::valleza.Plugins.Bluetooth.BTError.NONE;
+        }
+        return result;
+    }
+
+    internal static unsafe void OnLinkKeyNotify(uint dev_hdl, byte* link_key)
+    {
+        global::System.Exception exception = null;
+        try
+        {
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("LinkKey_Notify_Cb()");
+            if (global::Gap.GapService.PairCallback != null)
+            {
+                global::Gap.GapService.PairCallback(dev_hdl, true);
+            }
+            fq = false;
+            fs = false;
+            global::Gap.GapService.PairHandle = 0u;
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+        }
+    }
+
+    internal static void OnAuthFail(uint dev_hdl)
+    {
+        global::System.Exception exception = null;
+        try
+        {
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("Auth_Fail_Cb()");
+            if (global::Gap.GapService.PairCallback != null)
+            {
+                global::Gap.GapService.PairCallback(dev_hdl, false);
+            }
+            fq = false;
+            fs = false;
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+        }
+    }
+
+    internal static unsafe void ForwardHfEvent(uint hdl, ushort msgid, byte* pArg, uint dwArg)
+    {
+        global::BrinoVio.HF.se(hdl, msgid, pArg, dwArg);
+    }
+
+    internal static unsafe void OnObexStatusEvent(byte first, byte last, byte* filename, uint filesize, uint cursize)
+    {
+        global::System.Exception exception = null;
+        try
+        {
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("OPP:  OBEX_Status_Event()");
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+        }
+    }
+
+    internal static unsafe byte OnObexFileEvent(global::SboWXNy19nkYGhVvflDeCu5Ns.cm* pFileInfo)
+    {
+        string fileName = null;
+        global::System.Exception exception = null;
+        byte result;
+        try
+        {
+            global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("OPP:  OBEX_File_Event()");
+            if (*(ushort*)((nint)pFileInfo + 6) == 1696)
+            {
+                fileName = new global::System.String((sbyte*)((nint)pFileInfo + 8));
+                global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("OPP:  OBEX_File_Event(): File Received " + fileName);
+                if (fileName.IndexOf(".vcf") != -1)
+                {
+                    try
+                    {
+                        string localName = global::System.IO.Path.GetFileName(fileName);
+                        if (!string.IsNullOrEmpty(localName) && localName == fileName)
+                        {
+                            global::System.IO.File.Copy(global::BrinoVio.BluetoothInterface.vp + "\\" + localName, localName);
+                        }
+                    }
+                    catch (global::System.Exception) { }
+                    global::System.Threading.Thread.Sleep(500);
+                    if (global::valleza.Plugins.Bluetooth.CFBluetooth.PIMEvent != null)
+                    {
+                        global::valleza.Plugins.Bluetooth.CFBluetooth.PIMEvent(global::BrinoVio.BluetoothInterface.vp);
+                    }
+                }
+            }
+            result = 1;
+        }
+        catch (global::System.Exception ex)
+        {
+            exception = ex;
+            global::v.bl.vd(exception.Message, exception.StackTrace);
+            result = 0;
+        }
+        return result;
+    }
+
+    internal static unsafe void CloseFindHandle(uint hdl)
+    {
+        FindClose((void*)hdl);
+    }
+
+    internal static unsafe int SetCurrentDirectory(sbyte* path)
+    {
+        string directory = null;
+        directory = new global::System.String(path);
+        int result;
+        if (global::System.IO.Directory.Exists(directory))
+        {
+            global::System.Environment.CurrentDirectory = directory;
+            result = 0;
+        }
+        else
+        {
+            result = -1;
+        }
+        return result;
+    }
+
+    internal static unsafe int CreateDirectoryIfMissing(sbyte* path)
+    {
+        string directory = null;
+        directory = new global::System.String(path);
+        int result;
+        if (!global::System.IO.Directory.Exists(directory))
+        {
+            global::System.IO.Directory.CreateDirectory(directory);
+            result = 0;
+        }
+        else
+        {
+            result = -1;
+        }
+        return result;
+    }
+
+    internal static unsafe void CloseFileHandle(uint file_hdl)
+    {
+        if (file_hdl != 0u)
+        {
+            fclose((global::SuccUAycJTwSPu3ZZ.br*)file_hdl);
+        }
+    }
+
+    internal static unsafe uint WriteFileBytes(uint file_hdl, byte* buf, uint bytes_to_write)
+    {
+        uint written;
+        if (file_hdl != 0u)
+        {
+            written = fwrite((void*)buf, 1u, bytes_to_write, (global::SuccUAycJTwSPu3ZZ.br*)file_hdl);
+        }
+        else
+        {
+            written = 0u;
+        }
+        return written;
+    }
+
+    internal static unsafe uint ReadFileBytes(uint file_hdl, byte* buf, uint len)
+    {
+        uint read;
+        if (file_hdl != 0u)
+        {
+            read = fread((void*)buf, 1u, len, (global::SuccUAycJTwSPu3ZZ.br*)file_hdl);
+        }
+        else
+        {
+            read = 0u;
+        }
+        return read;
+    }
+
+    internal static unsafe uint GetFileSize(uint file_hdl)
+    {
+        uint size = default, result;
+        if (file_hdl != 0u)
+        {
+            global::SuccUAycJTwSPu3ZZ.br* file = (global::SuccUAycJTwSPu3ZZ.br*)file_hdl;
+            uint position = (uint)ftell(file);
+            if (position != uint.MaxValue)
+            {
+                fseek(file, 0, 2);
+                size = (uint)ftell(file);
+                fseek(file, (int)position, 0);
+            }
+            if (size == uint.MaxValue)
+            {
+                size = 0u;
+            }
+            result = size;
+        }
+        else
+        {
+            result = 0u;
+        }
+        return result;
+    }
+
+    internal static unsafe int SeekFile(uint file_hdl, uint offset)
+    {
+        int result;
+        if (file_hdl != 0u)
+        {
+            result = fseek((global::SuccUAycJTwSPu3ZZ.br*)file_hdl, (int)offset, 0);
+        }
+        else
+        {
+            result = -1;
+        }
+        return result;
+    }
+
+    internal static unsafe void UpdateFileProgress(byte first, byte last, byte* filename, uint filesize, uint cursize)
+    {
+        if (last == 0)
+        {
+            if (first != 0)
+            {
+                hu = filesize;
+            }
+            else
+            {
+                hv = hv + cursize;
+            }
+        }
+        else
+        {
+            hv = hv + cursize;
+            hv = 0u;
+            hu = 0u;
+        }
+    }
+}

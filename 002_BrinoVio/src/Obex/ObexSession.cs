@@ -1,0 +1,157 @@
+using System;
+using System.Runtime.InteropServices;
+using valleza.Plugins.Bluetooth;
+using App.Bluetooth.Interop;
+using BluetoothCallbacks;
+using Connection;
+
+namespace Obex
+{
+    internal partial class ObexSession : IDisposable
+    {
+        /// <summary>
+        /// All fields are static, so every ObexSession shares one session, and disposing any
+        /// instance runs Destroy4 for all of them.
+        /// </summary>
+        internal static BrinoVio.BluetoothInterface bluetooth;
+
+        private static uint g_opp_handle = 0;
+        private static uint g_obex_devHdl = 0;
+        private static bool g_OPP_bStart = false;
+        private static bool initialized = false;
+
+        internal ObexSession (BrinoVio.BluetoothInterface pBluetoothInst)
+        {
+            bluetooth = pBluetoothInst;
+        }
+
+        private void Release ()
+        {
+            Destroy4 ();
+        }
+
+        internal static unsafe int Initialize4 (BrinoVio.BluetoothInterface pBluetoothInst)
+        {
+            int result;
+            ServiceClassCallback cb = null;
+
+            Exception e = null;
+            result = BTError.GENERIC;
+
+            try
+            {
+                // bluetooth is replaced before the flag check, so a repeat call rebinds it yet
+                // still returns GENERIC.
+                bluetooth = pBluetoothInst;
+
+                CFBluetooth.WriteLog ("OBEX:  Initialize()");
+
+                if (initialized)
+                    return result;
+
+                g_obex_devHdl = 0;
+                result = InitializeOpp ();
+
+                // The callback is registered, and initialized is set, even when InitializeOpp
+                // fails, so Destroy4 still unregisters it.
+                cb = new ServiceClassCallback (OBEXEvent);
+                ConnectionManager.RegisterCallback2 (4357, cb);
+
+                if (result != 0)
+                {
+                    int error = result;
+                    CFBluetooth.WriteLog ("OBEX:  Initialization Error, RC = " + error.ToString ());
+                }
+                else
+                {
+                    CFBluetooth.WriteLog ("OBEX:  Initialized");
+                }
+
+                initialized = true;
+            }
+            catch (Exception ex)
+            {
+                e = ex;
+                BluetoothNative.WriteErrorLog (e.Message, e.StackTrace);
+            }
+            return result;
+        }
+
+        internal static int Destroy4 ()
+        {
+            int result;
+            Exception e = null;
+
+            try
+            {
+                // An uninitialized session returns NONE here, whereas Destroy3 returns GENERIC in
+                // the same case.
+                if (initialized == false)
+                {
+                    result = BTError.NONE;
+                    return (result);
+                }
+
+                g_obex_devHdl = 0;
+                // The push server is closed before the callback is unregistered, and the 4357 here
+                // matches the value used at registration.
+                obex_Disconnect ();
+                ConnectionManager.UnregisterCallback2 (4357);
+                CFBluetooth.WriteLog ("OBEX:  Destroy(): Exiting");
+                initialized = false;
+
+                result = BTError.NONE;
+                return (result);
+            }
+            catch (Exception ex)
+            {
+                e = ex;
+                BluetoothNative.WriteErrorLog (e.Message, e.StackTrace);
+            }
+            result = BTError.GENERIC;
+
+            return (result);
+        }
+
+        private unsafe static int obex_Disconnect ()
+        {
+            Exception e;
+            int result = 0;
+
+            try
+            {
+                // This acts only when the push server was started; it then registers 0 in place of
+                // the receive-file handler.
+                if (g_OPP_bStart == false)
+                {
+                    result = BTError.NONE;
+                }
+                else
+                {
+                    Module1.Btsdk_OPPRegisterDealReceiveFileCB4ThirdParty (0);
+                    g_OPP_bStart = false;
+                    CFBluetooth.WriteLog ("OPP:  OBEX Push Server Closed");
+                }
+            }
+            catch (Exception ex)
+            {
+                e = ex;
+                BluetoothNative.WriteErrorLog (e.Message, e.StackTrace);
+            }
+
+            return (result);
+        }
+
+        protected virtual void Dispose ([MarshalAs (UnmanagedType.U1)]bool disposing)
+        {
+            if (disposing)
+                Release ();
+        }
+
+        public void Dispose ()
+        {
+            Dispose (true);
+            GC.SuppressFinalize (this);
+        }
+    }
+}

@@ -1,0 +1,152 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using valleza.Plugins.Bluetooth;
+using Gap;
+using Sdp;
+
+namespace Sdp
+{
+	internal partial class SdpService
+	{
+        private static bool bIsSdpInitialized;
+        private static ServiceCallback serviceCallback;
+
+        /// <summary>
+        /// Always returns BTError.GENERIC, both on first init and on repeat calls, so callers
+        /// cannot use the result to detect success.
+        /// </summary>
+        internal static int InitSdp()
+        {
+            Exception e = null;
+            int ret = BTError.GENERIC;
+
+            try
+            {
+                if (bIsSdpInitialized == true)
+                    return ret;
+
+                CFBluetooth.WriteLog("SDP:  Init()");
+
+                bIsSdpInitialized = true;
+            }
+            catch (Exception ie)
+            {
+                e = ie;
+                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+            }
+
+            return ret;
+        }
+
+        /// <summary>
+        /// Only clears the flag; the stored service callback is left in place.
+        /// </summary>
+        internal static void ShutdownSdp()
+        {
+            Exception e = null;
+
+            try
+            {
+                if (!bIsSdpInitialized)
+                    return;
+
+                bIsSdpInitialized = false;
+            }
+            catch (Exception se)
+            {
+                e = se;
+                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+            }
+        }
+
+        internal static int SearchServices3(uint devHandle, ServiceCallback callback)
+        {
+            int ret = SearchServices(devHandle, callback, true);
+            return ret;
+        }
+
+        internal static int SearchServices2(uint devHandle)
+        {
+            int ret = SearchServices(devHandle, null, true);
+            return ret;
+        }
+
+        /// <summary>
+        /// Async mode returns 0 once the thread starts, before any result. Sync mode still returns
+        /// GENERIC after the search runs.
+        /// </summary>
+        internal static int StartServiceSearch(uint devHandle, ServiceCallback callback, [MarshalAs(UnmanagedType.U1)] bool runAsync)
+        {
+            Exception e = null;
+            int ret = BTError.GENERIC;
+            Thread searchThread = null;
+            ThreadStart searchStart = null;
+            ServiceSearchWorker worker = null;
+
+            try
+            {
+                if (Module1.Btsdk_IsSDKInitialized() == 0)
+                {
+                    return BTError.BS_NOT_INITIALIZED;
+                }
+
+                if (Module1.Btsdk_IsBluetoothReady() == 0)
+                {
+                    return BTError.BS_NOT_INITIALIZED;
+                }
+
+                // A single static callback is shared, so a second search replaces the first
+                // search's callback.
+                serviceCallback = null;
+                serviceCallback = callback;
+
+                if (runAsync)
+                {
+                    worker = new ServiceSearchWorker(devHandle);
+                    searchStart = new ThreadStart(worker.RunSearch);
+                    searchThread = new Thread(searchStart);
+                    searchThread.Start();
+                    CFBluetooth.WriteLog("SDP:  SearchServices() Success");
+                    ret = 0;
+                }
+                else
+                {
+                    DoSearchServices(devHandle);
+                }
+            }
+            catch (Exception se)
+            {
+                e = se;
+                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+            }
+
+            return ret;
+        }
+	}
+}
+
+/// <summary>
+/// Exceptions from the background search are swallowed here, so a failing search ends its thread
+/// silently.
+/// </summary>
+internal class ServiceSearchWorker
+{
+    private uint deviceHandle;
+
+    internal ServiceSearchWorker(uint devHandle)
+    {
+        deviceHandle = devHandle;
+    }
+
+    internal void RunSearch()
+    {
+        try
+        {
+            SdpService.DoSearchServices(deviceHandle);
+        }
+        catch (Exception)
+        {
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using Gap;
+
+namespace Session
+{
+    /// <summary>
+    /// The constructor writes a static field, so every new instance overwrites the address shared
+    /// by all.
+    /// </summary>
+    internal class DeviceHandle
+    {
+        static String _Passkey;
+        static uint _BDAddr;
+
+        public DeviceHandle(uint BDAddr)
+        {
+            _BDAddr = BDAddr;
+        }
+
+        public static void ClearSession()
+        {
+        }
+    }
+}
+
+namespace Relay
+{
+    internal class GapRelay
+    {
+        public GapRelay()
+        {
+        }
+
+        /// <summary>
+        /// Forwards straight to GapService.GetPasskeyInfo.
+        /// </summary>
+        public static void RelayPairCheck()
+        {
+            GapService.GetPasskeyInfo();
+        }
+    }
+}
