@@ -1,12 +1,16 @@
 #!/bin/sh
 # Builds the project and starts one of its programs under Xvfb:
-#   ./start.sh updater          the updater (004_CFUpdateInstaller)
+#   ./start.sh updater                              the updater (004_CFUpdateInstaller)
+#   ./start.sh host <assembly> <entry class> [args]  the example host with a plug-in; commands on stdin
+# The frontend's data folder is $VALLEZA_APPDATA (default /tmp/valleza).
 set -e
 cd "$(dirname "$0")"
 ./install-deps.sh
-dotnet build Valleza.sln -nologo -v quiet
+dotnet build Valleza.sln -nologo -v quiet >&2
 export MONO_IOMAP=all
+export VALLEZA_APPDATA="${VALLEZA_APPDATA:-/tmp/valleza}"
 case "$1" in
     updater) exec xvfb-run -a mono 004_CFUpdateInstaller/bin/Debug/net48/CFUpdateInstaller.exe ;;
-    *) echo "usage: $0 updater" >&2; exit 2 ;;
+    host) shift; exec xvfb-run -a mono examples/Host/bin/Debug/net48/ExampleHost.exe "$@" ;;
+    *) echo "usage: $0 updater | host <assembly> <entry class> [args]" >&2; exit 2 ;;
 esac
