@@ -50,6 +50,8 @@ class HostWindow : Form, ICFMain
             ConstructorInfo ctor = entryType.GetConstructors().First(c => c.GetParameters().Count(p => p.ParameterType != typeof(ICFMain)) == constructorArgs.Length);
             entry = ctor.Invoke(Convert(ctor.GetParameters(), constructorArgs));
             Watch(entry);
+            // The frontend hands its window to a plug-in that asks for it.
+            if (entryType.GetMember("MainForm").Length > 0) Member(entryType, "MainForm", 1).Invoke(entry, null);
             Control control = entry as Control;
             if (control != null)
             {
@@ -88,7 +90,7 @@ class HostWindow : Form, ICFMain
         ParameterExpression[] parameters = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
         Expression call = Expression.Call(typeof(HostWindow).GetMethod("PrintEvent", BindingFlags.NonPublic | BindingFlags.Static),
             Expression.Constant(name),
-            Expression.NewArrayInit(typeof(object), parameters.Select(p => Expression.Convert(p, typeof(object)))));
+            Expression.NewArrayInit(typeof(object), parameters.Where(p => p.Name != "sender").Select(p => Expression.Convert(p, typeof(object)))));
         if (invoke.ReturnType != typeof(void)) call = Expression.Block(call, Expression.Default(invoke.ReturnType));
         return Expression.Lambda(delegateType, call, parameters).Compile();
     }
@@ -217,8 +219,8 @@ class HostWindow : Form, ICFMain
         Print("= " + Format(Member(type, name, args.Length).Invoke(target, args)));
     }
 
-    /// <summary>A property or field: read with no argument, written with one.</summary>
-    static Func<object, string[], object> Member(Type type, string name, int count)
+    /// <summary>A property or field: read with no argument, written with one (null: the host window).</summary>
+    Func<object, string[], object> Member(Type type, string name, int count)
     {
         PropertyInfo property = type.GetProperty(name);
         FieldInfo field = type.GetField(name);
@@ -226,8 +228,8 @@ class HostWindow : Form, ICFMain
         Type valueType = property != null ? property.PropertyType : field.FieldType;
         return (target, args) =>
         {
-            if (args.Length == 0) return property != null ? property.GetValue(target, null) : field.GetValue(target);
-            object value = ConvertText(args[0], valueType);
+            if (args != null && args.Length == 0) return property != null ? property.GetValue(target, null) : field.GetValue(target);
+            object value = args == null ? this : ConvertText(args[0], valueType);
             if (property != null) property.SetValue(target, value, null); else field.SetValue(target, value);
             return value;
         };
@@ -242,9 +244,17 @@ class HostWindow : Form, ICFMain
         return values;
     }
 
-    static object ConvertText(string text, Type type)
+    object ConvertText(string text, Type type)
     {
         if (text == "null") return null;
+        if (type == typeof(Image))
+        {
+            // An image file, or a color name for a picture of that color the size of the window.
+            if (System.IO.File.Exists(text)) return Image.FromFile(text);
+            Bitmap picture = new Bitmap(ClientSize.Width, ClientSize.Height);
+            using (Graphics g = Graphics.FromImage(picture)) g.Clear(Color.FromName(text));
+            return picture;
+        }
         if (type.IsEnum) return Enum.Parse(type, text, true);
         if (type == typeof(object)) return text;
         return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
