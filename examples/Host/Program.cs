@@ -3,8 +3,10 @@
 // read from standard input, one a line, and prints what comes back:
 //   Name arg ...        calls the public member Name (a method, or a property: get, or set with
 //                       one argument); a dotted path reaches a member's member (Phone.Dial 123)
+//   !dialog Name arg ...  calls a public member of the window shown on top (a dialog the plug-in opened)
+//   !answer OK text     queues the answer (result and text) to the next system dialog
 //   !click name         clicks the named control of a shown window
-//   !text name          prints the named control's text
+//   !text name          prints the named control's text (and on or off, for a skin button)
 //   !key Escape         raises that key on the active window
 //   !wait ms            waits, e.g. for events of a call that runs on
 // Events that the plug-in raises to the frontend are printed as they come.
@@ -77,7 +79,7 @@ class HostWindow : Form, ICFMain
     /// <summary>Prints the events and host callbacks (delegate fields) of an object as they come.</summary>
     void Watch(object target)
     {
-        foreach (EventInfo ev in target.GetType().GetEvents())
+        foreach (EventInfo ev in target.GetType().GetEvents().Where(e => !e.DeclaringType.Namespace.StartsWith("System")))
             ev.AddEventHandler(target, Printer(ev.EventHandlerType, ev.Name));
         foreach (FieldInfo field in target.GetType().GetFields())
             if (typeof(Delegate).IsAssignableFrom(field.FieldType) && field.FieldType != typeof(Delegate))
@@ -167,7 +169,15 @@ class HostWindow : Form, ICFMain
                     else typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
                     return;
                 case "!text":
-                    Print(args[0] + " = " + Find(args[0]).Text);
+                    Control control = Find(args[0]);
+                    Print(args[0] + " = " + control.Text + (control is CheckBox ? (((CheckBox)control).Checked ? " (on)" : " (off)") : ""));
+                    return;
+                case "!answer":
+                    CFSystemDialog.Answer((DialogResult)Enum.Parse(typeof(DialogResult), args[0], true), args.Length > 1 ? args[1] : "");
+                    return;
+                case "!dialog":
+                    Form top = Application.OpenForms.Cast<Form>().Last(f => f.Visible);
+                    Call(top, top.GetType(), args[0], args.Skip(1).ToArray());
                     return;
                 case "!key":
                     Form active = Application.OpenForms.Cast<Form>().Last(f => f.Visible);
@@ -176,7 +186,7 @@ class HostWindow : Form, ICFMain
                     typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(active, new object[] { key });
                     return;
             }
-            Call(words[0], args);
+            Call(entry, entryType, words[0], args);
         }
         catch (Exception e)
         {
@@ -195,10 +205,8 @@ class HostWindow : Form, ICFMain
         throw new ArgumentException("no control " + name);
     }
 
-    void Call(string path, string[] args)
+    void Call(object target, Type type, string path, string[] args)
     {
-        object target = entry;
-        Type type = entryType;
         string[] names = path.Split('.');
         for (int i = 0; i < names.Length - 1; i++)
         {

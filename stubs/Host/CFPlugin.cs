@@ -2,6 +2,7 @@
 // window is a Form whose named controls are made on first use; there are no skin files.
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace valleza.Plugins
@@ -11,12 +12,29 @@ namespace valleza.Plugins
     {
     }
 
+    /// <summary>The state of a skin button when its command is sent; later states compare greater.</summary>
+    public enum CF_ButtonState
+    {
+        Pressed = 1,
+        Click = 2,
+        Clicked = Click
+    }
+
+    public class CFDisplayHooks
+    {
+        public int displayNumber;
+        public bool rearScreen;
+    }
+
     public class CFPlugin : Form
     {
         /// <summary>True only while a show or hide transition runs; the stand-in runs none.</summary>
         protected bool _transitions;
 
         public ICFMain MainForm;
+        public CFDisplayHooks CF_displayHooks = new CFDisplayHooks();
+        public ConfigReader pluginConfig;
+        public LanguageReader pluginLang;
 
         public virtual void CF_pluginInit()
         {
@@ -26,15 +44,59 @@ namespace valleza.Plugins
         {
         }
 
+        /// <summary>A skin button's command; false when the plug-in does not know it.</summary>
+        public virtual bool CF_pluginCMLCommand(string command, string[] strparams, CF_ButtonState state, int zone)
+        {
+            return false;
+        }
+
+        public virtual void CF_pluginShow()
+        {
+        }
+
+        public virtual DialogResult CF_pluginShowSetup()
+        {
+            return DialogResult.Cancel;
+        }
+
+        /// <summary>The plug-in's config.xml as it is first written.</summary>
+        public virtual string CF_pluginDefaultConfig()
+        {
+            return "<APPCONFIG></APPCONFIG>";
+        }
+
+        /// <summary>
+        /// Loads the plug-in's config (Plugins\name\config.xml under CFTools.AppDataPath, first written
+        /// from CF_pluginDefaultConfig) and its language file (Languages\English.xml beside the
+        /// plug-in's assembly).
+        /// </summary>
+        public void CF3_initPlugin(string name, bool loadLanguage)
+        {
+            string config = Path.Combine(Path.Combine(Path.Combine(CFTools.AppDataPath, "Plugins"), name), "config.xml");
+            if (!File.Exists(config))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(config));
+                File.WriteAllText(config, CF_pluginDefaultConfig());
+            }
+            pluginConfig = new ConfigReader(config);
+            string folder = Path.GetDirectoryName(new Uri(GetType().Assembly.CodeBase).LocalPath);
+            pluginLang = new LanguageReader(Path.Combine(Path.Combine(folder, "Languages"), "English.xml"));
+        }
+
         /// <summary>Selects the skin section of the window; the stand-in shows its name as the title.</summary>
         public void CF3_initSection(string section)
         {
             Text = section;
         }
 
+        public void CF3_initDialog(string dialog)
+        {
+            CF3_initSection(dialog);
+        }
+
         public void CF_createButtonClick(string name, MouseEventHandler handler)
         {
-            CF_getControl(name, true).Click += delegate(object sender, EventArgs e)
+            CF_getControl(name, typeof(Button)).Click += delegate(object sender, EventArgs e)
             {
                 handler(sender, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
             };
@@ -42,15 +104,41 @@ namespace valleza.Plugins
 
         public void CF_updateText(string name, string text)
         {
-            CF_getControl(name, false).Text = text;
+            CF_getControl(name, typeof(Label)).Text = text;
         }
 
-        /// <summary>The named control of this window, made as a button or a label on first use.</summary>
-        private Control CF_getControl(string name, bool button)
+        /// <summary>Lights a skin button; the stand-in shows it as a pressed-in toggle.</summary>
+        public void CF_setButtonOn(string name)
+        {
+            ((CheckBox)CF_getControl(name, typeof(CheckBox))).Checked = true;
+        }
+
+        public void CF_setButtonOff(string name)
+        {
+            ((CheckBox)CF_getControl(name, typeof(CheckBox))).Checked = false;
+        }
+
+        public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt)
+        {
+            string text, value;
+            object result;
+            return CFSystemDialog.Show(dialog, prompt, "", null, out text, out value, out result);
+        }
+
+        public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt, string defaultValue, string mode, out string resultText, out string resultValue, out object resultObject,
+            object parameters, bool option1, bool option2, bool option3, bool option4, bool option5, bool option6, int display)
+        {
+            return CFSystemDialog.Show(dialog, prompt, defaultValue, mode, out resultText, out resultValue, out resultObject);
+        }
+
+        /// <summary>The named control of this window, made as a control of that type on first use.</summary>
+        internal Control CF_getControl(string name, Type type)
         {
             Control[] found = Controls.Find(name, true);
             if (found.Length > 0) return found[0];
-            Control control = button ? (Control)new Button() : new Label();
+            Control control = (Control)Activator.CreateInstance(type);
+            CheckBox toggle = control as CheckBox;
+            if (toggle != null) { toggle.Appearance = Appearance.Button; toggle.AutoCheck = false; }
             control.Name = name;
             control.Text = name;
             control.Bounds = new Rectangle(8 + (Controls.Count % 4) * 120, 8 + (Controls.Count / 4) * 32, 112, 26);
@@ -59,15 +147,8 @@ namespace valleza.Plugins
         }
     }
 
-    public class CFDisplayHooks
-    {
-        public int displayNumber;
-    }
-
     public class CFDialog : CFPlugin
     {
-        public CFDisplayHooks CF_displayHooks = new CFDisplayHooks();
-
         protected override void OnLoad(EventArgs e)
         {
             CF_pluginInit();

@@ -3,6 +3,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Xml;
 
 namespace valleza.Plugins
 {
@@ -30,6 +31,19 @@ namespace valleza.Plugins
         public static void writeError(string message, string stackTrace)
         {
             writeLine("ERROR\t" + message + "\t" + stackTrace);
+        }
+
+        /// <summary>Sets an element's text by a path of element names, making the missing ones.</summary>
+        internal static void SetXmlNode(XmlDocument doc, string xpath, string value)
+        {
+            XmlNode node = doc;
+            foreach (string name in xpath.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                XmlNode child = node.SelectSingleNode(name);
+                if (child == null) child = node.AppendChild(doc.CreateElement(name));
+                node = child;
+            }
+            node.InnerText = value;
         }
 
         private static void writeLine(string line)

@@ -1,5 +1,6 @@
-// Stand-in for the frontend's language reader (valleza.Plugins.LanguageReader). The frontend's own
-// texts come from System/language.xml under CFTools.AppDataPath, which the run provides.
+// Stand-in for the frontend's language reader (valleza.Plugins.LanguageReader): a plug-in's language
+// file, read and written by XPath as a ConfigReader. The frontend's own texts (GetText) come from
+// System/language.xml under CFTools.AppDataPath, which the run provides.
 using System;
 using System.IO;
 using System.Xml;
@@ -7,8 +8,13 @@ using System.Xml.XPath;
 
 namespace valleza.Plugins
 {
-    public class LanguageReader
+    public class LanguageReader : ConfigReader
     {
+        public LanguageReader(string file)
+            : base(file)
+        {
+        }
+
         /// <summary>
         /// The frontend's text for a key: an XPath such as "/APPLANG/SETUP/TITLE", or an id as written,
         /// such as "[188]", on an element's ID attribute. A missing key reads as "".

@@ -31,33 +31,17 @@ public class TimeAdjustTests
     // Opens the dialog through the entry as the frontend does, and acts on it while it is shown.
     static DateTime Open(DateTime time, Action<Form> act)
     {
-        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += delegate
-        {
-            Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
-            if (dialog == null) return;
-            timer.Stop();
-            act(dialog);
-        };
-        timer.Start();
-        try
-        {
-            return TimeAdjustment.Show(null, "", time);
-        }
-        finally
-        {
-            timer.Dispose();
-        }
+        return Modal.While(() => TimeAdjustment.Show(null, "", time), act);
     }
 
     static string Text(Form dialog, string name)
     {
-        return dialog.Controls[name].Text;
+        return Modal.Text(dialog, name);
     }
 
     static void Click(Form dialog, string name)
     {
-        ((Button)dialog.Controls[name]).PerformClick();
+        Modal.Click(dialog, name);
     }
 
     [Fact]

@@ -1,0 +1,102 @@
+// Stand-in for the frontend's setup window (valleza.Plugins.CFSetup). It shows a page's rows as
+// buttons named setupRow1 to setupRow8 ("text: value"); a click calls the row's handler with the
+// row's index, or, for a row whose value is true or false, with the new bool. setupAdvanced,
+// setupPrevious and setupNext change the view; setupOK and setupCancel close the window.
+using System;
+using System.Windows.Forms;
+
+namespace valleza.Plugins
+{
+    public delegate void CFSetupHandler(ref object value);
+
+    public static class CFSetupButton
+    {
+        public const int One = 1;
+    }
+
+    public class CFSetup : CFPlugin
+    {
+        private const int Rows = 8;
+        private int pages = 1;
+        private int page = 1;
+        private bool advanced;
+
+        public CFSetupHandler[] ButtonHandler = new CFSetupHandler[Rows + 1];
+        public string[] ButtonText = new string[Rows + 1];
+        public string[] ButtonValue = new string[Rows + 1];
+
+        public event EventHandler CFSetup_ok;
+        public event EventHandler CFSetup_cancel;
+
+        public void CF_initSetup(int setupType, int pageCount)
+        {
+            pages = pageCount;
+        }
+
+        /// <summary>A setup of that plug-in: it shares the plug-in's window, config and language.</summary>
+        public void CF_initSetup(CFPlugin plugin, int setupType, int pageCount)
+        {
+            MainForm = plugin.MainForm;
+            pluginConfig = plugin.pluginConfig;
+            pluginLang = plugin.pluginLang;
+            pages = pageCount;
+        }
+
+        public virtual void CF_setupReadSettings(int currentpage, bool advanced)
+        {
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            for (int i = 1; i <= Rows; i++)
+            {
+                int row = i;
+                CF_getControl("setupRow" + row, typeof(Button)).Click += delegate { RowClicked(row); };
+            }
+            CF_getControl("setupAdvanced", typeof(Button)).Click += delegate { advanced = !advanced; ShowPage(); };
+            CF_getControl("setupPrevious", typeof(Button)).Click += delegate { if (page > 1) page--; ShowPage(); };
+            CF_getControl("setupNext", typeof(Button)).Click += delegate { if (page < pages) page++; ShowPage(); };
+            CF_getControl("setupOK", typeof(Button)).Click += delegate { Finish(DialogResult.OK, CFSetup_ok); };
+            CF_getControl("setupCancel", typeof(Button)).Click += delegate { Finish(DialogResult.Cancel, CFSetup_cancel); };
+            ShowPage();
+        }
+
+        private void ShowPage()
+        {
+            Array.Clear(ButtonHandler, 0, ButtonHandler.Length);
+            Array.Clear(ButtonText, 0, ButtonText.Length);
+            Array.Clear(ButtonValue, 0, ButtonValue.Length);
+            CF_setupReadSettings(page, advanced);
+            ShowRows();
+        }
+
+        private void ShowRows()
+        {
+            for (int i = 1; i <= Rows; i++)
+            {
+                Control row = CF_getControl("setupRow" + i, typeof(Button));
+                row.Text = ButtonText[i] + ": " + ButtonValue[i];
+                row.Enabled = ButtonHandler[i] != null;
+            }
+        }
+
+        private void RowClicked(int row)
+        {
+            if (ButtonHandler[row] == null) return;
+            bool on;
+            bool toggle = bool.TryParse(ButtonValue[row], out on);
+            object value = toggle ? (object)!on : row;
+            ButtonHandler[row](ref value);
+            if (toggle) ButtonValue[row] = value.ToString();
+            ShowRows();
+        }
+
+        private void Finish(DialogResult result, EventHandler handler)
+        {
+            if (handler != null) handler(this, EventArgs.Empty);
+            DialogResult = result;
+            if (!Modal) Close();
+        }
+    }
+}
