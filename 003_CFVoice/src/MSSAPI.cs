@@ -12,7 +12,21 @@ namespace CFVoice
 {
     public class MSSAPI : ICFTts, ICFInterfaceSetup
     {
-        public MSSAPI(){}
+        public MSSAPI()
+        {
+            try
+            {
+                _Voice = new SpeechLib.SpVoice();
+                _Voice.StartStream += new _ISpeechVoiceEvents_StartStreamEventHandler(_Voice_StartStream);
+                _Voice.EndStream += new _ISpeechVoiceEvents_EndStreamEventHandler(_Voice_EndStream);
+                LoadConfig();
+                speechInitialized = true;
+            }
+            catch (Exception ex)
+            {
+                CFTools.writeError(ex.Message, ex.StackTrace);
+            }
+        }
         
         #region Properties 
 
@@ -357,6 +371,20 @@ namespace CFVoice
                 configxml.SelectSingleNode("/APPCONFIG").AppendChild(node);
                 configxml.Save(appDataXmlFileName);
                 voice.ttsvoice = -1; // protect
+            }
+
+            // give the engine the stored voice: list entry i + 1 is engine voice i, and -1 and 0
+            // keep the engine's default
+            try
+            {
+                if (_Voice != null && voice.ttsvoice > 0)
+                {
+                    _Voice.Voice = GetTtsVoices().Item(voice.ttsvoice - 1);
+                }
+            }
+            catch (Exception ex)
+            {
+                CFTools.writeError(ex.Message, ex.StackTrace);
             }
             #endregion
         }

@@ -5,6 +5,7 @@
 //                       one argument); a dotted path reaches a member's member (Phone.Dial 123)
 //   !dialog Name arg ...  calls a public member of the window shown on top (a dialog the plug-in opened)
 //   !answer OK text     queues the answer (result and text) to the next system dialog
+//   !setup              opens the frontend's setup window on the plug-in's setup pages
 //   !click name         clicks the named control of a shown window
 //   !text name          prints the named control's text (and on or off, for a skin button)
 //   !key Escape         raises that key on the active window
@@ -174,6 +175,9 @@ class HostWindow : Form, ICFMain
                     return;
                 case "!answer":
                     CFSystemDialog.Answer((DialogResult)Enum.Parse(typeof(DialogResult), args[0], true), args.Length > 1 ? args[1] : "");
+                    return;
+                case "!setup":
+                    Print("= " + new CFSetup((ICFInterfaceSetup)entry).ShowDialog());
                     return;
                 case "!dialog":
                     Form top = Application.OpenForms.Cast<Form>().Last(f => f.Visible);

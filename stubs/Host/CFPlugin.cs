@@ -4,6 +4,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
+using valleza.Plugins.CFControls;
 
 namespace valleza.Plugins
 {
@@ -121,14 +122,17 @@ namespace valleza.Plugins
         public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt)
         {
             string text, value;
-            object result;
-            return CFSystemDialog.Show(dialog, prompt, "", null, out text, out value, out result);
+            CFListViewItem item;
+            return CFSystemDialog.Show(dialog, prompt, "", null, out text, out value, out item, null);
         }
 
         public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt, string defaultValue, string mode, out string resultText, out string resultValue, out object resultObject,
             object parameters, bool option1, bool option2, bool option3, bool option4, bool option5, bool option6, int display)
         {
-            return CFSystemDialog.Show(dialog, prompt, defaultValue, mode, out resultText, out resultValue, out resultObject);
+            CFListViewItem item;
+            DialogResult result = CFSystemDialog.Show(dialog, prompt, defaultValue, mode, out resultText, out resultValue, out item, parameters as CFListViewItem[]);
+            resultObject = item;
+            return result;
         }
 
         /// <summary>The named control of this window, made as a control of that type on first use.</summary>

@@ -1,9 +1,11 @@
-// Stand-in for the frontend's setup window (valleza.Plugins.CFSetup). It shows a page's rows as
-// buttons named setupRow1 to setupRow8 ("text: value"); a click calls the row's handler with the
-// row's index, or, for a row whose value is true or false, with the new bool. setupAdvanced,
-// setupPrevious and setupNext change the view; setupOK and setupCancel close the window.
+// Stand-in for the frontend's setup window (valleza.Plugins.CFSetup), for a plug-in's setup page
+// or a module's ICFInterfaceSetup. It shows a page's rows as buttons named setupRow1 to setupRow8
+// ("text: value"); a click calls the row's handler with the row's index, or, for a row whose
+// value is true or false, with the new bool, and runs the dialogs that the handler asks for.
+// setupAdvanced, setupPrevious and setupNext change the view; setupOK and setupCancel close it.
 using System;
 using System.Windows.Forms;
+using valleza.Plugins.CFControls;
 
 namespace valleza.Plugins
 {
@@ -20,6 +22,7 @@ namespace valleza.Plugins
         private int pages = 1;
         private int page = 1;
         private bool advanced;
+        private readonly ICFInterfaceSetup module;
 
         public CFSetupHandler[] ButtonHandler = new CFSetupHandler[Rows + 1];
         public string[] ButtonText = new string[Rows + 1];
@@ -27,6 +30,18 @@ namespace valleza.Plugins
 
         public event EventHandler CFSetup_ok;
         public event EventHandler CFSetup_cancel;
+
+        public CFSetup()
+        {
+        }
+
+        /// <summary>The frontend's setup window for a module's setup pages.</summary>
+        public CFSetup(ICFInterfaceSetup module)
+        {
+            this.module = module;
+            CFSetup_ok += delegate { module.CF_setupExitSettings(true); };
+            CFSetup_cancel += delegate { module.CF_setupExitSettings(false); };
+        }
 
         public void CF_initSetup(int setupType, int pageCount)
         {
@@ -44,6 +59,7 @@ namespace valleza.Plugins
 
         public virtual void CF_setupReadSettings(int currentpage, bool advanced)
         {
+            if (module != null) module.CF_setupReadSettings(currentpage, advanced, ButtonHandler, ButtonText, ButtonValue);
         }
 
         protected override void OnLoad(EventArgs e)
@@ -67,6 +83,7 @@ namespace valleza.Plugins
             Array.Clear(ButtonHandler, 0, ButtonHandler.Length);
             Array.Clear(ButtonText, 0, ButtonText.Length);
             Array.Clear(ButtonValue, 0, ButtonValue.Length);
+            if (module != null) pages = advanced ? module.numAdvancedSetupPages : module.numBasicSetupPages;
             CF_setupReadSettings(page, advanced);
             ShowRows();
         }
@@ -89,6 +106,23 @@ namespace valleza.Plugins
             object value = toggle ? (object)!on : row;
             ButtonHandler[row](ref value);
             if (toggle) ButtonValue[row] = value.ToString();
+            // A handler that needs the user names a dialog; it is called again with the answer.
+            CFSetupHandlerParams request = value as CFSetupHandlerParams;
+            while (request != null && request.requesttype == CFSetupHandlerRequest.Request)
+            {
+                CFListViewItem item;
+                request.result.ok = CFSystemDialog.Show(request.dialogtype, request.title, "", null, out request.result.text, out request.result.value, out item, request.listviewitems) == DialogResult.OK;
+                ButtonHandler[row](ref value);
+            }
+            if (request != null && request.requesttype == CFSetupHandlerRequest.DisplayRequestComplete && request.writebutton && request.result.ok)
+                ButtonValue[request.button] = request.writebuttonwithvalue ? request.result.value : request.result.text;
+            if (request != null && request.requesttype == CFSetupHandlerRequest.Refresh)
+            {
+                CFListViewItem item;
+                string text, answer;
+                CFSystemDialog.Show(CF_Dialogs.OK, request.title, "", null, out text, out answer, out item, null);
+                ShowPage();
+            }
             ShowRows();
         }
 

@@ -1,10 +1,13 @@
 // Stand-in for the frontend's system dialogs (CF_systemDisplayDialog). It takes the next answer
 // queued with Answer, or else shows one modal dialog: the prompt (label "prompt"), a text box
-// ("input") for the dialogs that ask for text, and the buttons "ok" and "cancel".
+// ("input") for the dialogs that ask for text, a list ("list") for those that offer items, and
+// the buttons "ok" and "cancel". An answer to a list names an item by its text or its value.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
+using valleza.Plugins.CFControls;
 
 namespace valleza.Plugins
 {
@@ -14,7 +17,8 @@ namespace valleza.Plugins
         Ok = OK,
         YesNo,
         KeyboardDialog,
-        CF_SIMPLEINPUT = KeyboardDialog
+        CF_SIMPLEINPUT = KeyboardDialog,
+        ListSelect
     }
 
     public static class CFSystemDialog
@@ -27,35 +31,46 @@ namespace valleza.Plugins
             lock (answers) answers.Enqueue(new object[] { result, text });
         }
 
-        internal static DialogResult Show(CF_Dialogs dialog, string prompt, string defaultValue, string mode, out string resultText, out string resultValue, out object resultObject)
+        /// <summary>Shows a dialog; for a list, the item chosen gives the text and value.</summary>
+        internal static DialogResult Show(CF_Dialogs dialog, string prompt, string defaultValue, string mode, out string resultText, out string resultValue, out CFListViewItem resultItem, CFListViewItem[] items)
         {
-            resultObject = null;
+            DialogResult result;
+            string answer;
             lock (answers)
             {
-                if (answers.Count > 0)
-                {
-                    object[] answer = answers.Dequeue();
-                    resultText = resultValue = (string)answer[1];
-                    return (DialogResult)answer[0];
-                }
+                object[] queued = answers.Count > 0 ? answers.Dequeue() : null;
+                result = queued != null ? (DialogResult)queued[0] : DialogResult.None;
+                answer = queued != null ? (string)queued[1] : null;
             }
+            if (result == DialogResult.None) result = ShowOnScreen(dialog, prompt, defaultValue, mode, items, out answer);
+            resultItem = items == null ? null : items.FirstOrDefault(i => i.text == answer || i.value == answer);
+            resultText = resultItem != null ? resultItem.text : answer;
+            resultValue = resultItem != null ? resultItem.value : answer;
+            return result;
+        }
+
+        private static DialogResult ShowOnScreen(CF_Dialogs dialog, string prompt, string defaultValue, string mode, CFListViewItem[] items, out string answer)
+        {
             using (Form form = new Form())
             {
                 form.Name = "CF_systemDialog";
                 form.Text = dialog.ToString();
-                form.ClientSize = new Size(400, 120);
+                form.ClientSize = new Size(400, 240);
                 form.Controls.Add(new Label { Name = "prompt", Text = prompt, Bounds = new Rectangle(8, 8, 384, 40) });
                 TextBox input = new TextBox { Name = "input", Text = defaultValue, Bounds = new Rectangle(8, 52, 384, 24), Visible = dialog == CF_Dialogs.KeyboardDialog };
                 if (mode == "PASSWORD") input.PasswordChar = '*';
                 form.Controls.Add(input);
-                Button ok = new Button { Name = "ok", Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(232, 86, 76, 26) };
-                Button cancel = new Button { Name = "cancel", Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(316, 86, 76, 26) };
+                ListBox list = new ListBox { Name = "list", Bounds = new Rectangle(8, 52, 384, 140), Visible = items != null };
+                if (items != null) list.Items.AddRange(items.Select(i => i.text).ToArray());
+                form.Controls.Add(list);
+                Button ok = new Button { Name = "ok", Text = "OK", DialogResult = DialogResult.OK, Bounds = new Rectangle(232, 206, 76, 26) };
+                Button cancel = new Button { Name = "cancel", Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(316, 206, 76, 26) };
                 form.Controls.Add(ok);
                 form.Controls.Add(cancel);
                 form.AcceptButton = ok;
                 form.CancelButton = cancel;
                 DialogResult result = form.ShowDialog();
-                resultText = resultValue = input.Text;
+                answer = items != null ? (string)list.SelectedItem : input.Text;
                 return result;
             }
         }

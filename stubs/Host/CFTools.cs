@@ -28,13 +28,49 @@ namespace valleza.Plugins
             return CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.Contains("H");
         }
 
+        public enum DebugLevel
+        {
+            Low,
+            High
+        }
+
         public static void writeError(string message, string stackTrace)
         {
             writeLine("ERROR\t" + message + "\t" + stackTrace);
         }
 
+        public static void writeError(string message)
+        {
+            writeLine("ERROR\t" + message);
+        }
+
+        public static void writeLog(string section, string text)
+        {
+            writeLine("LOG\t" + section + "\t" + text);
+        }
+
+        public static void writeLog(string section, string action, string text)
+        {
+            writeLine("LOG\t" + section + "\t" + action + "\t" + text);
+        }
+
+        public static void writeLog(string section, string action, string text, DebugLevel level)
+        {
+            writeLog(section, action, text);
+        }
+
+        public static string HtmlEncode(string text)
+        {
+            return System.Net.WebUtility.HtmlEncode(text);
+        }
+
+        public static string HtmlDecode(string text)
+        {
+            return System.Net.WebUtility.HtmlDecode(text);
+        }
+
         /// <summary>Sets an element's text by a path of element names, making the missing ones.</summary>
-        internal static void SetXmlNode(XmlDocument doc, string xpath, string value)
+        public static void writeXMLField(XmlDocument doc, string xpath, string value)
         {
             XmlNode node = doc;
             foreach (string name in xpath.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))

@@ -25,7 +25,7 @@ namespace valleza.Plugins
 
         public void WriteField(string xpath, string value)
         {
-            CFTools.SetXmlNode(doc, xpath, value);
+            CFTools.writeXMLField(doc, xpath, value);
             Save();
         }
 
