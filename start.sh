@@ -10,6 +10,7 @@ cd "$(dirname "$0")"
 dotnet build Valleza.sln -nologo -v quiet >&2
 export MONO_IOMAP=all
 export VALLEZA_APPDATA="${VALLEZA_APPDATA:-/tmp/valleza}"
+[ -f "$VALLEZA_APPDATA/System/language.xml" ] || { mkdir -p "$VALLEZA_APPDATA/System"; cp examples/language.xml "$VALLEZA_APPDATA/System/"; }
 case "$1" in
     updater) exec xvfb-run -a mono 004_CFUpdateInstaller/bin/Debug/net48/CFUpdateInstaller.exe ;;
     datarows) exec mono examples/DataRows/bin/Debug/net48/DataRowsExample.exe ;;

@@ -560,6 +560,7 @@ namespace CFVoice
 			CFTools.writeLog("VOICEREC", "GetEnumResponse", "");
 
 			enumactive = true;
+			enumcommand = "";
 			StartSTT();
 
 			while (speechStarted)
@@ -746,9 +747,11 @@ namespace CFVoice
 					if (currentvoiceprofile != voice.profile)
 					{
 						ISpeechObjectTokens profiles = recogclass.GetProfiles(null, null);
-						if (voice.profile != -1 && voice.profile < profiles.Count)
+						// The stored value is a ProfileList index: entry 0 is "none", so engine profile i
+						// is stored as i + 1.
+						if (voice.profile > 0 && voice.profile <= profiles.Count)
 						{
-							recogclass.Profile = profiles.Item(voice.profile);
+							recogclass.Profile = profiles.Item(voice.profile - 1);
 						}
 						else
 						{

@@ -10,6 +10,7 @@
 //   !text name          prints the named control's text (and on or off, for a skin button)
 //   !key Escape         raises that key on the active window
 //   !wait ms            waits, e.g. for events of a call that runs on
+//   !say words          speaks into the speech engine stand-in's microphone
 // Events that the plug-in raises to the frontend are printed as they come.
 using System;
 using System.Collections;
@@ -125,21 +126,38 @@ class HostWindow : Form, ICFMain
             Print("> " + line);
             List<string> words = Split(line);
             if (words[0] == "!wait") { Thread.Sleep(int.Parse(words[1])); continue; }
-            int modal = (int)Invoke(new Func<int>(ModalCount));
+            if (words[0] == "!say") { Say(string.Join(" ", words.Skip(1))); continue; }
+            int modal = ModalCount();
             IAsyncResult call = BeginInvoke(new Action(() => Run(words)));
-            // A call that opens a modal window returns only when it closes: go on with the next command.
-            while (!call.IsCompleted && (int)Invoke(new Func<int>(ModalCount)) == modal) Thread.Sleep(20);
+            // A call that opens a modal window, or waits for speech, returns later: go on with the next command.
+            for (int i = 0; i < 100 && !call.IsCompleted && ModalCount() == modal; i++) Thread.Sleep(20);
             running.Add(call);
             // A command that closes a modal window: wait until the call that opened it has returned.
-            for (int i = 0; i < 250 && running.Count(c => !c.IsCompleted) != (int)Invoke(new Func<int>(ModalCount)); i++) Thread.Sleep(20);
+            for (int i = 0, open; i < 250 && (open = ModalCount()) >= 0 && running.Count(c => !c.IsCompleted) > open; i++) Thread.Sleep(20);
         }
         foreach (IAsyncResult call in running) call.AsyncWaitHandle.WaitOne();
         BeginInvoke(new Action(Close));
     }
 
-    static int ModalCount()
+    /// <summary>Speaks a phrase into the speech engine stand-in's microphone.</summary>
+    static void Say(string phrase)
     {
-        return Application.OpenForms.Cast<Form>().Count(f => f.Modal && f.Visible);
+        try
+        {
+            Type microphone = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("SpeechLib.Microphone")).First(t => t != null);
+            microphone.GetMethod("Say").Invoke(null, new object[] { phrase });
+        }
+        catch (Exception e)
+        {
+            Print("! " + (e.InnerException ?? e).Message);
+        }
+    }
+
+    /// <summary>The modal windows shown; -1 while the window's thread is busy in a call.</summary>
+    int ModalCount()
+    {
+        IAsyncResult count = BeginInvoke(new Func<int>(() => Application.OpenForms.Cast<Form>().Count(f => f.Modal && f.Visible)));
+        return count.AsyncWaitHandle.WaitOne(50) ? (int)EndInvoke(count) : -1;
     }
 
     static List<string> Split(string line)
@@ -268,6 +286,14 @@ class HostWindow : Form, ICFMain
             return picture;
         }
         if (type.IsEnum) return Enum.Parse(type, text, true);
+        if (type.IsArray)
+        {
+            // Items separated by '|'.
+            string[] items = text.Split('|');
+            Array array = Array.CreateInstance(type.GetElementType(), items.Length);
+            for (int i = 0; i < items.Length; i++) array.SetValue(ConvertText(items[i], type.GetElementType()), i);
+            return array;
+        }
         if (type == typeof(object)) return text;
         return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }

@@ -18,7 +18,8 @@ namespace valleza.Plugins
         YesNo,
         KeyboardDialog,
         CF_SIMPLEINPUT = KeyboardDialog,
-        ListSelect
+        ListSelect,
+        ListView = ListSelect
     }
 
     public static class CFSystemDialog
