@@ -295,7 +295,9 @@ namespace WiFi
                     // *************************
                     // --- SETUP ---
                     case "wifi.config":
-                        if (state >= CF_ButtonState.Clicked) config_Click();
+                        // Pressed starts timing a long press, which clears the network's profile.
+                        if (state == CF_ButtonState.Pressed) config_Down();
+                        else if (state >= CF_ButtonState.Clicked) config_Click();
                         return true;
 
                     default:
@@ -2723,7 +2725,7 @@ namespace WiFi
 
                     if (nwi != null)
                     {
-                        if (ssid == nwi.SSID)
+                        if (ssid == nwi.SSID.ToUpper())
                         {
                             return nwi;
                         }

@@ -43,6 +43,7 @@ class HostWindow : Form, ICFMain
         host.ClientSize = new Size(800, 480);
         host.entryType = Assembly.LoadFrom(args[0]).GetType(args[1], true);
         host.Load += delegate { host.Start(args.Skip(2).ToArray()); };
+        CFSystemDialog.Shown += prompt => Print("dialog: " + prompt);
         Application.Run(host);
         return 0;
     }
@@ -189,7 +190,9 @@ class HostWindow : Form, ICFMain
                     return;
                 case "!text":
                     Control control = Find(args[0]);
-                    Print(args[0] + " = " + control.Text + (control is CheckBox ? (((CheckBox)control).Checked ? " (on)" : " (off)") : ""));
+                    ListBox list = control as ListBox;
+                    if (list != null) Print(args[0] + " = " + string.Join(Environment.NewLine + "  ", Enumerable.Range(0, list.Items.Count).Select(i => (i == list.SelectedIndex ? "> " : "") + list.GetItemText(list.Items[i]))));
+                    else Print(args[0] + " = " + control.Text + (control is CheckBox ? (((CheckBox)control).Checked ? " (on)" : " (off)") : ""));
                     return;
                 case "!answer":
                     CFSystemDialog.Answer((DialogResult)Enum.Parse(typeof(DialogResult), args[0], true), args.Length > 1 ? args[1] : "");

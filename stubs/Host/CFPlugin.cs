@@ -27,6 +27,23 @@ namespace valleza.Plugins
         public bool rearScreen;
     }
 
+    /// <summary>What a plug-in tells the frontend about itself.</summary>
+    public class CFParams
+    {
+        public bool supportsRearScreen;
+        public bool hasBasicSettings = true;
+        public string displayName;
+        public string settingsDisplayDesc;
+    }
+
+    /// <summary>The frontend's events that a plug-in may follow; the stand-in raises none.</summary>
+    public class CFEvents
+    {
+        public event Microsoft.Win32.PowerModeChangedEventHandler powerModeChanged;
+        public event EventHandler connectionEstablished;
+        public event EventHandler connectionLost;
+    }
+
     public class CFPlugin : Form
     {
         /// <summary>True only while a show or hide transition runs; the stand-in runs none.</summary>
@@ -34,6 +51,16 @@ namespace valleza.Plugins
 
         public ICFMain MainForm;
         public CFDisplayHooks CF_displayHooks = new CFDisplayHooks();
+        public CFParams CF_params = new CFParams();
+        public CFEvents CF_events = new CFEvents();
+        /// <summary>The skin's advanced lists; a list takes the next free place when first named.</summary>
+        public CFControlsExtender.CFAdvancedList[] advancedlistArray = new CFControlsExtender.CFAdvancedList[8];
+
+        /// <summary>The skin's button navigation: the button pressed last, and the buttons in tab order.</summary>
+        protected CFButton currButton = new CFButton();
+        protected CFButtonIndex[] buttonIndexes;
+        protected bool buttonSelected;
+        protected int buttonLocation;
         public ConfigReader pluginConfig;
         public LanguageReader pluginLang;
 
@@ -58,6 +85,25 @@ namespace valleza.Plugins
         public virtual DialogResult CF_pluginShowSetup()
         {
             return DialogResult.Cancel;
+        }
+
+        public virtual void CF_pluginClose()
+        {
+        }
+
+        public virtual void CF_pluginSetClickMode(bool singleclick)
+        {
+        }
+
+        /// <summary>A command from another plug-in.</summary>
+        public virtual void CF_pluginCommand(string command, string param1, string param2)
+        {
+        }
+
+        /// <summary>Data that another plug-in asks for.</summary>
+        public virtual string CF_pluginData(string command, string param)
+        {
+            return "";
         }
 
         /// <summary>The plug-in's config.xml as it is first written.</summary>
@@ -105,7 +151,52 @@ namespace valleza.Plugins
 
         public void CF_updateText(string name, string text)
         {
-            CF_getControl(name, typeof(Label)).Text = text;
+            OnWindow(delegate { CF_getControl(name, typeof(Label)).Text = text; });
+        }
+
+        public void CF_updateButtonText(string name, string text)
+        {
+            OnWindow(delegate { CF_getControl(name, typeof(Button)).Text = text; });
+        }
+
+        public string CF_getButtonText(string name)
+        {
+            return CF_getControl(name, typeof(Button)).Text;
+        }
+
+        /// <summary>Sets a skin button's images; the stand-in has no skin images.</summary>
+        public void CF_loadButtonIcons(string name, string offImage, string downImage)
+        {
+        }
+
+        /// <summary>The frontend's commands; INFOPOPUP shows its text in the INFOPOPUP label, INFOHIDE hides it.</summary>
+        public void CF_systemCommand(CF_Actions action, params string[] parameters)
+        {
+            OnWindow(delegate
+            {
+                Control info = CF_getControl("INFOPOPUP", typeof(Label));
+                if (action == CF_Actions.INFOPOPUP) info.Text = parameters[0];
+                info.Visible = action == CF_Actions.INFOPOPUP;
+            });
+        }
+
+        /// <summary>The index in advancedlistArray of the named list, made on first use.</summary>
+        public int CF_getAdvancedListID(string name)
+        {
+            CFControlsExtender.CFAdvancedList list = (CFControlsExtender.CFAdvancedList)CF_getControl(name, typeof(CFControlsExtender.CFAdvancedList));
+            int id = Array.IndexOf(advancedlistArray, list);
+            if (id >= 0) return id;
+            list.Size = new Size(470, 200);
+            id = Array.IndexOf(advancedlistArray, null);
+            advancedlistArray[id] = list;
+            return id;
+        }
+
+        /// <summary>Runs on the window's thread, later when called from another.</summary>
+        private void OnWindow(MethodInvoker action)
+        {
+            if (InvokeRequired) BeginInvoke(action);
+            else action();
         }
 
         /// <summary>Lights a skin button; the stand-in shows it as a pressed-in toggle.</summary>
@@ -126,7 +217,25 @@ namespace valleza.Plugins
             return CFSystemDialog.Show(dialog, prompt, "", null, out text, out value, out item, null);
         }
 
-        public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt, string defaultValue, string mode, out string resultText, out string resultValue, out object resultObject,
+        public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt, out string resultValue, out string resultText)
+        {
+            return CF_systemDisplayDialog(dialog, prompt, "", out resultValue, out resultText);
+        }
+
+        public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt, string defaultValue, out string resultValue, out string resultText)
+        {
+            CFListViewItem item;
+            return CFSystemDialog.Show(dialog, prompt, defaultValue, null, out resultText, out resultValue, out item, null);
+        }
+
+        /// <summary>A list dialog: the value and the text of the item chosen.</summary>
+        public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt, string header, string defaultValue, out string resultValue, out string resultText, CFListViewItem[] items)
+        {
+            CFListViewItem item;
+            return CFSystemDialog.Show(dialog, prompt, defaultValue, null, out resultText, out resultValue, out item, items);
+        }
+
+        public DialogResult CF_systemDisplayDialog(CF_Dialogs dialog, string prompt, string defaultValue, string mode, out string resultValue, out string resultText, out object resultObject,
             object parameters, bool option1, bool option2, bool option3, bool option4, bool option5, bool option6, int display)
         {
             CFListViewItem item;

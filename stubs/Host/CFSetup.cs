@@ -1,5 +1,5 @@
 // Stand-in for the frontend's setup window (valleza.Plugins.CFSetup), for a plug-in's setup page
-// or a module's ICFInterfaceSetup. It shows a page's rows as buttons named setupRow1 to setupRow8
+// or a module's ICFInterfaceSetup. It shows a page's rows as buttons named setupRow1 to setupRow10
 // ("text: value"); a click calls the row's handler with the row's index, or, for a row whose
 // value is true or false, with the new bool, and runs the dialogs that the handler asks for.
 // setupAdvanced, setupPrevious and setupNext change the view; setupOK and setupCancel close it.
@@ -18,7 +18,7 @@ namespace valleza.Plugins
 
     public class CFSetup : CFPlugin
     {
-        private const int Rows = 8;
+        private const int Rows = 10;
         private int pages = 1;
         private int page = 1;
         private bool advanced;
@@ -48,9 +48,13 @@ namespace valleza.Plugins
             pages = pageCount;
         }
 
-        /// <summary>A setup of that plug-in: it shares the plug-in's window, config and language.</summary>
+        /// <summary>
+        /// A setup of that plug-in: it shares the plug-in's window, config and language, and opens
+        /// on the advanced pages when the plug-in has no basic settings.
+        /// </summary>
         public void CF_initSetup(CFPlugin plugin, int setupType, int pageCount)
         {
+            advanced = !plugin.CF_params.hasBasicSettings;
             MainForm = plugin.MainForm;
             pluginConfig = plugin.pluginConfig;
             pluginLang = plugin.pluginLang;
@@ -126,10 +130,20 @@ namespace valleza.Plugins
             ShowRows();
         }
 
+        /// <summary>
+        /// OK or Cancel: the plug-in's handlers run first; then the plug-in's config and language
+        /// changes are saved on OK and dropped on Cancel.
+        /// </summary>
         private void Finish(DialogResult result, EventHandler handler)
         {
             if (handler != null) handler(this, EventArgs.Empty);
-            DialogResult = result;
+            if (DialogResult == DialogResult.None) DialogResult = result;
+            foreach (ConfigReader reader in new ConfigReader[] { pluginConfig, pluginLang })
+            {
+                if (reader == null) continue;
+                if (DialogResult == DialogResult.OK) reader.Save();
+                else reader.Discard();
+            }
             if (!Modal) Close();
         }
     }

@@ -16,15 +16,28 @@ namespace valleza.Plugins
         OK,
         Ok = OK,
         YesNo,
+        FileOverwrite,
+        /// <summary>Text input.</summary>
         KeyboardDialog,
+        Keyboard = KeyboardDialog,
+        KBRD = KeyboardDialog,
+        TextBox = KeyboardDialog,
         CF_SIMPLEINPUT = KeyboardDialog,
+        /// <summary>A path, entered as text.</summary>
+        File,
+        /// <summary>A choice of items.</summary>
         ListSelect,
-        ListView = ListSelect
+        ListView = ListSelect,
+        List = ListSelect,
+        CF_ListViewDialog = ListSelect
     }
 
     public static class CFSystemDialog
     {
         private static readonly Queue<object[]> answers = new Queue<object[]>();
+
+        /// <summary>Raised with each dialog's prompt as it is shown, or answered from the queue.</summary>
+        public static event Action<string> Shown;
 
         /// <summary>Queues the answer to the next system dialog: its result and the text entered.</summary>
         public static void Answer(DialogResult result, string text)
@@ -35,6 +48,7 @@ namespace valleza.Plugins
         /// <summary>Shows a dialog; for a list, the item chosen gives the text and value.</summary>
         internal static DialogResult Show(CF_Dialogs dialog, string prompt, string defaultValue, string mode, out string resultText, out string resultValue, out CFListViewItem resultItem, CFListViewItem[] items)
         {
+            if (Shown != null) Shown(prompt);
             DialogResult result;
             string answer;
             lock (answers)
@@ -58,7 +72,7 @@ namespace valleza.Plugins
                 form.Text = dialog.ToString();
                 form.ClientSize = new Size(400, 240);
                 form.Controls.Add(new Label { Name = "prompt", Text = prompt, Bounds = new Rectangle(8, 8, 384, 40) });
-                TextBox input = new TextBox { Name = "input", Text = defaultValue, Bounds = new Rectangle(8, 52, 384, 24), Visible = dialog == CF_Dialogs.KeyboardDialog };
+                TextBox input = new TextBox { Name = "input", Text = defaultValue, Bounds = new Rectangle(8, 52, 384, 24), Visible = dialog == CF_Dialogs.KeyboardDialog || dialog == CF_Dialogs.File };
                 if (mode == "PASSWORD") input.PasswordChar = '*';
                 form.Controls.Add(input);
                 ListBox list = new ListBox { Name = "list", Bounds = new Rectangle(8, 52, 384, 140), Visible = items != null };
