@@ -298,6 +298,14 @@ class HostWindow : Form, ICFMain
             return array;
         }
         if (type == typeof(object)) return text;
+        if (type.IsClass && type != typeof(string))
+        {
+            // An object of a class with public fields: "Field=value;Field=value".
+            object value = Activator.CreateInstance(type);
+            foreach (string[] pair in text.Split(';').Select(p => p.Split(new[] { '=' }, 2)))
+                type.GetField(pair[0]).SetValue(value, ConvertText(pair[1], type.GetField(pair[0]).FieldType));
+            return value;
+        }
         return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 }

@@ -59,6 +59,20 @@ namespace valleza.Plugins
             writeLog(section, action, text);
         }
 
+        /// <summary>The number's digits, with a leading '+' kept: "+1 (555) 010-99" gives "+155501099".</summary>
+        public static string UnformattedPhoneNumber(string number)
+        {
+            System.Text.StringBuilder digits = new System.Text.StringBuilder();
+            foreach (char c in number)
+                if (char.IsDigit(c) || (c == '+' && digits.Length == 0)) digits.Append(c);
+            return digits.ToString();
+        }
+
+        public static string UrlEncode(string text)
+        {
+            return System.Uri.EscapeDataString(text);
+        }
+
         public static string HtmlEncode(string text)
         {
             return System.Net.WebUtility.HtmlEncode(text);

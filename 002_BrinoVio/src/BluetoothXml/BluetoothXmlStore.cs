@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Xml;
 using valleza.Plugins;
+using App.Bluetooth.Interop;
 
 namespace BluetoothXml
 {
@@ -76,7 +77,7 @@ namespace BluetoothXml
 			catch (Exception outerException)
 			{
 				error = outerException;
-				v.bl.vd(error.Message, error.StackTrace);
+				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			num = valleza.Plugins.Bluetooth.BTError.NONE;
 			return num;
@@ -177,7 +178,7 @@ namespace BluetoothXml
 			catch (Exception outerException)
 			{
 				error = outerException;
-				v.bl.vd(error.Message, error.StackTrace);
+				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			num = valleza.Plugins.Bluetooth.BTError.NONE;
 			return num;
@@ -262,7 +263,7 @@ namespace BluetoothXml
 			catch (Exception outerException)
 			{
 				error = outerException;
-				v.bl.vd(error.Message, error.StackTrace);
+				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			// Any logged failure falls through to the placeholder rather than returning null.
 			result = "00:00:00:00:00:00";
@@ -313,7 +314,7 @@ namespace BluetoothXml
 			catch (Exception outerException)
 			{
 				error = outerException;
-				v.bl.vd(error.Message, error.StackTrace);
+				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			result = string.Empty;
 			return result;
@@ -388,7 +389,7 @@ namespace BluetoothXml
 			catch (Exception exception)
 			{
 				error = exception;
-				v.bl.vd(error.Message, error.StackTrace);
+				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			fileChecked = true;
 

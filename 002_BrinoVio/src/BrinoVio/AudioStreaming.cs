@@ -91,7 +91,7 @@ namespace BrinoVio
                 if (pairingFlag)
                     return -8;
 
-                if (GapService.IsPaired ((uint)hDevHdl))
+                if (GapService.IsDevicePaired ((uint)hDevHdl))
                 {
                     CFBluetooth.WriteLog ("A2DP:  Pair():  Device already paired");
                     // -1027 reports a device that is already paired, and nothing is bonded again.
@@ -103,7 +103,7 @@ namespace BrinoVio
                 // uint cast keeps only the low 32 bits of the handle.
                 devListFlag = true;
                 pairingFlag = true;
-                result = SdpService.BondSearchServices ((uint)hDevHdl, A2DP_SvcSearch_Event, false);
+                result = SdpService.StartServiceSearch ((uint)hDevHdl, A2DP_SvcSearch_Event, false);
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace BrinoVio
                 if (hDevHdl == 0)
                     return -2;
 
-                if (!GapService.IsPaired ((uint)hDevHdl))
+                if (!GapService.IsDevicePaired ((uint)hDevHdl))
                 {
                     CFBluetooth.WriteLog ("A2DP:  Error: SetDefault():  Device must be paired to be default");
                     return rc;
@@ -395,6 +395,7 @@ namespace BrinoVio
                 {
                     Module1.Btsdk_UnregisterA2DPSNKService ();
                     Module1.free ((void*)Module1.a2dp_sink_service_name);
+                    Module1.a2dp_sink_service_name = null;
                 }
 
                 return BTError.NONE;

@@ -182,6 +182,15 @@ namespace BrinoVio
                 {
                     ICFSetup = new BTSetup(this);
                 }
+                if (Phone == null)
+                {
+                    Phone = new HandsfreeBluetoothPhone(this);
+                }
+                if (StreamingAudio == null)
+                {
+                    StreamingAudio = new AudioStreaming(this);
+                }
+                Obex.ObexSession.Initialize4(this);
                 result = valleza.Plugins.Bluetooth.BTError.NONE;
             }
             catch (System.Exception ex)
@@ -341,7 +350,7 @@ namespace BrinoVio
                 {
                     GapService.SetLocalDeviceName2(m_RestartInfo_1.DevName);
                 }
-                valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local BDADDR: " + BluetoothNative.FormatAddress(GapService.GetLocalAddress()));
+                valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local BDADDR: " + BluetoothNative.FormatAddress(GapService.GetLocalBdAddr()));
                 valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local Name: " + m_RestartInfo_1.DevName);
                 GapService.ApplyLocalSettings();
                 // The same saved flag sets both discoverable and pairable.

@@ -18,13 +18,13 @@ namespace BrinoVio
 
 		public override int SetConnectability(bool pairable, bool discoverable)
 		{
-			int result = Gap.GapService.SetDiscoverable2(pairable, discoverable);
+			int result = Gap.GapService.SetDiscoverable2(discoverable, pairable);
 			return result;
 		}
 
 		public override string GetLocalDevAddress()
 		{
-			string result = App.Bluetooth.Interop.BluetoothNative.FormatAddress(Gap.GapService.GetLocalAddress());
+			string result = App.Bluetooth.Interop.BluetoothNative.FormatAddress(Gap.GapService.GetLocalBdAddr());
 			return result;
 		}
 
@@ -43,7 +43,7 @@ namespace BrinoVio
 			}
 			else
 			{
-				result = Gap.GapService.GetLocalName();
+				result = Gap.GapService.GetLocalDeviceName();
 			}
 			return result;
 		}

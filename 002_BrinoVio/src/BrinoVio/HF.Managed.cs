@@ -122,7 +122,7 @@ namespace BrinoVio
         /// static callback uses. A call after a successful initialization only replaces
         /// _HFRE_callingBt and returns GENERIC.
         /// </summary>
-        private int _HFRE_CFBluetoothPhone_Initialize(BluetoothInterface pBluetoothInst)
+        private unsafe int _HFRE_CFBluetoothPhone_Initialize(BluetoothInterface pBluetoothInst)
         {
             int result;
             DeviceInfo dev;
@@ -202,8 +202,8 @@ namespace BrinoVio
                     // The search callback refreshes the HFP and PBAP flags and starts a call-list
                     // fetch when PBAP is found.
                     SdpService.SearchServices3(DefaultPhoneHandle, new ServiceCallback(_HFRE_ServiceSearchJob));
-                    CFBluetooth.WriteLog("HFRE:  Default Phone BDADDR = " + GapService.GetDeviceAddress(DefaultPhoneHandle));
-                    CFBluetooth.WriteLog("HFRE:  Default Phone Name = " + GapService.GetDeviceName(DefaultPhoneHandle));
+                    CFBluetooth.WriteLog("HFRE:  Default Phone BDADDR = " + GapService.GetDeviceBdAddrStr(DefaultPhoneHandle));
+                    CFBluetooth.WriteLog("HFRE:  Default Phone Name = " + GapService.GetRemoteDeviceName(DefaultPhoneHandle));
                 }
                 else
                 {
@@ -908,7 +908,7 @@ namespace BrinoVio
                 }
                 _HFRE_discoveryRunning = true;
                 _HFRE_PairStarted = true;
-                pr = SdpService.SearchServices2((uint)hDevHdl, new ServiceCallback(_HFRE_PairEventJob), false);
+                pr = SdpService.StartServiceSearch((uint)hDevHdl, new ServiceCallback(_HFRE_PairEventJob), false);
             }
             catch (Exception exception)
             {
@@ -1062,7 +1062,7 @@ namespace BrinoVio
                 }
                 // The address is stored before the handle changes, so a store failure leaves the
                 // old default in place.
-                retVal = BluetoothXmlStore.SetDeviceAddress(Profile.PROFILE_HF, GapService.GetDeviceAddress((uint)hDevHdl));
+                retVal = BluetoothXmlStore.SetDeviceAddress(Profile.PROFILE_HF, GapService.GetDeviceBdAddrStr((uint)hDevHdl));
                 if (retVal != valleza.Plugins.Bluetooth.BTError.NONE)
                 {
                     int rc;
@@ -2364,7 +2364,7 @@ namespace BrinoVio
                 // is the one found by the pairing service search.
                 if (success && devHandle != 0)
                 {
-                    BluetoothXmlStore.SetDeviceAddress(Profile.PROFILE_HF, GapService.GetDeviceAddress(devHandle));
+                    BluetoothXmlStore.SetDeviceAddress(Profile.PROFILE_HF, GapService.GetDeviceBdAddrStr(devHandle));
                     DefaultPhoneHandle = devHandle;
                     if (_HFRE_pbapSupported)
                     {

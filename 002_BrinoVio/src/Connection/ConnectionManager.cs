@@ -5,6 +5,8 @@ using System.Threading;
 using BrinoVio;
 using valleza.Plugins;
 using valleza.Plugins.Bluetooth;
+using BluetoothCallbacks;
+using App.Bluetooth.Interop;
 
 namespace Connection
 {
@@ -32,7 +34,7 @@ namespace Connection
             }
             catch (Exception e)
             {
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
 		
@@ -51,7 +53,7 @@ namespace Connection
 			}
 			catch (Exception e)
 			{
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 		}
 
@@ -122,7 +124,7 @@ namespace Connection
 			}
 			catch (Exception e)
 			{
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 			
 			return ret;
@@ -168,7 +170,7 @@ namespace Connection
 			}
 			catch (Exception e)
 			{
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 			
 			return ret;

@@ -6,6 +6,10 @@ using valleza.Plugins;
 using valleza.Plugins.Bluetooth;
 using System.Timers;
 using Sdp;
+using Handlers;
+using Notifications;
+using Providers;
+using App.Bluetooth.Interop;
 
 namespace Gap
 {
@@ -100,7 +104,7 @@ namespace Gap
             catch (Exception se)
             {
                 e = se;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 
             return ret;
@@ -155,7 +159,7 @@ namespace Gap
             catch (Exception ce)
             {
                 e = ce;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
            
             return BTError.NONE;
@@ -216,7 +220,7 @@ namespace Gap
             catch (Exception be)
             {
                 e = be;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 			
 			return rc;
@@ -236,7 +240,7 @@ namespace Gap
             catch (Exception pe)
             {
                 e = pe;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
 
@@ -251,7 +255,7 @@ namespace Gap
             catch (Exception pe)
             {
                 e = pe;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
 
@@ -279,7 +283,7 @@ namespace Gap
 			catch (Exception re)
 			{
 				e = re;
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 
             return ret;
@@ -313,7 +317,7 @@ namespace Gap
 					return -1;
 				}
 
-				sbyte* pSzData = Utility_Common.convertStringtoSbyte(BBname);
+				sbyte* pSzData = BluetoothNative.AllocAnsiString(BBname);
                 // Length counts the terminating zero byte, so "Car" is sent as 4 bytes.
                 ushort iLen = (ushort)(Module1.strlen(pSzData) + 1);
 
@@ -321,7 +325,7 @@ namespace Gap
 				
 				// The native copy is freed before the result is checked; an exception between
 				// allocation and this line skips the free.
-				Utility_Common.freeStringfromIntPtr(pSzData);
+				BluetoothNative.FreeAnsiString(pSzData);
 						
 				if (ret == 0)
 				{
@@ -337,7 +341,7 @@ namespace Gap
 			catch (Exception bbe)
 			{
 				e = bbe;
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 			
 			return ret;
@@ -406,7 +410,7 @@ namespace Gap
             catch (Exception de)
             {
                 e = de;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 
 			return ret;
@@ -497,14 +501,14 @@ namespace Gap
 			catch (Exception pe)
 			{
 				e = pe;
-                Utility_Common.WriteDebugInfo("Bluetooth GAP:  " + e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog("Bluetooth GAP:  " + e.Message, e.StackTrace);
 			}
 		}
 
 		/// <summary>
 		/// Returns an empty string if the provider throws, and "0000" when none is set.
 		/// </summary>
-		private static string GetUserPinCode()
+		internal static string GetUserPinCode()
 		{
 			string pin = null;
 			Exception e = null;
@@ -526,7 +530,7 @@ namespace Gap
 			catch (Exception pe)
 			{
 				e = pe;
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 
 			return string.Empty;

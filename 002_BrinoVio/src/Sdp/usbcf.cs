@@ -4,6 +4,7 @@ using System.Threading;
 using valleza.Plugins.Bluetooth;
 using Gap;
 using Sdp;
+using App.Bluetooth.Interop;
 
 namespace Sdp
 {
@@ -33,7 +34,7 @@ namespace Sdp
             catch (Exception ie)
             {
                 e = ie;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 
             return ret;
@@ -56,25 +57,25 @@ namespace Sdp
             catch (Exception se)
             {
                 e = se;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
 
         internal static int SearchServices3(uint devHandle, ServiceCallback callback)
         {
-            int ret = SearchServices(devHandle, callback, true);
+            int ret = StartServiceSearch(devHandle, callback, true);
             return ret;
         }
 
         internal static int SearchServices2(uint devHandle)
         {
-            int ret = SearchServices(devHandle, null, true);
+            int ret = StartServiceSearch(devHandle, null, true);
             return ret;
         }
 
         /// <summary>
-        /// Async mode returns 0 once the thread starts, before any result. Sync mode still returns
-        /// GENERIC after the search runs.
+        /// Async mode returns 0 once the thread starts, before any result. Sync mode returns the
+        /// search's result.
         /// </summary>
         internal static int StartServiceSearch(uint devHandle, ServiceCallback callback, [MarshalAs(UnmanagedType.U1)] bool runAsync)
         {
@@ -112,13 +113,13 @@ namespace Sdp
                 }
                 else
                 {
-                    DoSearchServices(devHandle);
+                    ret = DoSearchServices(devHandle);
                 }
             }
             catch (Exception se)
             {
                 e = se;
-                Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+                BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 
             return ret;

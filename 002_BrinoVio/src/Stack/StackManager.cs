@@ -6,6 +6,7 @@ using valleza.Plugins.Bluetooth;
 using Gap;
 using Sdp;
 using Connection;
+using App.Bluetooth.Interop;
 
 namespace Stack
 {
@@ -86,7 +87,7 @@ namespace Stack
 			catch (Exception he)
 			{
 				e = he;
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 
 			// These flags are cleared even if a step above threw, so a later InitializeBTCore
@@ -196,7 +197,7 @@ namespace Stack
 					GapService.SetLocalDeviceName2(initParams.DevName);
 				}
 
-				CFBluetooth.WriteLog("BTPRIV:  Local BDADDR: " + Utility_Common.BdAddrToString(GapService.GetLocalBdAddr()));
+				CFBluetooth.WriteLog("BTPRIV:  Local BDADDR: " + BluetoothNative.FormatAddress(GapService.GetLocalBdAddr()));
 				CFBluetooth.WriteLog("BTPRIV:  Local Name: " + initParams.DevName);
 
 				GapService.GetDeviceNames();
@@ -211,7 +212,7 @@ namespace Stack
 			catch (Exception ie)
 			{
 				e = ie;
-				Utility_Common.WriteDebugInfo(e.Message, e.StackTrace);
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 
 			return iInitReturn;

@@ -69,6 +69,23 @@ namespace App.Bluetooth.Interop
         }
 
         /// <summary>
+        /// Formats six bytes as "XX:XX:XX:XX:XX:XX", the reverse of ParseMacAddress: Slot6 comes
+        /// first.
+        /// </summary>
+        internal static string FormatAddress(ConfigBytes address)
+        {
+            try
+            {
+                return string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", address.Slot6, address.Slot5, address.Slot4, address.Slot3, address.Slot2, address.Slot1);
+            }
+            catch (Exception ex)
+            {
+                WriteErrorLog(ex.Message, ex.StackTrace);
+            }
+            return "";
+        }
+
+        /// <summary>
         /// Narrows each UTF-16 unit to its low byte, so characters above 0xFF do not survive.
         /// Target must have room for the source length plus the terminating zero. Returns the start
         /// of target.

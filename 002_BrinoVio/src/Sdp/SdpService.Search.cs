@@ -1,0 +1,66 @@
+using System;
+using valleza.Plugins.Bluetooth;
+using Capabilities;
+using App.Bluetooth.Interop;
+
+namespace Sdp
+{
+	internal partial class SdpService
+	{
+		/// <summary>
+		/// Browses a device's services and reports what it offers to the search's callback:
+		/// SupportedMask carries the device handle, Feature1 hands-free, Feature2 headset, Feature7
+		/// A2DP and Feature10 the phone book. Returns the browse's result.
+		/// </summary>
+		internal static unsafe int DoSearchServices(uint devHandle)
+		{
+			int ret = BTError.GENERIC;
+			try
+			{
+				CFBluetooth.WriteLog("SDP:  DoSearchServices(): DevHdl = 0x" + devHandle.ToString("X8"));
+				uint* services = stackalloc uint[32];
+				uint count = 32;
+				ret = Module1.Btsdk_BrowseRemoteServices(devHandle, services, &count);
+				if (ret != 0)
+				{
+					CFBluetooth.WriteLog("SDP:  DoSearchServices() Failure: RC = " + ret.ToString());
+					return ret;
+				}
+				DeviceCapabilities capabilities = new DeviceCapabilities();
+				capabilities.SupportedMask = devHandle;
+				for (uint i = 0; i < count; i++)
+				{
+					global::d.db attributes = new global::d.db();
+					if (Module1.Btsdk_GetRemoteServiceAttributes(services[i], &attributes) != 0)
+					{
+						continue;
+					}
+					switch (attributes.service_class)
+					{
+						case 0x111F:
+							capabilities.Feature1 = true;
+							break;
+						case 0x1112:
+							capabilities.Feature2 = true;
+							break;
+						case 0x110A:
+							capabilities.Feature7 = true;
+							break;
+						case 0x112F:
+							capabilities.Feature10 = true;
+							break;
+					}
+				}
+				if (serviceCallback != null)
+				{
+					serviceCallback(capabilities);
+				}
+			}
+			catch (Exception e)
+			{
+				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
+			}
+			return ret;
+		}
+	}
+}
