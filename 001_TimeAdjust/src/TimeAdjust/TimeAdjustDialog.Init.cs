@@ -21,7 +21,8 @@ namespace TimeAdjust
         }
 
         /// <summary>
-        /// Shows the whole time, with the same 12-hour rules as the hour buttons.
+        /// Shows the whole time. In 12-hour mode, hours 13-23 show as 01-11 with one period label,
+        /// and hour 12 shows as 12. Midnight shows as 00, not 12. For example, 15:00 shows 03.
         /// </summary>
         private void updateTime()
         {
@@ -42,6 +43,8 @@ namespace TimeAdjust
                     else
                     {
                         CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
+                        // Noon falls in the same branch as hours 1-11, but it takes the same
+                        // second label word as the afternoon hours.
                         if (_currentTime.Hour == 12)
                         {
                             CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[189]"));

@@ -57,44 +57,7 @@ namespace TimeAdjust
             try
             {
                 _currentTime = _currentTime.AddHours(1);
-
-                // In 12-hour mode, hours 13-23 show as 01-11 with one period label, and hour 12
-                // shows as 12. Midnight shows as 00, not 12. For example, 15:00 shows 03.
-                if (CFTools.OSDisplay24Hr() == false)
-                {
-                    if (_currentTime.Hour > 12)
-                    {
-                        // hour greater than 12
-                        CF_updateText("btnHour", (_currentTime.Hour - 12).ToString("00"));
-                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[189]"));
-                    }
-                    else if (_currentTime.Hour == 0)
-                    {
-                        // hour is zero
-                        CF_updateText("btnHour", "00");
-                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[188]"));
-                    }
-                    else
-                    {
-                        // hour is less than 12
-                        CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
-
-                        // Noon falls in the same branch as hours 1-11, but it takes the same
-                        // second label word as the afternoon hours.
-                        if (_currentTime.Hour == 12)
-                        {
-                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[189]"));
-                        }
-                        else
-                        {
-                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[188]"));
-                        }
-                    }
-                }
-                else
-                {
-                    CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
-                }
+                updateTime();
             }
             catch (Exception eX)
             {
@@ -111,40 +74,7 @@ namespace TimeAdjust
                 // Stepping back from hour 0 gives 23 on the day before, so the text follows the
                 // same 12-hour mapping as the up button.
                 _currentTime = _currentTime.AddHours(-1);
-
-                if (CFTools.OSDisplay24Hr() == false)
-                {
-                    if (_currentTime.Hour > 12)
-                    {
-                        // hour greater than 12
-                        CF_updateText("btnHour", (_currentTime.Hour - 12).ToString("00"));
-                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[189]"));
-                    }
-                    else if (_currentTime.Hour == 0)
-                    {
-                        // hour is zero
-                        CF_updateText("btnHour", "00");
-                        CF_updateText("btnAMPM", LanguageReader.GetText("[190]") + " " + LanguageReader.GetText("[188]"));
-                    }
-                    else
-                    {
-                        // hour is less than 12
-                        CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
-
-                        if (_currentTime.Hour == 12)
-                        {
-                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[189]"));
-                        }
-                        else
-                        {
-                            CF_updateText("btnAMPM", LanguageReader.GetText("[191]") + " " + LanguageReader.GetText("[188]"));
-                        }
-                    }
-                }
-                else
-                {
-                    CF_updateText("btnHour", _currentTime.Hour.ToString("00"));
-                }
+                updateTime();
             }
             catch (Exception eX)
             {
