@@ -303,7 +303,10 @@ class HostWindow : Form, ICFMain
             // An object of a class with public fields: "Field=value;Field=value".
             object value = Activator.CreateInstance(type);
             foreach (string[] pair in text.Split(';').Select(p => p.Split(new[] { '=' }, 2)))
-                type.GetField(pair[0]).SetValue(value, ConvertText(pair[1], type.GetField(pair[0]).FieldType));
+            {
+                FieldInfo field = type.GetField(pair[0]);
+                field.SetValue(value, ConvertText(pair[1], field.FieldType));
+            }
             return value;
         }
         return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);

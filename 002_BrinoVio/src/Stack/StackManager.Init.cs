@@ -77,20 +77,16 @@ namespace Stack
 		}
 	}
 
-	/// <summary>The local adapter: made ready for the plug-in and put back on shutdown.</summary>
+	/// <summary>The local adapter: made ready for the plug-in; it keeps its settings on shutdown.</summary>
 	internal class AdapterCntl
 	{
-		private static BluetoothInterface bluetooth;
-
 		internal static void Initialize(BluetoothInterface pBluetoothInst)
 		{
-			bluetooth = pBluetoothInst;
 			GapService.ApplyLocalSettings();
 		}
 
 		internal static void Shutdown()
 		{
-			bluetooth = null;
 		}
 	}
 }
