@@ -49,12 +49,16 @@ public class WiFiTests : IDisposable
         File.WriteAllText(languageFile, language);
         if (plugin != null)
         {
-            // The plug-in keeps its scan state in static fields: let a running scan end first.
-            FieldInfo scanning = typeof(wifi).GetField("updateThreadRunning", BindingFlags.NonPublic | BindingFlags.Static);
-            for (int i = 0; i < 100 && (bool)scanning.GetValue(null); i++) Pump(50);
+            for (int i = 0; i < 100 && Scanning; i++) Pump(50);
             plugin.CF_pluginClose();
             plugin.Dispose();
         }
+    }
+
+    // The plug-in keeps its scan state in static fields: a scan runs while this is set.
+    static bool Scanning
+    {
+        get { return (bool)typeof(wifi).GetField("updateThreadRunning", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
     }
 
     static void WaitFor(Func<bool> condition, int milliseconds = 10000)
@@ -84,7 +88,7 @@ public class WiFiTests : IDisposable
         plugin = new wifi();
         plugin.CF_pluginInit();
         plugin.CF_pluginShow();
-        WaitFor(() => wifi.dtAPs.Rows.Count == rows && Text("LISTCOUNT") != "-/-");
+        WaitFor(() => wifi.dtAPs.Rows.Count == rows && Text("LISTCOUNT") != "-/-" && !Scanning);
     }
 
     void ChangeState(Action<XmlDocument> change)
@@ -141,9 +145,10 @@ public class WiFiTests : IDisposable
         Application.DoEvents();
     }
 
-    // Connects the network selected, as the connect button does.
+    // Connects the network selected, as the connect button does (refused while a scan runs).
     void Connect(string ssid)
     {
+        WaitFor(() => !Scanning);
         Select(ssid);
         Assert.True(Command("wifi.connect"));
         Pump(300);
@@ -225,7 +230,7 @@ public class WiFiTests : IDisposable
         Assert.Equal(new[] { "ESS", "WPAPSK", "TKIP", "officekey" },
             new[] { "connectiontype", "authentication", "encryption", "keymaterial" }.Select(o => StateOf("/WIFI/PROFILE[@ssid='Office']/@" + o)));
 
-        WaitFor(() => Names.Length == 3);
+        WaitFor(() => Names.Length == 3 && !Scanning);
         Select("Office");
         CFSystemDialog.Answer(DialogResult.OK, "");
         CFSystemDialog.Answer(DialogResult.OK, "");
@@ -248,6 +253,8 @@ public class WiFiTests : IDisposable
         Assert.Equal("HomeNet", StateOf("/WIFI/CONNECTED/@ssid"));
         Assert.Equal("true", plugin.CF_pluginData("WIRELESSSTATUS", null));
         Assert.Equal("true", plugin.CF_pluginData("AUTOCONNECT", null));
+        // The list comes from the table as the last scan left it: let the connect's scan end.
+        WaitFor(() => !Scanning);
         Assert.Equal("HomeNet,CafeFree,Office", plugin.CF_pluginData("NETWORKLIST", null));
 
         plugin.CF_pluginCommand("DISCONNECT", null, null);
