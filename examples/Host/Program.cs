@@ -43,6 +43,8 @@ class HostWindow : Form, ICFMain
         host.ClientSize = new Size(800, 480);
         host.entryType = Assembly.LoadFrom(args[0]).GetType(args[1], true);
         host.Load += delegate { host.Start(args.Skip(2).ToArray()); };
+        // Commands begin once the window is on the screen and painted: its first paint then wipes none of their drawing.
+        host.Shown += delegate { host.Update(); new Thread(host.ReadCommands) { IsBackground = true }.Start(); };
         CFSystemDialog.Shown += prompt => Print("dialog: " + prompt);
         Application.Run(host);
         return 0;
@@ -67,9 +69,6 @@ class HostWindow : Form, ICFMain
                 control.Show();
             }
         }
-        Thread reader = new Thread(ReadCommands);
-        reader.IsBackground = true;
-        reader.Start();
     }
 
     static readonly object outputLock = new object();

@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Valleza.Interfaces
@@ -48,6 +50,12 @@ namespace Valleza.Interfaces
         private Form mainForm;
         private Rectangle clip = Rectangle.Empty;
 
+        /// <summary>Mono's X11 driver sends drawing to the X server only from its message loop; XFlush sends it now.</summary>
+        private static readonly FieldInfo x11Display = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("DisplayHandle", BindingFlags.NonPublic | BindingFlags.Static);
+
+        [DllImport("libX11")]
+        private static extern int XFlush(IntPtr display);
+
         public abstract event EventHandler<ProcessingErrorEventArgs> ProcessingError;
 
         public abstract string Info { get; }
@@ -81,6 +89,7 @@ namespace Valleza.Interfaces
             if (!clip.IsEmpty) g.SetClip(clip);
             g.DrawImage(image, Bounds);
             g.Flush();
+            XFlush((IntPtr)x11Display.GetValue(null));
             if (dispose) image.Dispose();
         }
 
