@@ -75,7 +75,9 @@ public abstract class TransitionJobs<T> where T : TransitionBase, new()
     [Fact]
     public void InvokeAnimatesOnTheWindowAndMerges()
     {
-        using (Form window = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0), ClientSize = new Size(160, 96), FormBorderStyle = FormBorderStyle.None })
+        // The test assemblies run side by side on one X display: each transition's window has a place of its own, right of the other tests' windows.
+        Point place = new Point(1100, 110 * Array.IndexOf(new[] { "Flip", "Gate", "Gleam", "Slide", "Zoom" }, typeof(T).Name));
+        using (Form window = new Form { StartPosition = FormStartPosition.Manual, Location = place, ClientSize = new Size(160, 96), FormBorderStyle = FormBorderStyle.None })
         {
             window.Show();
             Application.DoEvents();
