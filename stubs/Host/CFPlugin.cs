@@ -3,6 +3,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using valleza.Plugins.CFControls;
 
@@ -186,7 +187,6 @@ namespace valleza.Plugins
             CFControlsExtender.CFAdvancedList list = (CFControlsExtender.CFAdvancedList)CF_getControl(name, typeof(CFControlsExtender.CFAdvancedList));
             int id = Array.IndexOf(advancedlistArray, list);
             if (id >= 0) return id;
-            list.Size = new Size(470, 200);
             id = Array.IndexOf(advancedlistArray, null);
             advancedlistArray[id] = list;
             return id;
@@ -254,7 +254,15 @@ namespace valleza.Plugins
             if (toggle != null) { toggle.Appearance = Appearance.Button; toggle.AutoCheck = false; }
             control.Name = name;
             control.Text = name;
-            control.Bounds = new Rectangle(8 + (Controls.Count % 4) * 120, 8 + (Controls.Count / 4) * 32, 112, 26);
+            // A plain flow: the first place, row by row, that overlaps no control of the window; the window grows to hold it.
+            Rectangle place = new Rectangle(new Point(8, 8), control is CFControlsExtender.CFAdvancedList ? new Size(470, 200) : new Size(112, 26));
+            while (Controls.Cast<Control>().Any(c => c.Bounds.IntersectsWith(place)))
+            {
+                place.X += 120;
+                if (place.Right + 8 > ClientSize.Width) place.Location = new Point(8, place.Y + 32);
+            }
+            control.Bounds = place;
+            ClientSize = new Size(Math.Max(ClientSize.Width, place.Right + 8), Math.Max(ClientSize.Height, place.Bottom + 8));
             Controls.Add(control);
             return control;
         }
