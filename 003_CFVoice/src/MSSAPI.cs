@@ -17,6 +17,7 @@ namespace CFVoice
             try
             {
                 _Voice = new SpeechLib.SpVoice();
+                _DefaultVoice = _Voice.Voice;
                 _Voice.StartStream += new _ISpeechVoiceEvents_StartStreamEventHandler(_Voice_StartStream);
                 _Voice.EndStream += new _ISpeechVoiceEvents_EndStreamEventHandler(_Voice_EndStream);
                 LoadConfig();
@@ -67,6 +68,11 @@ namespace CFVoice
         /// voice engine
         /// </summary>
         private SpeechLib.SpVoice _Voice;
+
+        /// <summary>
+        /// the voice the engine had when it was created
+        /// </summary>
+        private SpeechLib.ISpeechObjectToken _DefaultVoice;
 
         #endregion
         
@@ -374,12 +380,12 @@ namespace CFVoice
             }
 
             // give the engine the stored voice: list entry i + 1 is engine voice i, and -1 and 0
-            // keep the engine's default
+            // give it back its default
             try
             {
-                if (_Voice != null && voice.ttsvoice > 0)
+                if (_Voice != null)
                 {
-                    _Voice.Voice = GetTtsVoices().Item(voice.ttsvoice - 1);
+                    _Voice.Voice = voice.ttsvoice > 0 ? GetTtsVoices().Item(voice.ttsvoice - 1) : _DefaultVoice;
                 }
             }
             catch (Exception ex)

@@ -106,5 +106,10 @@ public class TtsTests
 
         ChooseVoice(tts, "German", "setupCancel");
         Assert.Equal(index, StoredVoice());
+
+        // None (its text is empty here, with no frontend language file) gives the engine back its default voice.
+        Assert.Equal("0", ChooseVoice(tts, "", "setupOK"));
+        tts.Start("Hello.", true);
+        Assert.EndsWith("-default.wav", Spoken.Last());
     }
 }
