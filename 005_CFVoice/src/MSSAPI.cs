@@ -525,8 +525,8 @@ namespace CFVoice
 		/// <summary>
 		/// Switches to free dictation. The command rule is switched off and the dictation grammar
 		/// on, and the dictation grammar is made only once and reused. This assumes initialization
-		/// has created cfcmdgrammar and objRecoContext. PhraseRecognized and PhraseNotRecognized
-		/// switch back.
+		/// has created cfcmdgrammar and objRecoContext. PhraseRecognized, PhraseNotRecognized and
+		/// the timeout switch back.
 		/// </summary>
 		public bool StartSTT()
 		{
@@ -1568,6 +1568,11 @@ namespace CFVoice
 			{
 				mainTimer.Enabled = false;
 				Stop();
+				if (sttactive)
+				{
+					cfcmdgrammar.CmdSetRuleIdState(0, SpeechRuleState.SGDSActive);
+					dictationgrammar.DictationSetState(SpeechRuleState.SGDSInactive);
+				}
 				speechStarted = false;
 				sttactive = false;
 				enumactive = false;

@@ -133,6 +133,9 @@ public class RecognitionTests : IDisposable
         Assert.Equal(CFVrEnumResponse.Home, Ask("home"));
         Assert.Equal(CFVrEnumResponse.Cancel, Ask("cancel"));
         Assert.Equal(CFVrEnumResponse.Invalid, Ask(null));
+        // The timeout switched dictation off and the commands on again.
+        lock (completed) completed.Clear();
+        Assert.Equal(Tuple.Create(true, 1, ""), Recognize("main menu"));
     }
 
     string Engine(string property)
