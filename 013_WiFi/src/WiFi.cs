@@ -1801,6 +1801,10 @@ namespace WiFi
                                 // Disconnected.
                                 return;
                             }
+
+                            // The disconnect has succeeded: no network is connected until the new one is.
+                            _isWifiConnected = false;
+                            _currentSSIDName = "";
                         }
 
                         // ************************************************************

@@ -216,6 +216,11 @@ public class WiFiTests : IDisposable
         Connect("Lab");
         Assert.Equal("Could not connect to Lab", dialogs.Last());
         Assert.Null(StateOf("/WIFI/CONNECTED/@ssid"));
+        // Office was disconnected for the refused switch: none is connected, and Office connects again.
+        Assert.Equal("Select a network", Text("LISTHEADER"));
+        Assert.Equal("", plugin.CF_pluginData("CURRENTSSID", null));
+        Connect("Office");
+        Assert.Equal("Office", StateOf("/WIFI/CONNECTED/@ssid"));
     }
 
     [Fact]
