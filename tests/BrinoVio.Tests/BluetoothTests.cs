@@ -266,6 +266,8 @@ public class BluetoothTests : IDisposable
         Start();
         bt.Phone.Search(false);
         WaitFor(() => Phone(PhoneEvent.PHONE_EVENT_SEARCHCOMPLETE).Count == 1);
+        // An unknown device: the stack's error, and no pairing is left in progress.
+        Assert.Equal(0x0401, bt.Phone.Pair(0x1FF));
 
         Assert.Equal(BTError.NONE, bt.Phone.Pair(DeskPhone));
         Assert.Single(Phone(PhoneEvent.PHONE_EVENT_PINREQUEST));
@@ -473,6 +475,7 @@ public class BluetoothTests : IDisposable
         bt.StreamingAudio.Search(false);
         WaitFor(() => Audio(A2DPEvent.SearchDone).Count == 1);
         pin = "4321";
+        Assert.Equal(0x0401, bt.StreamingAudio.Pair(0x1FF));
         Assert.Equal(BTError.NONE, bt.StreamingAudio.Pair(DeskPhone));
         Assert.Equal(1UL, Phone(PhoneEvent.PHONE_EVENT_PAIRCOMPLETE).Single().int_data);
         Assert.Equal(new ulong[] { PocketPhone, MusicPlayer, DeskPhone }, bt.StreamingAudio.GetSources().Select(s => s.Handle));

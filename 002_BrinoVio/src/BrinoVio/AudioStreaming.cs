@@ -87,7 +87,7 @@ namespace BrinoVio
                     return BTError.GENERIC;
 
                 // -8 means a pairing is still in progress. A2DP_SvcSearch_Event clears pairingFlag
-                // when that attempt fails.
+                // when that attempt fails, and a failed search below when it brings no callback.
                 if (pairingFlag)
                     return -8;
 
@@ -99,11 +99,16 @@ namespace BrinoVio
                     return (result);
                 }
 
-                // Both flags stay raised until the service search callback reports a failure. The
-                // uint cast keeps only the low 32 bits of the handle.
+                // Both flags stay raised until the service search fails or its callback reports a
+                // failure. The uint cast keeps only the low 32 bits of the handle.
                 devListFlag = true;
                 pairingFlag = true;
                 result = SdpService.StartServiceSearch ((uint)hDevHdl, A2DP_SvcSearch_Event, false);
+                if (result != BTError.NONE)
+                {
+                    devListFlag = false;
+                    pairingFlag = false;
+                }
             }
             catch (Exception ex)
             {

@@ -909,6 +909,12 @@ namespace BrinoVio
                 _HFRE_discoveryRunning = true;
                 _HFRE_PairStarted = true;
                 pr = SdpService.StartServiceSearch((uint)hDevHdl, new ServiceCallback(_HFRE_PairEventJob), false);
+                // A failed search brings no callback, so nothing else lowers the flags.
+                if (pr != valleza.Plugins.Bluetooth.BTError.NONE)
+                {
+                    _HFRE_discoveryRunning = false;
+                    _HFRE_PairStarted = false;
+                }
             }
             catch (Exception exception)
             {
