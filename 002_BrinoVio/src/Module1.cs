@@ -613,7 +613,8 @@ internal partial class Module1
             uint serviceHandle = (uint)(*(int*)((nint)stru + 4));
             deviceHandle = (uint)(*(int*)stru);
             SetEvent(fr);
-            Btsdk_AuthorizationResponse(deviceHandle, serviceHandle, 1);
+            // Only a paired device is granted the service.
+            Btsdk_AuthorizationResponse(deviceHandle, serviceHandle, (ushort)(global::Gap.GapService.IsDevicePaired(deviceHandle) ? 1 : 0));
             result = 1u;
         }
         catch (global::System.Exception ex)

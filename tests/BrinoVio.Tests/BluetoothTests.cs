@@ -194,7 +194,15 @@ public class BluetoothTests : IDisposable
 
         bt.General.SetLocalDevName("Other");
         bt.General.SetConnectability(false, false);
-        Assert.Equal(0, bt.ResetChip());
+        // A status report, then a Close, while the chip resets leave the reset to end.
+        int reset = -1;
+        Thread resetting = new Thread(() => reset = bt.ResetChip());
+        resetting.Start();
+        WaitFor(() => Phone(PhoneEvent.HF_INIT_COMPLETE).Count == 1);
+        bt.IssueProfileStatus();
+        Assert.Equal(BTError.NONE, bt.Close());
+        resetting.Join();
+        Assert.Equal(0, reset);
         Assert.Equal(new ulong[] { 1, 0 }, Phone(PhoneEvent.HF_INIT_COMPLETE).Select(e => e.int_data));
         Assert.Equal("Valleza Car", Query("name"));
         Assert.Equal("13", Query("discovery"));
@@ -236,6 +244,28 @@ public class BluetoothTests : IDisposable
             CFSystemDialog.Shown -= shown;
         }
         Assert.Equal(new[] { "Serial number", "One-time use", "Activating", "Activation failed", "Unlock file", "One-time use", "Activation failed" }, prompts);
+    }
+
+    [Fact]
+    public void SettingsFileIsRebuiltAndItsFailuresReported()
+    {
+        // A file without the phone's address is rebuilt from the template when first read.
+        string settings = Path.Combine(folder, "Bluetooth", "bluetooth.xml");
+        Directory.CreateDirectory(Path.GetDirectoryName(settings));
+        File.WriteAllText(settings, "<APPDATA><GENERAL /></APPDATA>");
+        typeof(BluetoothXml.BluetoothXmlStore).GetField("fileChecked", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        Start();
+        Assert.Equal(BTError.NONE, bt.Phone.SetDefaultPhone(PocketPhone));
+        Assert.Equal(PhoneAddress, StoredDefault("/APPDATA/DEVICES/PHONES/DEFAULT/BDADDR"));
+
+        // A field name that is no XPath step fails and leaves the file as it is.
+        Assert.NotEqual(BTError.NONE, BluetoothXml.BluetoothXmlStore.SetPhoneField("PBAP[", "True"));
+        Assert.Equal("", BluetoothXml.BluetoothXmlStore.GetPhoneField("PBAP["));
+        Assert.Equal(PhoneAddress, StoredDefault("/APPDATA/DEVICES/PHONES/DEFAULT/BDADDR"));
+
+        // A file that cannot be read: the default is not stored, and the caller is told.
+        File.WriteAllText(settings, "not xml");
+        Assert.Equal(BTError.GENERIC, bt.StreamingAudio.SetDefaultSource(MusicPlayer));
     }
 
     [Fact]
@@ -429,6 +459,10 @@ public class BluetoothTests : IDisposable
         WaitFor(() => Phone(PhoneEvent.PHONE_EVENT_BATTERY).Count > 0);
         Assert.Equal(24UL, Phone(PhoneEvent.PHONE_EVENT_SIGNAL).First().int_data);
         Assert.Equal(60UL, Phone(PhoneEvent.PHONE_EVENT_BATTERY).First().int_data);
+        // Polling turned on again keeps the one monitor that the connection started.
+        object monitor = HandsfreeField("procThread");
+        bt.Phone.AtPollSignalBattery(true);
+        Assert.Same(monitor, HandsfreeField("procThread"));
         BsSim_Command("ring 5550111 Alice");
         Assert.Empty(Phone(PhoneEvent.PHONE_EVENT_RING));
         Assert.True(bt.Phone.InBandRingTone);
@@ -465,7 +499,10 @@ public class BluetoothTests : IDisposable
         BsSim_Command("a2dp " + PlayerAddress + " connect");
         // Play, pause, forward and backward; the releases are not reported.
         foreach (string op in new[] { "44", "46", "4B", "4C" }) Assert.Equal(0, BsSim_Command("button " + PlayerAddress + " " + op));
+        // An operation that is no panel button is not reported.
+        Assert.Equal(0, BsSim_Command("button " + PlayerAddress + " 7E"));
         Assert.Equal(new ulong[] { 4, 6, 11, 12 }, Audio(A2DPEvent.Button).Select(e => e.int_data));
+        Assert.All(Audio(A2DPEvent.Button), e => Assert.Equal(A2DPState.Streaming, e.a2dp_state));
     }
 
     [Fact]
@@ -541,5 +578,8 @@ public class BluetoothTests : IDisposable
         Assert.Equal(File.ReadAllText(card), File.ReadAllText(received));
         Assert.Equal(new[] { BluetoothInterface.InboxFolder }, pimEvents);
         File.Delete(received);
+        // A device that is not paired is refused the service.
+        Assert.NotEqual(0, BsSim_Command("push 00:1D:43:12:9A:B7 " + card));
+        Assert.False(File.Exists(received));
     }
 }

@@ -44,12 +44,13 @@ namespace BluetoothXml
 				try
 				{
 					// The field name becomes part of the XPath, so a name that is not a valid
-					// XPath step throws here, not at load time.
+					// XPath step throws here, not at load time, and fails the call with the file
+					// left as it is.
 					node = doc.SelectSingleNode(string.Concat("APPDATA/DEVICES/PHONES/DEFAULT/", field));
 				}
-				catch (Exception innerException)
+				catch (Exception innerException) when (!(innerException is System.Xml.XPath.XPathException))
 				{
-					// Any failure of the lookup deletes the settings file. GetXmlFilePath then
+					// Any other failure of the lookup deletes the settings file. GetXmlFilePath then
 					// recreates it from the template, so all stored values are lost before the
 					// lookup is retried.
 					corruptError = innerException;
@@ -78,6 +79,8 @@ namespace BluetoothXml
 			{
 				error = outerException;
 				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
+				num = valleza.Plugins.Bluetooth.BTError.GENERIC;
+				return num;
 			}
 			num = valleza.Plugins.Bluetooth.BTError.NONE;
 			return num;
@@ -179,6 +182,8 @@ namespace BluetoothXml
 			{
 				error = outerException;
 				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
+				num = valleza.Plugins.Bluetooth.BTError.GENERIC;
+				return num;
 			}
 			num = valleza.Plugins.Bluetooth.BTError.NONE;
 			return num;
@@ -294,7 +299,7 @@ namespace BluetoothXml
 				{
 					node = doc.SelectSingleNode(string.Concat("APPDATA/DEVICES/PHONES/DEFAULT/", field));
 				}
-				catch (Exception innerException)
+				catch (Exception innerException) when (!(innerException is System.Xml.XPath.XPathException))
 				{
 					corruptError = innerException;
 					CFTools.writeError(string.Concat("Bluetooth XML FIle is Corrupt, ", corruptError.Message), corruptError.StackTrace);
@@ -376,7 +381,7 @@ namespace BluetoothXml
 						try
 						{
 							node = doc.SelectSingleNode("APPDATA/DEVICES/PHONES/DEFAULTBDADDR");
-							content = defaultXml.Replace("00:00:00:00:00:00", node.InnerText);
+							content = node == null ? defaultXml : defaultXml.Replace("00:00:00:00:00:00", node.InnerText);
 							rebuildWriter.Write(content);
 						}
 						catch (Exception)

@@ -73,6 +73,7 @@ namespace BrinoVio
             catch (Exception ex)
             {
                 BluetoothNative.WriteErrorLog (ex.Message, ex.StackTrace);
+                result = BTError.GENERIC;
             }
             return result;
         }
@@ -121,8 +122,7 @@ namespace BrinoVio
         {
             int result;
             
-            // -3 is returned for an unpaired device, and also when an exception is thrown before
-            // rc is reassigned.
+            // -3 is returned for an unpaired device, GENERIC when an exception is thrown.
             int rc = -3;
 
             try
@@ -167,6 +167,7 @@ namespace BrinoVio
             catch (Exception ex)
             {
                 BluetoothNative.WriteErrorLog (ex.Message, ex.StackTrace);
+                rc = BTError.GENERIC;
             }
             // Logging sits in its own try block, so a failure here cannot change the returned
             // code.
@@ -301,8 +302,8 @@ namespace BrinoVio
             CFBluetooth.WriteLog ("A2DP:  A2DP_Connection_Event(): op_id = 0x" + opid.ToString ("X2") + 
                 ", state_flag = " + state_flag.ToString ("X2"));
 
-            // Only a state_flag of 0, which the log text treats as a press, is forwarded; any
-            // other value is dropped.
+            // Only a state_flag of 0, which the log text treats as a press, of a button listed
+            // below is forwarded; any other value is dropped.
             if (state_flag != 0)
                 return;
 
@@ -367,7 +368,7 @@ namespace BrinoVio
                     args.int_data = 12;
                     break;
                 default:
-                    break;
+                    return;
             }
             if (CFBluetooth.A2DPEvent != null) 
                 CFBluetooth.A2DPEvent(args);
@@ -424,6 +425,7 @@ namespace BrinoVio
             try
             {
                 args = new A2DPEventInfo ();
+                args.a2dp_state = state;
 
                 // A null pPara produces no event and leaves all handles untouched.
                 if (pPara != null)
@@ -512,7 +514,7 @@ namespace BrinoVio
                         }
                     }
                     // The stored state is updated only when a listener exists; without one it
-                    // keeps its previous value.
+                    // keeps its previous value. AVRCP and unknown messages carry it unchanged.
                     if (CFBluetooth.A2DPEvent != null)
                     {
                         state = args.a2dp_state;
@@ -580,7 +582,7 @@ namespace BrinoVio
                     args.a2dp_event = A2DPEvent.Pair;
                     args.a2dp_state = state;
                     args.int_data = 0;
-                    CFBluetooth.A2DPEvent (args);
+                    CFBluetooth.A2DPEvent?.Invoke (args);
                     pairingFlag = false;
                     devListFlag = false;
                     return;
@@ -597,7 +599,7 @@ namespace BrinoVio
                     args.a2dp_event = A2DPEvent.Pair;
                     args.a2dp_state = state;
                     args.int_data = 0;
-                    CFBluetooth.A2DPEvent (args);
+                    CFBluetooth.A2DPEvent?.Invoke (args);
                     searchDone = false;
                     pairingFlag = false;
                     devListFlag = false;

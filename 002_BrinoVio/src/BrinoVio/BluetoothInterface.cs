@@ -388,7 +388,6 @@ namespace BrinoVio
             {
                 BluetoothNative.WriteErrorLog(ex.Message, ex.StackTrace);
             }
-            m_ResettingChip = false;
             return result;
         }
 

@@ -732,6 +732,7 @@ namespace BrinoVio
                 {
                     int rc;
                     rc = retVal;
+                    _HFRE_disconnecting = false;
                     CFBluetooth.WriteLog("HFRE:  Disconnect() Failure:  " + rc.ToString());
                 }
             }
@@ -1136,6 +1137,11 @@ namespace BrinoVio
                     int rc;
                     rc = result;
                     CFBluetooth.WriteLog("HFRE:  Delete():  Bluesoleil could not unpair device, rc = 0x" + rc.ToString("X4"));
+                    _HFRE_discoveryRunning = false;
+                    if (restartConnection)
+                    {
+                        Connect(true);
+                    }
                     return result;
                 }
                 result = Module1.Btsdk_DeleteRemoteDeviceByHandle((uint)hDevHdl);
@@ -1187,8 +1193,8 @@ namespace BrinoVio
             try
             {
                 // Turning on records the flag and starts a monitor thread, but only from STANDBY
-                // on with the stack ready. Turning off only clears the flag and leaves a running
-                // monitor alone.
+                // on with the stack ready and none running. Turning off only clears the flag and
+                // leaves a running monitor alone.
                 if (on)
                 {
                     if (_HFRE_bRestoreAtPoll == false)
@@ -1203,6 +1209,10 @@ namespace BrinoVio
                             return;
                         }
                         if (Module1.Btsdk_IsBluetoothReady() == 0)
+                        {
+                            return;
+                        }
+                        if (procThread != null && procThread.IsAlive)
                         {
                             return;
                         }
@@ -2122,7 +2132,7 @@ namespace BrinoVio
                             break;
                         }
                     }
-                    while (global::System.Char.IsDigit(extCmd, i) == true)
+                    while (i < extCmd.Length && global::System.Char.IsDigit(extCmd, i) == true)
                     {
                         signalVal = signalVal + extCmd.Substring(i, 1);
                         i++;
@@ -2154,7 +2164,7 @@ namespace BrinoVio
                             break;
                         }
                     }
-                    while (global::System.Char.IsDigit(extCmd, i) == true)
+                    while (i < extCmd.Length && global::System.Char.IsDigit(extCmd, i) == true)
                     {
                         battVal = battVal + extCmd.Substring(i, 1);
                         i++;
@@ -2181,7 +2191,7 @@ namespace BrinoVio
                             break;
                         }
                     }
-                    while (global::System.Char.IsDigit(extCmd, i) == true)
+                    while (i < extCmd.Length && global::System.Char.IsDigit(extCmd, i) == true)
                     {
                         charging = charging + extCmd.Substring(i, 1);
                         i++;
@@ -2209,8 +2219,8 @@ namespace BrinoVio
         }
 
         /// <summary>
-        /// Takes the text after "+CGMM:" from its first letter or digit, then through letters,
-        /// digits and whitespace: "+CGMM: AB 12&lt;cr&gt;&lt;lf&gt;" yields "AB 12". The field is
+        /// Takes the text after "+CGMI:" from its first letter or digit, then through letters,
+        /// digits and whitespace: "+CGMI: AB 12&lt;cr&gt;&lt;lf&gt;" yields "AB 12". The field is
         /// emptied first, so a failed parse leaves it empty.
         /// </summary>
         private static void _HFRE_ParseSomething(string what)
@@ -2220,12 +2230,13 @@ namespace BrinoVio
             e = null;
             try
             {
-                idx = (what.IndexOf("+CGMM:")) + 6;
+                idx = what.IndexOf("+CGMI:");
                 _HFRE_g_CurDevManufacture = "";
                 if (idx == -1)
                 {
                     return;
                 }
+                idx += 6;
                 for (j = idx; j < what.Length; j++, idx++)
                 {
                     if (char.IsLetterOrDigit(what, j) == true)
@@ -2246,7 +2257,7 @@ namespace BrinoVio
         }
 
         /// <summary>
-        /// Same scan, after "+CGMI:", into _HFRE_g_CurDevModel.
+        /// Same scan, after "+CGMM:", into _HFRE_g_CurDevModel.
         /// </summary>
         private static void _HFRE_ParseSomething2(string what)
         {
@@ -2255,12 +2266,13 @@ namespace BrinoVio
             e = null;
             try
             {
-                idx = (what.IndexOf("+CGMI:")) + 6;
+                idx = what.IndexOf("+CGMM:");
                 _HFRE_g_CurDevModel = "";
                 if (idx == -1)
                 {
                     return;
                 }
+                idx += 6;
                 for (j = idx; j < what.Length; j++, idx++)
                 {
                     if (char.IsLetterOrDigit(what, j) == true)

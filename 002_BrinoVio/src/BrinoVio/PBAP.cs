@@ -71,7 +71,9 @@ namespace BrinoVio
                 // This is a 256-byte buffer, so the ANSI data folder path plus its terminator has
                 // to fit in 256 bytes.
                 Module1.g_res_dir_path = (sbyte*)Module1.malloc (0x100);
-                Module1.strcpy (Module1.g_res_dir_path, BluetoothNative.AllocAnsiString (PIMHelper.DataFolder));
+                sbyte* folder = BluetoothNative.AllocAnsiString (PIMHelper.DataFolder);
+                Module1.strcpy (Module1.g_res_dir_path, folder);
+                BluetoothNative.FreeAnsiString (folder);
                 // The flag is set only after the buffer is filled. An exception above leaves the
                 // flag false and the result GENERIC.
                 InitializeFlag = true;

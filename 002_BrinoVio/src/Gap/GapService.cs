@@ -98,6 +98,7 @@ namespace Gap
                 else
                 {
                     CFBluetooth.WriteLog("GAP:  SearchDevices() Failed, RC = " + ret.ToString());
+                    Module1.bInquiryInProgress = false;
                 }
 
             }
@@ -105,6 +106,8 @@ namespace Gap
             {
                 e = se;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
+                Module1.bInquiryInProgress = false;
+                ret = BTError.GENERIC;
             }
 
             return ret;

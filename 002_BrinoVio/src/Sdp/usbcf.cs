@@ -14,8 +14,7 @@ namespace Sdp
         private static ServiceCallback serviceCallback;
 
         /// <summary>
-        /// Always returns BTError.GENERIC, both on first init and on repeat calls, so callers
-        /// cannot use the result to detect success.
+        /// Returns NONE on first init and BTError.GENERIC on repeat calls.
         /// </summary>
         internal static int InitSdp()
         {
@@ -30,6 +29,7 @@ namespace Sdp
                 CFBluetooth.WriteLog("SDP:  Init()");
 
                 bIsSdpInitialized = true;
+                ret = BTError.NONE;
             }
             catch (Exception ie)
             {

@@ -204,8 +204,8 @@ namespace Stack
 				// The same flag drives both discoverable and pairable.
 				GapService.SetDiscoverable2(initParams.DiscoverableAndPairable, initParams.DiscoverableAndPairable);
 
-				// Set only after every step above has run; an exception leaves it false but still
-				// returns iInitReturn, which may be zero.
+				// Set only after every step above has run; an exception leaves it false and
+				// returns GENERIC.
 				bIsCoreBTInitialized = true;
 				CFBluetooth.WriteLog("BTPRIV:  Core Bluetooth Initialized");
 			}
@@ -213,6 +213,7 @@ namespace Stack
 			{
 				e = ie;
 				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
+				iInitReturn = BTError.GENERIC;
 			}
 
 			return iInitReturn;

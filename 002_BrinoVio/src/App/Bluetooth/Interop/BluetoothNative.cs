@@ -111,8 +111,8 @@ namespace App.Bluetooth.Interop
         }
 
         /// <summary>
-        /// Widens each byte. Bytes of 0x80 and above are negative as sbyte and sign-extend, so 0xE9
-        /// becomes 0xFFE9. Target must have room for the source length plus the terminating zero.
+        /// Widens each byte, read unsigned, so 0xE9 becomes 0x00E9. Target must have room for the
+        /// source length plus the terminating zero.
         /// </summary>
         internal static unsafe ushort* CopyAnsiToUnicode(ushort* target, sbyte* source)
         {
@@ -121,7 +121,7 @@ namespace App.Bluetooth.Interop
             {
                 while (*source != 0)
                 {
-                    *target = (ushort)(*source);
+                    *target = (ushort)(byte)(*source);
                     target++;
                     source++;
                 }
