@@ -91,19 +91,23 @@ public class TimeAdjustTests
     }
 
     [Fact]
-    public void MinuteStepsChangeOnlyTheMinuteText()
+    public void MinuteStepsCarryIntoTheHourShown()
     {
-        DateTime result = Open(new DateTime(2026, 5, 1, 10, 59, 0), dialog =>
+        Hours24(false);
+        DateTime result = Open(new DateTime(2026, 5, 1, 11, 59, 0), dialog =>
         {
             Click(dialog, "btnMinuteUp");
             Assert.Equal("00", Text(dialog, "btnMinute"));
-            Assert.Equal("10", Text(dialog, "btnHour"));
+            Assert.Equal("12", Text(dialog, "btnHour"));
+            Assert.Equal("t191 t189", Text(dialog, "btnAMPM"));
             Click(dialog, "btnMinuteDown");
             Click(dialog, "btnMinuteDown");
             Assert.Equal("58", Text(dialog, "btnMinute"));
+            Assert.Equal("11", Text(dialog, "btnHour"));
+            Assert.Equal("t191 t188", Text(dialog, "btnAMPM"));
             Click(dialog, "btnConfirm");
         });
-        Assert.Equal(new DateTime(2026, 5, 1, 10, 58, 0), result);
+        Assert.Equal(new DateTime(2026, 5, 1, 11, 58, 0), result);
     }
 
     [Fact]

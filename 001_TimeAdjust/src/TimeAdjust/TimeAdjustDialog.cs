@@ -84,16 +84,16 @@ namespace TimeAdjust
 
         private void btnMinuteUp_Click(Object sender, MouseEventArgs e)
         {
-            // AddMinutes carries into the hour. For example, 10:59 plus one minute is 11:00, but
-            // only the minute text is refreshed here, so the hour shown can fall behind the value.
+            // AddMinutes carries into the hour. For example, 10:59 plus one minute is 11:00, so
+            // the hour is shown again too.
             _currentTime = _currentTime.AddMinutes(1);
-            CF_updateText("btnMinute", _currentTime.Minute.ToString("00"));
+            updateTime();
         }
 
         private void btnMinuteDown_Click(Object sender, MouseEventArgs e)
         {
             _currentTime = _currentTime.AddMinutes(-1);
-            CF_updateText("btnMinute", _currentTime.Minute.ToString("00"));
+            updateTime();
         }
 
         private void btnClose_Click(Object sender, MouseEventArgs e)
