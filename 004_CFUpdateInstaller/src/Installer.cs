@@ -66,7 +66,7 @@ namespace CFUpdateInstaller
                 XmlDocument xmlDoc2 = new XmlDocument();
                 xmlDoc2.XmlResolver = null;
                 string sLang;
-                sLang = xmlDoc.SelectSingleNode("/APPCONFIG/APPLANG").InnerText;
+                sLang = xmlDoc.SelectSingleNode("/APPCONFIG/APPLANG")?.InnerText;
                 if (System.IO.File.Exists(Application.StartupPath + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + sLang + ".xml"))
                 {
                     xmlDoc2.Load(Application.StartupPath + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + sLang + ".xml");
@@ -89,21 +89,21 @@ namespace CFUpdateInstaller
                         if (System.IO.File.Exists(AFile))
                         {
                             FileInfo File = new FileInfo(AFile);
-                            float sortvalue = 0;
+                            Version sortvalue = new Version();
                             string aa = Path.GetFileNameWithoutExtension(File.Name);
                             string[] updnamearr = aa.Split(new char[] { '-' });
-                            string updateversion = updnamearr[1];
+                            string updateversion = updnamearr.Length > 1 ? updnamearr[1] : "";
                             string[] updateversionarr = updateversion.Split(new char[] { '.' });
 
                             if (updateversionarr.Length == 4)
                             {
                                 try
                                 {
-                                    sortvalue = float.Parse(updateversionarr[0].Trim() + "." + updateversionarr[1].Trim() + updateversionarr[2].Trim() + updateversionarr[3].Trim());
+                                    sortvalue = new Version(updateversionarr[0].Trim() + "." + updateversionarr[1].Trim() + "." + updateversionarr[2].Trim() + "." + updateversionarr[3].Trim());
                                 }
                                 catch
                                 {
-                                    sortvalue = 0;
+                                    sortvalue = new Version();
                                 }
                                 if (!slSortedFiles.Contains(sortvalue))
                                 {
@@ -175,7 +175,10 @@ namespace CFUpdateInstaller
                 if (File.Exists(zipfile))
                 {
                     //extract downloaded zip
-                    unZipFile(zipfile, Path.Combine(CFTools.AppDataPath, "UpdateTemp"));
+                    if (!unZipFile(zipfile, Path.Combine(CFTools.AppDataPath, "UpdateTemp")))
+                    {
+                        return;
+                    }
                     if (File.Exists(zipfile))
                     {
                         File.Delete(zipfile);
@@ -364,8 +367,9 @@ namespace CFUpdateInstaller
                     }
 
                 }
-                catch 
+                catch (Exception e)
                 {
+                    writeLog("XMLCOMMANDS", e);
                 }
             }
 
@@ -505,6 +509,7 @@ namespace CFUpdateInstaller
                                     string path = relativepath + Path.DirectorySeparatorChar + theEntry.Name;
                                     if (isInsideFolder(relativepath, path) && !File.Exists(path))
                                     {
+                                        Directory.CreateDirectory(Path.GetDirectoryName(path));
                                         using (FileStream streamWriter = File.Create(path))
                                         {
 
@@ -546,7 +551,7 @@ namespace CFUpdateInstaller
             catch (Exception e)
             {
                 writeLog("ERROR", "UNZIP FILE", e.StackTrace);
-                return result;
+                return false;
             }
             return result;
         }

@@ -31,7 +31,7 @@ public class InstallerTests : IDisposable
         Directory.Delete(userDir, true);
     }
 
-    void AddUpdate(string name, string updateXml, params string[] files)
+    void AddUpdate(string name, string updateXml, bool folderEntries, params string[] files)
     {
         using (ZipOutputStream zip = new ZipOutputStream(File.Create(Path.Combine(userDir, "UpdateDownloads", name))))
         {
@@ -40,7 +40,7 @@ public class InstallerTests : IDisposable
             zip.Write(data, 0, data.Length);
             foreach (string f in files)
             {
-                zip.PutNextEntry(new ZipEntry(Path.GetDirectoryName(f) + "/"));
+                if (folderEntries) zip.PutNextEntry(new ZipEntry(Path.GetDirectoryName(f) + "/"));
                 zip.PutNextEntry(new ZipEntry(f));
                 data = System.Text.Encoding.UTF8.GetBytes(name);
                 zip.Write(data, 0, data.Length);
@@ -86,14 +86,15 @@ public class InstallerTests : IDisposable
             + "<UPDATELOCATIONS><LOCATION><FILELOCATION>files\\a.txt</FILELOCATION><FILECOPYLOCATION>[CFAPPDATA]\\Docs\\a.txt</FILECOPYLOCATION></LOCATION></UPDATELOCATIONS>"
             + "<POSTCOMMANDS><COMMAND><EXEPATH>touch</EXEPATH><PARAMS>post-{0}</PARAMS><WORKINGDIR>[CFAPPDATA]</WORKINGDIR></COMMAND></POSTCOMMANDS>"
             + "</UPDATE>";
-        AddUpdate("pack-1.2.0.0.zip", string.Format(xml, "B"), "files/a.txt");
-        AddUpdate("pack-1.0.3.0.zip", string.Format(xml, "A"), "files/a.txt");
+        // An archive may hold its files without entries for their folders.
+        AddUpdate("pack-1.10.0.0.zip", string.Format(xml, "B"), false, "files/a.txt");
+        AddUpdate("pack-1.9.0.0.zip", string.Format(xml, "A"), true, "files/a.txt");
 
         Assert.True(Start().WaitForExit(60000));
 
         string log = Log;
-        Assert.True(log.IndexOf("pack-1.0.3.0.zip\tCompleted") < log.IndexOf("pack-1.2.0.0.zip\tCompleted"));
-        Assert.True(log.IndexOf("pack-1.0.3.0.zip\tCompleted") > 0);
+        Assert.True(log.IndexOf("pack-1.9.0.0.zip\tCompleted") < log.IndexOf("pack-1.10.0.0.zip\tCompleted"));
+        Assert.True(log.IndexOf("pack-1.9.0.0.zip\tCompleted") > 0);
         foreach (string step in new[] { "EXTRACTZIP", "PRECOMMANDS", "XMLCOMMANDS", "COPYFILES", "POSTCOMMANDS" })
             Assert.Contains("\t" + step + "\t", log);
         Assert.Empty(Directory.GetFiles(Path.Combine(userDir, "UpdateDownloads")));
@@ -102,15 +103,30 @@ public class InstallerTests : IDisposable
         Assert.Equal("B", config.SelectSingleNode("/APPCONFIG/VALUE").InnerText);
         Assert.Equal("made", config.SelectSingleNode("/APPCONFIG/NEWA/ITEM").InnerText);
         Assert.Equal("made", config.SelectSingleNode("/APPCONFIG/NEWB/ITEM").InnerText);
-        Assert.Equal("pack-1.2.0.0.zip", File.ReadAllText(Path.Combine(userDir, "Docs", "a.txt")));
+        Assert.Equal("pack-1.10.0.0.zip", File.ReadAllText(Path.Combine(userDir, "Docs", "a.txt")));
         foreach (string f in new[] { "pre-A", "post-A", "pre-B", "post-B" })
             Assert.True(File.Exists(Path.Combine(userDir, f)), f);
     }
 
     [Fact]
+    public void ArchiveCutShortIsKeptAndNotApplied()
+    {
+        AddUpdate("pack-1.0.0.2.zip", "<UPDATE><UPDATELOCATIONS><LOCATION><FILELOCATION>files\\a.txt</FILELOCATION>"
+            + "<FILECOPYLOCATION>[CFAPPDATA]\\Docs\\a.txt</FILECOPYLOCATION></LOCATION></UPDATELOCATIONS></UPDATE>", true, "files/a.txt");
+        string archive = Path.Combine(userDir, "UpdateDownloads", "pack-1.0.0.2.zip");
+        using (FileStream file = File.Open(archive, FileMode.Open)) file.SetLength(file.Length / 2);
+
+        Assert.True(Start().WaitForExit(60000));
+
+        Assert.True(File.Exists(archive));
+        Assert.Contains("UNZIP FILE", Log);
+        Assert.DoesNotContain("extracted successfully", Log);
+    }
+
+    [Fact]
     public void RebootUpdateAsksThenRequestsRestart()
     {
-        AddUpdate("pack-1.0.0.1.zip", "<UPDATE REBOOT=\"true\"></UPDATE>");
+        AddUpdate("pack-1.0.0.1.zip", "<UPDATE REBOOT=\"true\"></UPDATE>", true);
         Process updater = Start();
         Xdotool("search --sync --name ^Restart$");
         Xdotool("search --sync --onlyvisible --name ^OK$ key Return");
