@@ -175,11 +175,11 @@ namespace CFVoice
 
 						for (var i = 0; i < strings.Length; i++)
 						{
-							// Entries are skipped when null, empty, or when the first non-space
+							// Entries are skipped when null, blank, or when the first non-space
 							// character is not a letter or digit. Each accepted name gets property
 							// id i + 2, keeping ids 0 and 1 free. Ids therefore follow the array
 							// position, including skipped slots.
-							if (strings[i] != null && strings[i] != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
+							if (strings[i] != null && strings[i].Trim() != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
 							{
 								CFTools.writeLog("VOICEREC", "CreateGrammar", "Adding to PB: " + strings[i]);
 								try
@@ -234,7 +234,7 @@ namespace CFVoice
 
 						for (var i = 0; i < strings.Length; i++)
 						{
-							if (strings[i] != null && strings[i] != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
+							if (strings[i] != null && strings[i].Trim() != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
 							{
 								CFTools.writeLog("VOICEREC", "CreateGrammar", "Adding to Album List: " + strings[i]);
 								try
@@ -285,7 +285,7 @@ namespace CFVoice
 
 						for (var i = 0; i < strings.Length; i++)
 						{
-							if (strings[i] != null && strings[i] != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
+							if (strings[i] != null && strings[i].Trim() != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
 							{
 								CFTools.writeLog("VOICEREC", "CreateGrammar", "Adding to Artist List: " + strings[i]);
 								try
@@ -336,7 +336,7 @@ namespace CFVoice
 
 						for (var i = 0; i < strings.Length; i++)
 						{
-							if (strings[i] != null && strings[i] != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
+							if (strings[i] != null && strings[i].Trim() != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
 							{
 								CFTools.writeLog("VOICEREC", "CreateGrammar", "Adding to Genre List: " + strings[i]);
 								try
@@ -361,7 +361,9 @@ namespace CFVoice
 					case CFVrGrammarType.Songs:
 						CFTools.writeLog("VOICEREC", "CreateGrammar", "Create songs grammar");
 						// Unlike the other lists, a new songs grammar is created on every call
-						// instead of clearing the previous one.
+						// instead of clearing the previous one, which stops listening.
+						if (songgrammar != null)
+							songgrammar.CmdSetRuleState("SongsRule", SpeechRuleState.SGDSInactive);
 						songgrammar = objRecoContext.CreateGrammar(5);
 
 						if (songgrammar == null)
@@ -381,7 +383,7 @@ namespace CFVoice
 
 						for (var i = 0; i < strings.Length; i++)
 						{
-							if (strings[i] != null && strings[i] != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
+							if (strings[i] != null && strings[i].Trim() != "" && Char.IsLetterOrDigit(strings[i].Trim()[0]))
 							{
 								CFTools.writeLog("VOICEREC", "CreateGrammar", "Adding to Song List: " + strings[i], CFTools.DebugLevel.High);
 								try
@@ -429,6 +431,8 @@ namespace CFVoice
 				if (!append || cmlcmdgrammar == null)
 				{
 					CFTools.writeLog("VOICEREC", "AddCMLGrammar", "Create cmlcommands grammar");
+					if (cmlcmdgrammar != null)
+						cmlcmdgrammar.CmdSetRuleState("CMLCommandRule", SpeechRuleState.SGDSInactive);
 					cmlcmdgrammar = objRecoContext.CreateGrammar(6);
 					if (cmlcmdgrammar == null)
 						return false;
@@ -444,6 +448,7 @@ namespace CFVoice
 					return false;
 
 				var cmlproperty = (object)cmlcommand;
+				var added = true;
 				if (speechcommand != null && speechcommand.Length != 0)
 				{
 					try
@@ -451,16 +456,16 @@ namespace CFVoice
 						// The command string is stored as the property value, which
 						// PhraseRecognized returns for grammar 6. The property id is taken from
 						// the current transition count, so it grows with each added phrase. A
-						// failed add or commit is ignored and the rule is still reactivated.
+						// failed add or commit returns false, and the rule is still reactivated.
 						cmlcmdRule.InitialState.AddWordTransition(null, CleanTransitionString(speechcommand), " -.:;", SpeechGrammarWordType.SGLexical, cmlcommand, cmlcmdRule.InitialState.Transitions.Count + 1, ref cmlproperty, 1.0F);
 						cmlcmdgrammar.Rules.Commit();
 					}
-					catch { }
+					catch { added = false; }
 				}
 
 				cmlcmdgrammar.CmdSetRuleState("CMLCommandRule", SpeechRuleState.SGDSActive);
 
-				return true;
+				return added;
 			}
 			catch (Exception ex)
 			{

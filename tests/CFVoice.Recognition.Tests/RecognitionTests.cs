@@ -68,7 +68,7 @@ public class RecognitionTests : IDisposable
     [Fact]
     public void ListGrammarsAndCmlCommandsAreRecognized()
     {
-        Assert.True(vr.CreateGrammar(CFVrGrammarType.PhoneBook, new[] { "John Smith", "", "Jane Doe" }));
+        Assert.True(vr.CreateGrammar(CFVrGrammarType.PhoneBook, new[] { "John Smith", "", "   ", "Jane Doe" }));
         Assert.True(vr.CreateGrammar(CFVrGrammarType.Albums, new[] { "Abbey Road" }));
         Assert.True(vr.CreateGrammar(CFVrGrammarType.Artists, new[] { "AC / DC" }));
         Assert.True(vr.CreateGrammar(CFVrGrammarType.Genres, new[] { "Jazz" }));
