@@ -183,7 +183,8 @@ namespace Radio
                 // DontUseInternalAudio is called before HWInit here, in the same order as
                 // InitializeRadio.
                 DontUseInternalAudio();
-                HWInit();
+                if (!HWInit())
+                    return false;
                 // The tuner stays muted after resuming, so any unmute has to come from a later
                 // UnMute call.
                 SetMute((int)MuteCondition.On);
@@ -195,6 +196,7 @@ namespace Radio
             catch (Exception ex)
             {
                 CFTools.writeError(ex.Message, ex.StackTrace);
+                return false;
             }
 
             return true;
@@ -227,13 +229,12 @@ namespace Radio
                 switch (searchDirection)
                 {
                     case RADIO_DIRECTION.UP:
-                        // The argument passed to SeekStation is the one this DLL call is given for
-                        // each direction. The reported station is divided by 10 to match
-                        // TuneFreq's units.
-                        return SeekStation(0) / 10;
+                        // SeekStation seeks up when SeekUp is 1. The reported station is divided
+                        // by 10 to match TuneFreq's units.
+                        return SeekStation(1) / 10;
 
                     case RADIO_DIRECTION.DOWN:
-                        return SeekStation(1) / 10;
+                        return SeekStation(0) / 10;
                 }
             }
             catch (Exception ex)

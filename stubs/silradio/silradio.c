@@ -74,20 +74,20 @@ int FMTune(int frequency)
     return 1;
 }
 
-/* How far a seek in that direction (0 up, 1 down) goes from one frequency to another, past the band's end and round. */
-static int seek_distance(int from, int to, int direction)
+/* How far a seek (up when seek_up is set, else down) goes from one frequency to another, past the band's end and round. */
+static int seek_distance(int from, int to, int seek_up)
 {
-    int distance = direction == 0 ? to - from : from - to;
+    int distance = seek_up ? to - from : from - to;
     return distance > 0 ? distance : distance + BAND_HIGH - BAND_LOW + 1;
 }
 
-/* 0 seeks up, 1 seeks down, to the next station, wrapping at the band's ends. */
-int SeekStation(int direction)
+/* Seeks up when seek_up is set, else down, to the next station, wrapping at the band's ends. */
+int SeekStation(int seek_up)
 {
     int best = 0;
     if (!powered) return current;
     for (int i = 0; i < station_count; i++)
-        if (best == 0 || seek_distance(current, stations[i].frequency, direction) < seek_distance(current, best, direction))
+        if (best == 0 || seek_distance(current, stations[i].frequency, seek_up) < seek_distance(current, best, seek_up))
             best = stations[i].frequency;
     if (best != 0) current = best;
     return current;
