@@ -809,6 +809,7 @@ namespace WiFi
                     // instantiate refresh timer tick event
                     if (success && _refreshInterval > 0)
                     {
+                        if (refreshTimer != null) refreshTimer.Dispose();
                         this.refreshTimer = new System.Windows.Forms.Timer();
                         refreshTimer.Enabled = true;
                         refreshTimer.Interval = _refreshInterval;
@@ -1151,6 +1152,10 @@ namespace WiFi
                 catch { }
                 return;
             }
+            finally
+            {
+                scanner.FreeAllResources();
+            }
 
             // The table rebuild runs only when the scan reached this point. Every early return
             // above has already reset the running flag and refresh timer itself.
@@ -1160,6 +1165,12 @@ namespace WiFi
         //*******************************************************************
         public void ShowAvailableNetworks(ScanMode mode, bool showinfo, int networkcount)
         {
+            // The table is bound to the list, so a worker rebuilds it on the UI thread.
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new MethodInvoker(delegate { ShowAvailableNetworks(mode, showinfo, networkcount); }));
+                return;
+            }
             try
             {
                 // The DataTable is rebuilt entirely from listNetworks. Rows added elsewhere, such
@@ -1201,6 +1212,7 @@ namespace WiFi
             catch (Exception ex)
             {
                 valleza.Plugins.CFTools.writeError(ex.Message, ex.StackTrace);
+                resetUpdateThreadMarker();
             }
             #endregion
         }
@@ -1407,9 +1419,9 @@ namespace WiFi
                     // --- enable adapter btn pressed ---
                     if (!_isWifiEnabled)
                     {
+                        resetUpdateThreadMarker();
                         if (_adapterGuid != "" && _adapterGuid != "NONE") enableNetworkAdapter(true);
                         else base.CF_systemDisplayDialog(CF_Dialogs.OK, this.pluginLang.ReadField("/APPLANG/WIFI/NOADAPTERFOUND"));
-                        resetUpdateThreadMarker();
                         return;
                     }
 
@@ -1719,13 +1731,14 @@ namespace WiFi
 
                     if (!_isWifiEnabled)
                     {
+                        // Every exit path after the flag is claimed must call
+                        // resetUpdateThreadMarker. Otherwise all later scans and connects are
+                        // refused until restart. Here it comes first, so that the search the
+                        // enabled adapter starts is not refused.
+                        resetUpdateThreadMarker();
                         if (_adapterGuid != "" && _adapterGuid != "NONE")
                             enableNetworkAdapter(true);
                         else base.CF_systemDisplayDialog(CF_Dialogs.OK, this.pluginLang.ReadField("/APPLANG/WIFI/NOADAPTERFOUND"));
-                        // Every exit path after the flag is claimed must call
-                        // resetUpdateThreadMarker. Otherwise all later scans and connects are
-                        // refused until restart.
-                        resetUpdateThreadMarker();
                         updateListHeader();
                         return;
                     }
@@ -1737,7 +1750,10 @@ namespace WiFi
                         NetworkInfo nwi = GetSelectedNetworkInfo();
 
                         if (nwi == null)
+                        {
+                            resetUpdateThreadMarker();
                             return;
+                        }
 
                         ssid = nwi.SSID;
 
@@ -1947,6 +1963,10 @@ namespace WiFi
                         updateListHeader();
                         hideInfo();
                     }
+                    else
+                    {
+                        resetUpdateThreadMarker();
+                    }
                 }
             }
             #region catches
@@ -2008,7 +2028,7 @@ namespace WiFi
                 // Profile Name
                 returnstatus = wf.SetTmpProfileOption(tpf, ".Name", nwi.SSID);
                 returnstatus = wf.SetTmpProfileOption(tpf, ".SSID", nwi.SSID);
-                if (tpf > ERROR_OFFSET)
+                if (returnstatus > ERROR_OFFSET)
                 {
                     writeToWifiLog("SetTmpProfileOption() .Name and .SSID", WifiAux.HandleResult(returnstatus));
                     return -2;
@@ -2063,7 +2083,6 @@ namespace WiFi
                     returnstatus = wf.SetTmpProfileOption(tpf, ".ConnectionMode", "auto");
                 }
                 else returnstatus = wf.SetTmpProfileOption(tpf, ".ConnectionMode", "manual");
-                returnstatus = -1;
                 if (returnstatus > ERROR_OFFSET)
                 {
                     writeToWifiLog("SetTmpProfileOption(): ConnectionMode", WifiAux.HandleResult(returnstatus));
@@ -2384,11 +2403,11 @@ namespace WiFi
             catch (Exception ex)
             {
                 valleza.Plugins.CFTools.writeError(ex.Message, ex.StackTrace);
+                return -2;
             }
             #endregion
 
-            // This is reached on first-try success and also after an exception is caught and
-            // logged, so callers treat both as success.
+            // This is reached on first-try success.
             return 0;
         }
 
@@ -2702,6 +2721,7 @@ namespace WiFi
                         if (rtemplate > ERROR_OFFSET) writeToWifiLog("Error getting GetTmpProfileOption(connectionMode) in isProfileAuto()", WifiAux.HandleResult(rtemplate));
                         else TrimBuffer(ref output1);
                         rtemplate = -1;
+                        wf.FreeTmpProfile(templ);
                         templ = -1;
                         // Returns 1 for an auto-connect profile and 0 for manual. -1 means no
                         // profile for this SSID or an exception.
@@ -2811,7 +2831,7 @@ namespace WiFi
                     returnedVal = wf.GetAdapterName(i, ref tbuf, 256);
                     if (returnedVal > ERROR_OFFSET)
                     {
-                        writeToWifiLog("GetAdapterName()", WifiAux.HandleResult(adapternum));
+                        writeToWifiLog("GetAdapterName()", WifiAux.HandleResult(returnedVal));
                         return false;
                     }
                     if (tbuf != null && tbuf.Length > 0)
@@ -2830,7 +2850,7 @@ namespace WiFi
                     returnedVal = wf.GetAdapterGUID(i, ref tbuf, 256);
                     if (returnedVal > ERROR_OFFSET)
                     {
-                        writeToWifiLog("GetAdapterGUID()", WifiAux.HandleResult(adapternum));
+                        writeToWifiLog("GetAdapterGUID()", WifiAux.HandleResult(returnedVal));
                         return false;
                     }
                     if (tbuf != null && tbuf.Length > 0)

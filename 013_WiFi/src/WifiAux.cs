@@ -178,10 +178,9 @@ namespace WiFi
             // NullReferenceException.
             if (nwi.AuthType == AuthType.NDIS802_11AUTHMODEOPEN)
             {
-                // The right side evaluates to 0x101 | 0x05 = 0x105, so this branch is taken only
-                // when CipherMode holds exactly 0x105. A plain WEP value (0x101) or WEP104 value
-                // (0x05) alone falls through to the unsecure template.
-                if (nwi.CipherMode == (CipherMode.DOT11_CIPHER_ALGO_WEP | CipherMode.DOT11_CIPHER_ALGO_WEP104))
+                // A WEP (0x101) or WEP104 (0x05) cipher takes the WEP template; any other falls
+                // through to the unsecure template.
+                if (nwi.CipherMode == CipherMode.DOT11_CIPHER_ALGO_WEP || nwi.CipherMode == CipherMode.DOT11_CIPHER_ALGO_WEP104)
                 {
                     return TempProfile.TEMPLATE_WEP_OPEN;
                 }
@@ -192,9 +191,9 @@ namespace WiFi
             }
             else if (nwi.AuthType == AuthType.NDIS802_11AUTHMODESHARED)
             {
-                // Same 0x105 comparison as the open case. Any other cipher value under shared
+                // Same WEP test as the open case. Any other cipher value under shared
                 // authentication yields the unsecure shared template.
-                if (nwi.CipherMode == (CipherMode.DOT11_CIPHER_ALGO_WEP | CipherMode.DOT11_CIPHER_ALGO_WEP104))
+                if (nwi.CipherMode == CipherMode.DOT11_CIPHER_ALGO_WEP || nwi.CipherMode == CipherMode.DOT11_CIPHER_ALGO_WEP104)
                 {
                     return TempProfile.TEMPLATE_WEP_SHARED;
                 }

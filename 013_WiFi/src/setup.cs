@@ -50,7 +50,7 @@ namespace WiFi
         private bool updateButton6 = false;
 
         /// <summary>
-        /// Holds the config as loaded in the constructor. OK saves this copy back to the same path.
+        /// Holds the config as loaded in the constructor.
         /// </summary>
         private System.Xml.XmlDocument configxml = new System.Xml.XmlDocument();
         #region Setup Functions
@@ -418,12 +418,14 @@ namespace WiFi
                 {
                     CF_setButtonOn("BUTTON5ON");
                     initFirewallState = true;
+                    result = "True";
                 }
                 else
                 {
                     CF_setButtonOn("BUTTON5OFF");
                     initFirewallState = false;
                 }
+                IsFirewallOn = initFirewallState;
                 #endregion
             }
             catch (Exception ex)
@@ -452,7 +454,7 @@ namespace WiFi
                     int result = -1;
                     int reg = 0;
 
-                    configxml.Save(CFTools.AppDataPath + "\\Plugins\\WiFi\\config.xml");
+                    pluginConfig.Save();
 
                     // Without an enabled adapter, only the config file is written. Even the
                     // display name is skipped.

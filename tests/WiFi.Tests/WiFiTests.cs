@@ -88,7 +88,7 @@ public class WiFiTests : IDisposable
         plugin = new wifi();
         plugin.CF_pluginInit();
         plugin.CF_pluginShow();
-        WaitFor(() => wifi.dtAPs.Rows.Count == rows && Text("LISTCOUNT") != "-/-" && !Scanning);
+        WaitFor(() => (rows == 0 || wifi.dtAPs.Rows.Count == rows && Text("LISTCOUNT") != "-/-") && !Scanning);
     }
 
     void ChangeState(Action<XmlDocument> change)
@@ -224,6 +224,20 @@ public class WiFiTests : IDisposable
     }
 
     [Fact]
+    public void RefreshWithTheAdapterOffTurnsItOnAndSearches()
+    {
+        // The adapter chosen earlier is off.
+        Directory.CreateDirectory(Path.Combine(folder, "Plugins", "WiFi"));
+        File.WriteAllText(Path.Combine(folder, "Plugins", "WiFi", "config.xml"), new wifi().CF_pluginDefaultConfig().Replace("<WIRELESSADAPTERGUID>", "<WIRELESSADAPTERGUID>{A1}"));
+        ChangeState(doc => ((XmlElement)doc.SelectSingleNode("/WIFI/ADAPTER")).SetAttribute("enabled", "0"));
+        Start(0);
+        CFSystemDialog.Answer(DialogResult.OK, "");
+        Assert.True(Command("wifi.refresh"));
+        Assert.Equal("1", StateOf("/WIFI/ADAPTER/@enabled"));
+        WaitFor(() => Names.Length == 3);
+    }
+
+    [Fact]
     public void ConfigureANetworkThenClearItsProfileWithALongPress()
     {
         Start();
@@ -326,8 +340,8 @@ public class WiFiTests : IDisposable
         Assert.True(host.WaitForExit(30000));
 
         Assert.Contains("setupRow4 = Select the network types: All networks", output);
-        Assert.Contains("setupRow6 = Firewall: False", output);
-        Assert.Contains("setupRow6 = Firewall: True", output);
+        // The row shows the firewall on; a click turns it off, and Cancel turns it on again.
+        Assert.Equal(new[] { "setupRow6 = Firewall: True", "setupRow6 = Firewall: False" }, output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("setupRow6 = ")).ToArray());
         Assert.Equal("1", StateOf("/WIFI/@firewall"));
     }
 }
