@@ -339,8 +339,9 @@ namespace CFVoice
             try
             {
                 // The directory and an empty APPCONFIG root are created before Load, so a first
-                // run starts from a valid document. Any IO or parse failure is swallowed, and
-                // configxml keeps whatever it held before.
+                // run starts from a valid document. An IO or parse failure is logged, and
+                // configxml keeps whatever it held before, or starts from an empty APPCONFIG
+                // root when a corrupt file left it empty.
                 if (!Directory.Exists(Path.GetDirectoryName(appDataXmlFileName)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(appDataXmlFileName));
@@ -351,8 +352,13 @@ namespace CFVoice
                 }
                 configxml.Load(appDataXmlFileName);
             }
-            catch
+            catch (Exception ex)
             {
+                CFTools.writeError(ex.Message, ex.StackTrace);
+                if (configxml.DocumentElement == null)
+                {
+                    configxml.LoadXml("<APPCONFIG></APPCONFIG>");
+                }
             }
 
             #region TTS Options

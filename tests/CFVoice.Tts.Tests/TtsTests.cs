@@ -39,7 +39,11 @@ public class TtsTests
     [Fact]
     public void SpeaksASentenceSynchronously()
     {
+        // A config file that is not XML: the module starts from an empty one and stores it.
+        Directory.CreateDirectory(Path.Combine(folder, "TtsModules", "MSSAPI"));
+        File.WriteAllText(Path.Combine(folder, "TtsModules", "MSSAPI", "config.xml"), "not xml");
         MSSAPI tts = new MSSAPI();
+        Assert.Equal("-1", StoredVoice());
         int completed = 0;
         tts.TtsComplete += () => completed++;
 
