@@ -116,11 +116,12 @@ namespace Valleza.Transitions
 
 					switch (keyValue[0].ToUpper().Trim())
 					{
+						// A step of 0.0 is taken as the smallest step, 0.01, so that a flip ends.
 						case "STEPWIDTH":
-							StepWidth = ParseValue(keyValue[1], StepWidth, ScaleOptions.Multiplied100);
+							StepWidth = Math.Max(0.01f, ParseValue(keyValue[1], StepWidth, ScaleOptions.Multiplied100));
 							break;
 						case "STEPWIDTHRAMPOUT":
-							StepWidthRampOut = ParseValue(keyValue[1], StepWidthRampOut);
+							StepWidthRampOut = ParseValue(keyValue[1], StepWidthRampOut, ScaleOptions.NoLess);
 							break;
 						case "DELAY":
 							Delay = ParseValue(keyValue[1], Delay, ScaleOptions.Multiplied100);

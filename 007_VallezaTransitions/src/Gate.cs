@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.Threading;
 
 using Valleza.Interfaces;
@@ -200,9 +201,10 @@ namespace Valleza.Transitions
                 return;
             }
 
+            Graphics g = null;
             try
             {
-                Graphics g = this.MainForm.CreateGraphics();
+                g = this.MainForm.CreateGraphics();
 
                 if (this.EffectOption == EffectOptions.Horizontal)
                 {
@@ -344,16 +346,15 @@ namespace Valleza.Transitions
                     else
                         stepWidth = (int)Math.Round(((float)w2 / (float)w1) * this.StepWidth);
 
-                    // The vertical loops also count with the height, not the width, so on a wide
-                    // area the frame count is set by Bounds.Height while the gap test ends the
-                    // movement.
+                    // The vertical loops count with the width, the distance the halves move, and
+                    // the gap test ends the movement.
                     if (this.Reverse == false)
                     {
                         int x1 = 0;
                         int x2 = w1 + 1;
                         float i2 = this.StartScale;
 
-                        for (int i = 0; i < this.Bounds.Height; i = i + this.StepWidth)
+                        for (int i = 0; i < this.Bounds.Width; i = i + this.StepWidth)
                         {
                             PaintVertical(w1, w2, i, newImage, i2, orgImage, x1, x2, g);
 
@@ -399,7 +400,7 @@ namespace Valleza.Transitions
                         int x2 = this.Bounds.Width;
                         float i2 = this.EndScale;
 
-                        for (int i = this.Bounds.Height; i > 0; i = i - this.StepWidth)
+                        for (int i = this.Bounds.Width; i > 0; i = i - this.StepWidth)
                         {
                             PaintVertical(w1, w2, i, orgImage, i2, newImage, x1, x2, g);
 
@@ -447,10 +448,6 @@ namespace Valleza.Transitions
                 {
                     this.MergeImage(newImage);
                 }
-
-                // The graphics object is only disposed on the normal path; an exception jumps past
-                // this line.
-                if (g != null) g.Dispose();
             }
             catch (Exception ex)
             {
@@ -458,6 +455,10 @@ namespace Valleza.Transitions
                 {
                     this.ProcessingError(this, new ProcessingErrorEventArgs("Invoke", ex));
                 }
+            }
+            finally
+            {
+                if (g != null) g.Dispose();
             }
         }
 
@@ -498,7 +499,8 @@ namespace Valleza.Transitions
                         // The fade factor is the scale minus StartScale, so the image starts at
                         // nothing and grows as it zooms. With the defaults it reaches 0.95 at full
                         // scale.
-                        g2.DrawImage(newImage, new Rectangle(0, 0, this.Bounds.Width, this.Bounds.Height), 0, 0, this.Bounds.Width, this.Bounds.Height, GraphicsUnit.Pixel, this.CreateImageAttributes(i2 - this.StartScale));
+                        using (ImageAttributes attributes = this.CreateImageAttributes(i2 - this.StartScale))
+                            g2.DrawImage(newImage, new Rectangle(0, 0, this.Bounds.Width, this.Bounds.Height), 0, 0, this.Bounds.Width, this.Bounds.Height, GraphicsUnit.Pixel, attributes);
                     }
                     else
                     {
@@ -506,6 +508,7 @@ namespace Valleza.Transitions
                     }
 
                     g2.ResetTransform();
+                    matrix.Dispose();
                 }
 
                 // The shadows go in before the halves are drawn, so each half covers the part of
@@ -561,7 +564,8 @@ namespace Valleza.Transitions
 
                     if (this.Fade)
                     {
-                        g2.DrawImage(newImage, new Rectangle(0, 0, this.Bounds.Width, this.Bounds.Height), 0, 0, this.Bounds.Width, this.Bounds.Height, GraphicsUnit.Pixel, this.CreateImageAttributes(i2 - this.StartScale));
+                        using (ImageAttributes attributes = this.CreateImageAttributes(i2 - this.StartScale))
+                            g2.DrawImage(newImage, new Rectangle(0, 0, this.Bounds.Width, this.Bounds.Height), 0, 0, this.Bounds.Width, this.Bounds.Height, GraphicsUnit.Pixel, attributes);
                     }
                     else
                     {
@@ -569,6 +573,7 @@ namespace Valleza.Transitions
                     }
 
                     g2.ResetTransform();
+                    matrix.Dispose();
                 }
 
                 if (this.Shadow)

@@ -195,10 +195,9 @@ namespace Valleza.Transitions
 				if (this.EffectOption == EffectOptions.RightToLeft)
 				{					
 					//right-left process start
-					int aCurrentIndex = Bounds.Width + newImage.Width;
-					// Starting at Bounds.Width + newImage.Width puts the image a full image width
-					// past the right edge. With an 800 px bounds, an 800 px image and StepWidth
-					// 10, the first 80 frames draw nothing visible.
+					int aCurrentIndex = Bounds.Width;
+					// Starting at Bounds.Width puts the image just past the right edge, as
+					// left-to-right starts just past the left one.
 					while (aCurrentIndex > -newImage.Width)
 					{						
 						Image img = new Bitmap(orgImage);
@@ -248,7 +247,7 @@ namespace Valleza.Transitions
 				if (this.EffectOption == EffectOptions.BottomToTop)
 				{
 					//bottom-top process start
-					int aCurrentIndex = Bounds.Height +newImage.Height;
+					int aCurrentIndex = Bounds.Height;
 					while (aCurrentIndex > -newImage.Height)
 					{						
 						Image img = new Bitmap(orgImage);

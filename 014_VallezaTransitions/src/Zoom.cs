@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -138,9 +139,10 @@ namespace Valleza.Transitions
         {
             // An empty Bounds means nothing is drawn at all, not even the final image.
             if (Bounds.IsEmpty) return;
+            Graphics g = null;
             try
             {
-                Graphics g = MainForm.CreateGraphics();
+                g = MainForm.CreateGraphics();
 
                 // EffectOption is never assigned by default, so an unset option means Grow, the
                 // first enum member.
@@ -165,7 +167,7 @@ namespace Valleza.Transitions
                             Thread.Sleep(Delay);
                         }
                     }
-                    if (newImage != null)
+                    if ((Reverse ? orgImage : newImage) != null)
                     {
                         for (float i = StartScale; i <= EndScale; )
                         {
@@ -201,7 +203,7 @@ namespace Valleza.Transitions
                             Thread.Sleep(Delay);
                         }
                     }
-                    if (newImage != null && FullCycle)
+                    if ((Reverse ? orgImage : newImage) != null && FullCycle)
                     {
                         for (float i = StartScale; i <= EndScale; )
                         {
@@ -222,11 +224,14 @@ namespace Valleza.Transitions
                 PaintBufferToForm(g, newImage, false);
                 // The merge is done after all frames, so it never affects the animation itself.
                 if (merge) MergeImage(newImage);
-                if (g != null) g.Dispose();
             }
             catch (Exception ex)
             {
                 if (ProcessingError != null) ProcessingError(this, new ProcessingErrorEventArgs("Invoke", ex));
+            }
+            finally
+            {
+                if (g != null) g.Dispose();
             }
         }
 
@@ -253,8 +258,12 @@ namespace Valleza.Transitions
             gBuffered.Transform = m;
             // With Fade the current scale is also the argument to CreateImageAttributes, so
             // transparency changes together with size.
-            if (Fade) gBuffered.DrawImage(image, new Rectangle(0, 0, Bounds.Width, Bounds.Height), 0, 0, Bounds.Width, Bounds.Height, GraphicsUnit.Pixel, CreateImageAttributes(i));
+            if (Fade)
+            {
+                using (ImageAttributes attributes = CreateImageAttributes(i)) gBuffered.DrawImage(image, new Rectangle(0, 0, Bounds.Width, Bounds.Height), 0, 0, Bounds.Width, Bounds.Height, GraphicsUnit.Pixel, attributes);
+            }
             else gBuffered.DrawImage(image, new Point());
+            m.Dispose();
         }
     }
 }
