@@ -62,6 +62,9 @@ public class MarketTests : IDisposable
             CFSystemDialog.Answer(DialogResult.OK, "secret");
             Modal.Click(setup, "setupRow3");
             Assert.Equal("Password: " + new string('*', 28), Modal.Text(setup, "setupRow3"));
+            // Confirmed as shown, the mask keeps the password.
+            CFSystemDialog.Answer(DialogResult.OK, new string('*', 28));
+            Modal.Click(setup, "setupRow3");
 
             Modal.Click(setup, "setupAdvanced");
             Assert.Equal("Log Events: False", Modal.Text(setup, "setupRow5"));

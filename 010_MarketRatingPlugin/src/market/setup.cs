@@ -191,7 +191,9 @@ namespace market
                 object objReturn;
                 String txt;
                 String txt2;
-                if (CF_systemDisplayDialog(CF_Dialogs.KeyboardDialog, pluginLang.ReadField("/APPLANG/SETUP/PASSWORD"), ButtonValue[(int)setupButton], "PASSWORD", out txt, out txt2, out objReturn, null, true, true, true, true, false, false, 1) == DialogResult.OK)
+                // The row shows the stored password as a mask; confirmed unchanged, it keeps it.
+                if (CF_systemDisplayDialog(CF_Dialogs.KeyboardDialog, pluginLang.ReadField("/APPLANG/SETUP/PASSWORD"), ButtonValue[(int)setupButton], "PASSWORD", out txt, out txt2, out objReturn, null, true, true, true, true, false, false, 1) == DialogResult.OK
+                    && txt != ButtonValue[(int)setupButton])
                 {
                     SHA1 hash = new SHA1CryptoServiceProvider();
                     String frhash = Convert.ToBase64String(hash.ComputeHash(Encoding.ASCII.GetBytes(txt)));
