@@ -1,4 +1,4 @@
-namespace ekwROYC9584GRQ8XIhq
+namespace TimeAdjust
 {
     /// <summary>
     /// Both fields start as empty strings, never null, after construction.
