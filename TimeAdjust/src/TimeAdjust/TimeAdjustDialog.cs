@@ -109,8 +109,8 @@ namespace TimeAdjust
         }
 
         /// <summary>
-        /// This handler is not attached in CF_localskinsetup, so it only runs if it is wired up
-        /// somewhere else.
+        /// Attached in the constructor, with KeyPreview set, so Esc cancels whichever control
+        /// has the focus.
         /// </summary>
         private void TimeAdjustDialog_KeyUp(Object sender, KeyEventArgs e)
         {
