@@ -168,7 +168,7 @@ internal partial class Module1
         }
         if (conn_hdl != 0)
         {
-            global::Connection.ConnectionManager.Disconnect2(conn_hdl);
+            global::Connection.ConnectionManager.Disconnect(conn_hdl);
         }
         return result;
     }

@@ -92,7 +92,7 @@ public class BluetoothTests : IDisposable
         bt.ICFSetup = new BTSetup(bt);
         bt.Phone = new HandsfreeBluetoothPhone(bt);
         bt.StreamingAudio = new AudioStreaming(bt);
-        Obex.ObexSession.Initialize4(bt);
+        Obex.ObexSession.Initialize(bt);
         typeof(BluetoothInterface).GetField("m_isInitialized", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bt, true);
     }
 
@@ -335,7 +335,7 @@ public class BluetoothTests : IDisposable
         Assert.NotEqual(0u, handle);
         Assert.Equal(handle, HandsfreeField("_HFRE_HFHandle"));
         Assert.Equal(PocketPhone, HandsfreeField("_HFRE_clientBdAddr"));
-        Assert.Equal(0, Connection.ConnectionManager.Disconnect2(handle));
+        Assert.Equal(0, Connection.ConnectionManager.Disconnect(handle));
         Assert.Equal(0u, HandsfreeField("_HFRE_HFHandle"));
         Assert.Equal(0u, HandsfreeField("_HFRE_clientBdAddr"));
         Assert.NotEqual(0, Connection.ConnectionManager.ConnectDevice(DeskPhone, 0x111F, &handle));

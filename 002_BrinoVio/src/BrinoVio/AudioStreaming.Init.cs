@@ -25,11 +25,11 @@ namespace BrinoVio
 
                 string sinkName = GapService.GetLocalDeviceName ();
                 sbyte* name = BluetoothNative.AllocAnsiString (sinkName);
-                SetAudioCard2 ((byte*)name, (ushort)sinkName.Length);
+                SetAudioCard ((byte*)name, (ushort)sinkName.Length);
                 BluetoothNative.FreeAnsiString (name);
 
-                ConnectionManager.RegisterCallback2 (0x110B, new ServiceClassCallback (A2DP_Connection_Event));
-                ConnectionManager.RegisterCallback2 (0x110C, new ServiceClassCallback (A2DP_Connection_Event));
+                ConnectionManager.RegisterCallback (0x110B, new ServiceClassCallback (A2DP_Connection_Event));
+                ConnectionManager.RegisterCallback (0x110C, new ServiceClassCallback (A2DP_Connection_Event));
                 Module1.RegisterCallback (Module1.CB_AVRCP_EVENT, new Module1.AvrcpHandler (Module1.ForwardA2dpEvent));
                 Module1.RegisterCallback (Module1.CB_AVRCP_PASSTHROUGH, new Module1.PassthroughHandler (Module1.ForwardA2dpState));
 

@@ -62,11 +62,11 @@ namespace BrinoVio
                 if (!cancel)
                 {
                     devListFlag = true;
-                    result = GapService.SearchDevices2 (A2DP_DevList_Event);
+                    result = GapService.SearchDevices (A2DP_DevList_Event);
                 }
                 else
                 {
-                    result = GapService.CancelSearchDevices2 ();
+                    result = GapService.CancelSearchDevices ();
                     devListFlag = false;
                 }
             }
@@ -162,7 +162,7 @@ namespace BrinoVio
                 // searchDone is cleared before the search so that A2DP_ServiceSearch_Event2 can
                 // mark this search as complete.
                 searchDone = false;
-                rc = SdpService.SearchServices3 (g_a2dp_devHdl, A2DP_ServiceSearch_Event2);
+                rc = SdpService.SearchServices (g_a2dp_devHdl, A2DP_ServiceSearch_Event2);
             }
             catch (Exception ex)
             {
@@ -259,7 +259,7 @@ namespace BrinoVio
             deinitialize ();
         }
 
-        unsafe internal static void SetAudioCard2 (byte* pDevName, ushort pDevNameLength)
+        unsafe internal static void SetAudioCard (byte* pDevName, ushort pDevNameLength)
         {
             // Nothing happens for a null pointer or zero length. Otherwise any existing sink
             // service is unregistered and its name freed before the new one is registered.
@@ -588,10 +588,10 @@ namespace BrinoVio
                     return;
                 }
 
-                // searchDone is set before bonding and reset if BondDevice2 returns nonzero. On
+                // searchDone is set before bonding and reset if BondDevice returns nonzero. On
                 // success, pairingFlag and devListFlag stay raised.
                 searchDone = true;
-                rc = GapService.BondDevice2 (caps.SupportedMask);
+                rc = GapService.BondDevice (caps.SupportedMask);
                 if (rc != 0)
                 {
                     CFBluetooth.WriteLog ("A2DP:  ErrorGAP::BondDevice Failure");

@@ -190,7 +190,7 @@ namespace BrinoVio
                 {
                     StreamingAudio = new AudioStreaming(this);
                 }
-                Obex.ObexSession.Initialize4(this);
+                Obex.ObexSession.Initialize(this);
                 result = valleza.Plugins.Bluetooth.BTError.NONE;
             }
             catch (System.Exception ex)
@@ -348,13 +348,13 @@ namespace BrinoVio
                 // An empty or null saved name leaves the adapter's current name in place.
                 if (m_RestartInfo_1.DevName != null && string.Compare(m_RestartInfo_1.DevName, "") != 0)
                 {
-                    GapService.SetLocalDeviceName2(m_RestartInfo_1.DevName);
+                    GapService.SetLocalDeviceName(m_RestartInfo_1.DevName);
                 }
                 valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local BDADDR: " + BluetoothNative.FormatAddress(GapService.GetLocalBdAddr()));
                 valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local Name: " + m_RestartInfo_1.DevName);
                 GapService.ApplyLocalSettings();
                 // The same saved flag sets both discoverable and pairable.
-                GapService.SetDiscoverable2(m_RestartInfo_1.DiscoverableAndPairable, m_RestartInfo_1.DiscoverableAndPairable);
+                GapService.SetDiscoverable(m_RestartInfo_1.DiscoverableAndPairable, m_RestartInfo_1.DiscoverableAndPairable);
                 eventInfo.hf_event = valleza.Plugins.Bluetooth.PhoneEvent.HF_INIT_COMPLETE;
                 eventInfo.hf_state = Phone.State;
                 eventInfo.int_data = 0UL;

@@ -12,20 +12,17 @@ namespace BrinoVio
 
 		public override int SetLocalDevName(string strDevName)
 		{
-			int result = Gap.GapService.SetLocalDeviceName2(strDevName);
-			return result;
+			return Gap.GapService.SetLocalDeviceName(strDevName);
 		}
 
 		public override int SetConnectability(bool pairable, bool discoverable)
 		{
-			int result = Gap.GapService.SetDiscoverable2(discoverable, pairable);
-			return result;
+			return Gap.GapService.SetDiscoverable(discoverable, pairable);
 		}
 
 		public override string GetLocalDevAddress()
 		{
-			string result = App.Bluetooth.Interop.BluetoothNative.FormatAddress(Gap.GapService.GetLocalBdAddr());
-			return result;
+			return App.Bluetooth.Interop.BluetoothNative.FormatAddress(Gap.GapService.GetLocalBdAddr());
 		}
 
 		public override string GetLocalDevName()

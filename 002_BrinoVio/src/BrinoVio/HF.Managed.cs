@@ -182,17 +182,17 @@ namespace BrinoVio
                         return result;
                     }
                 }
-                PBAP.Initialize3(pBluetoothInst, this);
+                PBAP.Initialize(pBluetoothInst, this);
                 // Pairing hooks and service-class callbacks are registered only after the server
                 // is open. The four values registered below must match the ones unregistered in
                 // Destroy.
                 GapService.SetPinCodeProvider(new PinCodeProvider(_HFRE_PinEvent));
                 GapService.SetPairCallback(new PairCallback(_HFRE_PairCompleteJob));
                 hfCb = new ServiceClassCallback(_HFRE_SvcClass_Callback);
-                ConnectionManager.RegisterCallback2(4383, hfCb);
-                ConnectionManager.RegisterCallback2(4382, hfCb);
-                ConnectionManager.RegisterCallback2(4370, hfCb);
-                ConnectionManager.RegisterCallback2(4360, hfCb);
+                ConnectionManager.RegisterCallback(4383, hfCb);
+                ConnectionManager.RegisterCallback(4382, hfCb);
+                ConnectionManager.RegisterCallback(4370, hfCb);
+                ConnectionManager.RegisterCallback(4360, hfCb);
                 // The state moves to DISCONNECTED before _HFRE_initialized is set; the public
                 // methods check only the flag.
                 _HFRE_state = PhoneState.PHONE_DISCONNECTED;
@@ -201,7 +201,7 @@ namespace BrinoVio
                 {
                     // The search callback refreshes the HFP and PBAP flags and starts a call-list
                     // fetch when PBAP is found.
-                    SdpService.SearchServices3(DefaultPhoneHandle, new ServiceCallback(_HFRE_ServiceSearchJob));
+                    SdpService.SearchServices(DefaultPhoneHandle, new ServiceCallback(_HFRE_ServiceSearchJob));
                     CFBluetooth.WriteLog("HFRE:  Default Phone BDADDR = " + GapService.GetDeviceBdAddrStr(DefaultPhoneHandle));
                     CFBluetooth.WriteLog("HFRE:  Default Phone Name = " + GapService.GetRemoteDeviceName(DefaultPhoneHandle));
                 }
@@ -264,11 +264,11 @@ namespace BrinoVio
                 procThread = null;
                 CFBluetooth.WriteLog("HFRE:  Destroy(): Closing server");
                 _HFRE_CloseHFPServer();
-                ConnectionManager.UnregisterCallback2(4383);
-                ConnectionManager.UnregisterCallback2(4382);
-                ConnectionManager.UnregisterCallback2(4370);
-                ConnectionManager.UnregisterCallback2(4360);
-                PBAP.Destroy3();
+                ConnectionManager.UnregisterCallback(4383);
+                ConnectionManager.UnregisterCallback(4382);
+                ConnectionManager.UnregisterCallback(4370);
+                ConnectionManager.UnregisterCallback(4360);
+                PBAP.Destroy();
                 CFBluetooth.WriteLog("HFRE:  Destroy(): Notify UI DISABLED state");
                 // Sent directly rather than through _HFRE_GenStateChangeEvent, so DISABLED reaches
                 // the UI even when the state already holds it.
@@ -712,7 +712,7 @@ namespace BrinoVio
                 }
                 procThread = null;
                 _HFRE_disconnecting = true;
-                retVal = ConnectionManager.Disconnect2(_HFRE_HFHandle);
+                retVal = ConnectionManager.Disconnect(_HFRE_HFHandle);
                 if (retVal == 0)
                 {
                     CFBluetooth.WriteLog("HFRE:  Disconnect() Function Successful");
@@ -946,11 +946,11 @@ namespace BrinoVio
                         _HFRE_bRestorePolling = true;
                     }
                     _HFRE_discoveryRunning = true;
-                    result = GapService.SearchDevices2(new SearchCallback(_HFRE_DiscoveryEventJob));
+                    result = GapService.SearchDevices(new SearchCallback(_HFRE_DiscoveryEventJob));
                 }
                 else
                 {
-                    result = GapService.CancelSearchDevices2();
+                    result = GapService.CancelSearchDevices();
                     _HFRE_discoveryRunning = false;
                     if (_HFRE_bRestorePolling)
                     {
@@ -1002,7 +1002,7 @@ namespace BrinoVio
                 // fetched.
                 if (_HFRE_pbapSupported)
                 {
-                    PBAP.GetPhonebook2(DefaultPhoneHandle);
+                    PBAP.GetPhonebook(DefaultPhoneHandle);
                 }
                 retVal = valleza.Plugins.Bluetooth.BTError.NONE;
             }
@@ -1081,7 +1081,7 @@ namespace BrinoVio
                 // Both flags stay cleared until the service search below reports.
                 _HFRE_hfpSupported = false;
                 _HFRE_pbapSupported = false;
-                retVal = SdpService.SearchServices3(DefaultPhoneHandle, new ServiceCallback(_HFRE_ServiceSearchJob));
+                retVal = SdpService.SearchServices(DefaultPhoneHandle, new ServiceCallback(_HFRE_ServiceSearchJob));
             }
             catch (Exception exception)
             {
@@ -2355,7 +2355,7 @@ namespace BrinoVio
                     {
                         return;
                     }
-                    PBAP.GetCallList2(DefaultPhoneHandle, type);
+                    PBAP.GetCallList(DefaultPhoneHandle, type);
                     if (CFBluetooth.CallListEvent != null)
                     {
                         // Raises ALL whatever type was requested.
@@ -2484,7 +2484,7 @@ namespace BrinoVio
                     _HFRE_pbapSupported = true;
                 }
                 // On a zero result the flags stay set until _HFRE_PairCompleteJob clears them.
-                int bondRC = GapService.BondDevice2(caps.SupportedMask);
+                int bondRC = GapService.BondDevice(caps.SupportedMask);
                 if (bondRC != 0)
                 {
                     CFBluetooth.WriteLog("HFRE:  ErrorGAP::BondDevice Failure");
@@ -2625,7 +2625,7 @@ namespace BrinoVio
 
             public void RunBond()
             {
-                GapService.BondDevice2(bondHandle);
+                GapService.BondDevice(bondHandle);
             }
         }
 

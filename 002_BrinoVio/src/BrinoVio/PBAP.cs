@@ -6,7 +6,7 @@ using App.Bluetooth.Interop;
 namespace BrinoVio
 {
     /// <summary>
-    /// All state is static and shared by every caller, so Initialize3 and Destroy3 switch it on and
+    /// All state is static and shared by every caller, so Initialize and Destroy switch it on and
     /// off for the whole process.
     /// </summary>
     public class PBAP
@@ -16,7 +16,7 @@ namespace BrinoVio
         private static uint g_pbap_devHdl = 0;
         private static bool InitializeFlag = false;
 
-        internal static void GetPhonebook2 (uint devHdl)
+        internal static void GetPhonebook (uint devHdl)
         {
             CFBluetooth.WriteLog ("PBAP:  GetPhonebook()");
 
@@ -28,7 +28,7 @@ namespace BrinoVio
 
         }
 
-        internal static void GetCallList2 (uint devHdl, CallListType cl)
+        internal static void GetCallList (uint devHdl, CallListType cl)
         {
             CFBluetooth.WriteLog ("PBAP:  GetCallList(): " + cl);
 
@@ -50,7 +50,7 @@ namespace BrinoVio
             }
         }
 
-        unsafe internal static int Initialize3 (BluetoothInterface pBluetoothInst, HandsfreeBluetoothPhone pHeadsetInst)
+        unsafe internal static int Initialize (BluetoothInterface pBluetoothInst, HandsfreeBluetoothPhone pHeadsetInst)
         {
             int result = BTError.GENERIC;
 
@@ -92,13 +92,13 @@ namespace BrinoVio
             return result;
         }
 
-        unsafe internal static int Destroy3 ()
+        unsafe internal static int Destroy ()
         {
             int result = 0;
             try
             {
                 CFBluetooth.WriteLog ("PBAP:  Destroy()");
-                // A second Destroy3 without a new Initialize3 returns GENERIC instead of freeing
+                // A second Destroy without a new Initialize returns GENERIC instead of freeing
                 // the buffer again.
                 if (!InitializeFlag)
                 {
@@ -107,7 +107,7 @@ namespace BrinoVio
                     return (result);
                 }
                 Module1.free (Module1.g_res_dir_path);
-                // The flag is cleared after the free, so the next Initialize3 allocates a fresh
+                // The flag is cleared after the free, so the next Initialize allocates a fresh
                 // buffer.
                 InitializeFlag = false;
                 return BTError.NONE;

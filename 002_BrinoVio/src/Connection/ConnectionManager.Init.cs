@@ -77,7 +77,7 @@ namespace Connection
 				{
 					if (prop.device_handle == devHandle)
 					{
-						Disconnect2(connHandle);
+						Disconnect(connHandle);
 					}
 				}
 				Module1.Btsdk_EndEnumConnection(enumHandle);

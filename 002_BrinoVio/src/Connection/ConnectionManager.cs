@@ -19,7 +19,7 @@ namespace Connection
         /// The key is the decimal text of the class. Registering the same class twice makes
         /// Hashtable.Add throw, and that is only logged, so the first callback stays.
         /// </summary>
-        internal static void RegisterCallback2(ushort ServiceClass, ServiceClassCallback SccCallbackInput)
+        internal static void RegisterCallback(ushort ServiceClass, ServiceClassCallback SccCallbackInput)
         {
             try
             {
@@ -38,7 +38,7 @@ namespace Connection
             }
         }
 		
-		internal static void UnregisterCallback2(ushort ServiceClass)
+		internal static void UnregisterCallback(ushort ServiceClass)
 		{
 
 			try
@@ -135,7 +135,7 @@ namespace Connection
         /// <summary>
         /// DestConnHdl is passed by value, so the caller's copy is not cleared.
         /// </summary>
-        internal static int Disconnect2(uint DestConnHdl)
+        internal static int Disconnect(uint DestConnHdl)
         {
             int ret;
             ret = BTError.GENERIC;

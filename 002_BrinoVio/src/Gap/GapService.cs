@@ -39,7 +39,7 @@ namespace Gap
         /// Returns -2 when an inquiry is already running. A null callback keeps the previously
         /// registered one.
         /// </summary>
-        internal static int SearchDevices3(DiscoveryMode mode, SearchCallback callback)
+        internal static int SearchDevices(DiscoveryMode mode, SearchCallback callback)
         {
             int ret = 0;
 
@@ -113,17 +113,16 @@ namespace Gap
             return ret;
         }
 
-        internal static int SearchDevices2(SearchCallback callback)
+        internal static int SearchDevices(SearchCallback callback)
         {
-            int ret = SearchDevices3(DiscoveryMode.Default, callback);
-            return ret;
+            return SearchDevices(DiscoveryMode.Default, callback);
         }
 
         /// <summary>
         /// Returns NONE even when no inquiry was running, so it can be called unconditionally
         /// before pairing.
         /// </summary>
-        internal static int CancelSearchDevices2()
+        internal static int CancelSearchDevices()
         {
             Exception e = null;
             try
@@ -172,7 +171,7 @@ namespace Gap
         /// Returns GENERIC for a zero handle, -2 if a pairing is already running, -4 if already
         /// paired, otherwise the Btsdk_PairDevice code.
         /// </summary>
-        internal static int BondDevice2(uint devHandle)
+        internal static int BondDevice(uint devHandle)
         {
             int rc = -3;
             Exception e = null;
@@ -197,7 +196,7 @@ namespace Gap
 				}
 				
                 // Any running inquiry is stopped before pairing begins; its result is ignored.
-                CancelSearchDevices2();
+                CancelSearchDevices();
 
                 Module1.bOrigPairInProgress = true;
                 Module1.bPairInProgress = true;
@@ -296,7 +295,7 @@ namespace Gap
 		/// <summary>
 		/// Returns GENERIC for a null name and -1 when the stack is not ready.
 		/// </summary>
-		internal static unsafe int SetLocalDeviceName2(string BBname)
+		internal static unsafe int SetLocalDeviceName(string BBname)
 		{
 			int ret = 0;
 			Exception e = null;
@@ -353,7 +352,7 @@ namespace Gap
         /// <summary>
         /// Returns -1 when the stack is not ready.
         /// </summary>
-        internal static int SetDiscoverable2([MarshalAs(UnmanagedType.U1)] bool DeviceDiscoverable, [MarshalAs(UnmanagedType.U1)] bool DevicePairable)
+        internal static int SetDiscoverable([MarshalAs(UnmanagedType.U1)] bool DeviceDiscoverable, [MarshalAs(UnmanagedType.U1)] bool DevicePairable)
         {
             int ret;
             Exception e = null;

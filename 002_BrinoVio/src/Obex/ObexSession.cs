@@ -11,7 +11,7 @@ namespace Obex
     {
         /// <summary>
         /// All fields are static, so every ObexSession shares one session, and disposing any
-        /// instance runs Destroy4 for all of them.
+        /// instance runs Destroy for all of them.
         /// </summary>
         internal static BrinoVio.BluetoothInterface bluetooth;
 
@@ -27,10 +27,10 @@ namespace Obex
 
         private void Release ()
         {
-            Destroy4 ();
+            Destroy ();
         }
 
-        internal static unsafe int Initialize4 (BrinoVio.BluetoothInterface pBluetoothInst)
+        internal static unsafe int Initialize (BrinoVio.BluetoothInterface pBluetoothInst)
         {
             int result;
             ServiceClassCallback cb = null;
@@ -53,9 +53,9 @@ namespace Obex
                 result = InitializeOpp ();
 
                 // The callback is registered, and initialized is set, even when InitializeOpp
-                // fails, so Destroy4 still unregisters it.
+                // fails, so Destroy still unregisters it.
                 cb = new ServiceClassCallback (OBEXEvent);
-                ConnectionManager.RegisterCallback2 (4357, cb);
+                ConnectionManager.RegisterCallback (4357, cb);
 
                 if (result != 0)
                 {
@@ -77,14 +77,14 @@ namespace Obex
             return result;
         }
 
-        internal static int Destroy4 ()
+        internal static int Destroy ()
         {
             int result;
             Exception e = null;
 
             try
             {
-                // An uninitialized session returns NONE here, whereas Destroy3 returns GENERIC in
+                // An uninitialized session returns NONE here, whereas Destroy returns GENERIC in
                 // the same case.
                 if (initialized == false)
                 {
@@ -96,7 +96,7 @@ namespace Obex
                 // The push server is closed before the callback is unregistered, and the 4357 here
                 // matches the value used at registration.
                 obex_Disconnect ();
-                ConnectionManager.UnregisterCallback2 (4357);
+                ConnectionManager.UnregisterCallback (4357);
                 CFBluetooth.WriteLog ("OBEX:  Destroy(): Exiting");
                 initialized = false;
 

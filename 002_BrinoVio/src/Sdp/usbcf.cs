@@ -61,16 +61,14 @@ namespace Sdp
             }
         }
 
-        internal static int SearchServices3(uint devHandle, ServiceCallback callback)
+        internal static int SearchServices(uint devHandle, ServiceCallback callback)
         {
-            int ret = StartServiceSearch(devHandle, callback, true);
-            return ret;
+            return StartServiceSearch(devHandle, callback, true);
         }
 
-        internal static int SearchServices2(uint devHandle)
+        internal static int SearchServices(uint devHandle)
         {
-            int ret = StartServiceSearch(devHandle, null, true);
-            return ret;
+            return StartServiceSearch(devHandle, null, true);
         }
 
         /// <summary>

@@ -194,7 +194,7 @@ namespace Stack
 				// every start.
 				if (string.Compare(sLocalName, initParams.DevName) != 0)
 				{
-					GapService.SetLocalDeviceName2(initParams.DevName);
+					GapService.SetLocalDeviceName(initParams.DevName);
 				}
 
 				CFBluetooth.WriteLog("BTPRIV:  Local BDADDR: " + BluetoothNative.FormatAddress(GapService.GetLocalBdAddr()));
@@ -202,7 +202,7 @@ namespace Stack
 
 				GapService.GetDeviceNames();
 				// The same flag drives both discoverable and pairable.
-				GapService.SetDiscoverable2(initParams.DiscoverableAndPairable, initParams.DiscoverableAndPairable);
+				GapService.SetDiscoverable(initParams.DiscoverableAndPairable, initParams.DiscoverableAndPairable);
 
 				// Set only after every step above has run; an exception leaves it false and
 				// returns GENERIC.
