@@ -54,9 +54,9 @@ internal partial class Module1
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate void LinkKeyHandler(uint dev_hdl, byte* link_key);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal unsafe delegate uint AuthorizationHandler(nwRv37rLNN.bx* stru);
+    internal unsafe delegate uint AuthorizationHandler(AuthorizationRequest* stru);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal unsafe delegate void ConnectionHandler(uint conn_hdl, ushort evt, h.bs* prop);
+    internal unsafe delegate void ConnectionHandler(uint conn_hdl, ushort evt, ConnectionProperty* prop);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate void AvrcpHandler(ushort evt, byte* param);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -66,7 +66,7 @@ internal partial class Module1
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate void HfHandler(uint hdl, ushort msgid, byte* pArg, uint dwArg);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal unsafe delegate byte ObexFileHandler(SboWXNy19nkYGhVvflDeCu5Ns.cm* pFileInfo);
+    internal unsafe delegate byte ObexFileHandler(ObexFileInfo* pFileInfo);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal unsafe delegate void ObexStatusHandler(byte first, byte last, byte* filename, uint filesize, uint cursize);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -95,7 +95,7 @@ internal partial class Module1
     /// <summary>Hands the stack the function it calls for one kind of event.</summary>
     internal static unsafe int RegisterCallback(ushort type, Delegate handler)
     {
-        nINxJ.bv registration = new nINxJ.bv();
+        CallbackRegistration registration = new CallbackRegistration();
         registration.type = type;
         registration.func = ForStack(handler);
         return Btsdk_RegisterCallback4ThirdParty(&registration);
@@ -143,7 +143,7 @@ internal partial class Module1
             {
                 return result;
             }
-            l.df routines = new l.df();
+            PbapFileRoutines routines = new PbapFileRoutines();
             routines.open = ForStack(new FileOpenHandler(OpenFileHandle));
             routines.close = ForStack(new FileCloseHandler(CloseFileHandle));
             routines.read = ForStack(new FileBytesHandler(ReadFileBytes));
@@ -155,7 +155,7 @@ internal partial class Module1
             routines.find_close = ForStack(new FileCloseHandler(CloseFindHandle));
             routines.progress = ForStack(new ObexStatusHandler(UpdateFileProgress));
             Btsdk_PBAPRegisterFileIORoutines(conn_hdl, &routines);
-            qNC9lWcErlNPd.da request = new qNC9lWcErlNPd.da();
+            PhonebookPullParameters request = new PhonebookPullParameters();
             request.max_count = 0xFFFF;
             sbyte* path = global::App.Bluetooth.Interop.BluetoothNative.AllocAnsiString(System.IO.Path.Combine(new string(g_res_dir_path), name));
             result = Btsdk_PBAPPullPhoneBook(conn_hdl, (byte*)path, &request, 0);

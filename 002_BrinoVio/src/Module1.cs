@@ -23,7 +23,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_AVRCP_PassThroughReq", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_AVRCP_PassThroughReq(n.bq* p0);
+    public static extern unsafe int Btsdk_AVRCP_PassThroughReq(AvrcpPassThroughRequest* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_RegisterA2DPSNKService", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -138,7 +138,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_GetLocalLMPInfo", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_GetLocalLMPInfo(m.bt* p0);
+    public static extern unsafe int Btsdk_GetLocalLMPInfo(LocalLmpInfo* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_Init", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -168,12 +168,12 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_RegisterCallback4ThirdParty", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_RegisterCallback4ThirdParty(nINxJ.bv* p0);
+    public static extern unsafe int Btsdk_RegisterCallback4ThirdParty(CallbackRegistration* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_EnumConnection", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint Btsdk_EnumConnection(uint p0, h.bs* p1);
+    public static extern unsafe uint Btsdk_EnumConnection(uint p0, ConnectionProperty* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_GetRemoteDeviceName", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -218,7 +218,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("kernel32.dll", EntryPoint = "CreateEventA", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* CreateEventA(S1wJUWdUY.ag* p0, int p1, int p2, sbyte* p3);
+    public static extern unsafe void* CreateEventA(SecurityAttributes* p0, int p1, int p2, sbyte* p3);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_StartDeviceDiscovery", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -253,7 +253,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_RegisterCallbackEx", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_RegisterCallbackEx(nINxJ.bv* p0, uint p1);
+    public static extern unsafe int Btsdk_RegisterCallbackEx(CallbackRegistration* p0, uint p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_UpdateRemoteDeviceName", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -327,7 +327,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_PBAPPullCardList", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_PBAPPullCardList(uint p0, byte* p1, qNC9lWcErlNPd.da* p2, uint p3);
+    public static extern unsafe int Btsdk_PBAPPullCardList(uint p0, byte* p1, PhonebookPullParameters* p2, uint p3);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "strcat", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -337,7 +337,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_GetRemoteServiceAttributes", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_GetRemoteServiceAttributes(uint p0, d.db* p1);
+    public static extern unsafe int Btsdk_GetRemoteServiceAttributes(uint p0, RemoteServiceAttributes* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -346,17 +346,17 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "fclose", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int fclose(SuccUAycJTwSPu3ZZ.br* p0);
+    public static extern unsafe int fclose(CFile* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "fseek", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int fseek(SuccUAycJTwSPu3ZZ.br* p0, int p1, int p2);
+    public static extern unsafe int fseek(CFile* p0, int p1, int p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("kernel32.dll", EntryPoint = "FindNextFileA", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int FindNextFileA(void* p0, SKJp1ACMYDPrZ.dd* p1);
+    public static extern unsafe int FindNextFileA(void* p0, FindData* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -365,17 +365,17 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "ftell", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int ftell(SuccUAycJTwSPu3ZZ.br* p0);
+    public static extern unsafe int ftell(CFile* p0);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_PBAPPullPhoneBook", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_PBAPPullPhoneBook(uint p0, byte* p1, qNC9lWcErlNPd.da* p2, uint p3);
+    public static extern unsafe int Btsdk_PBAPPullPhoneBook(uint p0, byte* p1, PhonebookPullParameters* p2, uint p3);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "fwrite", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint fwrite(void* p0, uint p1, uint p2, SuccUAycJTwSPu3ZZ.br* p3);
+    public static extern unsafe uint fwrite(void* p0, uint p1, uint p2, CFile* p3);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_PBAPSetPath", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -390,12 +390,12 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_RegisterPBAPService", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint Btsdk_RegisterPBAPService(byte* p0, njhIidnW.de* p1, u.dc* p2);
+    public static extern unsafe uint Btsdk_RegisterPBAPService(byte* p0, PbapRepositories* p1, PbapFeatures* p2);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("kernel32.dll", EntryPoint = "FindFirstFileA", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* FindFirstFileA(sbyte* p0, SKJp1ACMYDPrZ.dd* p1);
+    public static extern unsafe void* FindFirstFileA(sbyte* p0, FindData* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -409,17 +409,17 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "fread", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint fread(void* p0, uint p1, uint p2, SuccUAycJTwSPu3ZZ.br* p3);
+    public static extern unsafe uint fread(void* p0, uint p1, uint p2, CFile* p3);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "fopen", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe SuccUAycJTwSPu3ZZ.br* fopen(sbyte* p0, sbyte* p1);
+    public static extern unsafe CFile* fopen(sbyte* p0, sbyte* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_GetConnectionProperty", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_GetConnectionProperty(uint p0, h.bs* p1);
+    public static extern unsafe int Btsdk_GetConnectionProperty(uint p0, ConnectionProperty* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
@@ -428,12 +428,12 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_PBAPRegisterFileIORoutines", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_PBAPRegisterFileIORoutines(uint p0, l.df* p1);
+    public static extern unsafe int Btsdk_PBAPRegisterFileIORoutines(uint p0, PbapFileRoutines* p1);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_PBAPPullCardEntry", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int Btsdk_PBAPPullCardEntry(uint p0, byte* p1, qNC9lWcErlNPd.da* p2, uint p3);
+    public static extern unsafe int Btsdk_PBAPPullCardEntry(uint p0, byte* p1, PhonebookPullParameters* p2, uint p3);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("BsSDK.dll", EntryPoint = "Btsdk_FreeMemory", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -460,7 +460,7 @@ internal partial class Module1
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "tmpfile", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe SuccUAycJTwSPu3ZZ.br* tmpfile();
+    public static extern unsafe CFile* tmpfile();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("msvcrt.dll", EntryPoint = "memcpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -555,13 +555,11 @@ internal partial class Module1
     {
         global::System.Exception exception;
         global::System.Threading.Thread thread;
-        global::Relay.GapRelay relay = null;
         thread = null;
         exception = null;
         try
         {
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("GAP:  Inquiry_Complete_Cb()");
-            relay = new global::Relay.GapRelay();
             thread = new global::System.Threading.Thread(new global::System.Threading.ThreadStart(global::Relay.GapRelay.RelayPairCheck));
             thread.Start();
         }
@@ -602,16 +600,15 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe uint HandleThirdPartyAuth(global::nwRv37rLNN.bx* stru)
+    internal static unsafe uint HandleThirdPartyAuth(global::AuthorizationRequest* stru)
     {
         global::System.Exception exception = null;
         uint result;
         try
         {
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("ThirdpartyAuthThread()");
-            uint deviceHandle;
-            uint serviceHandle = (uint)(*(int*)((nint)stru + 4));
-            deviceHandle = (uint)(*(int*)stru);
+            uint deviceHandle = stru->device_handle;
+            uint serviceHandle = stru->service_handle;
             SetEvent(fr);
             // Only a paired device is granted the service.
             Btsdk_AuthorizationResponse(deviceHandle, serviceHandle, (ushort)(global::Gap.GapService.IsDevicePaired(deviceHandle) ? 1 : 0));
@@ -686,7 +683,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe byte OnObexFileEvent(global::SboWXNy19nkYGhVvflDeCu5Ns.cm* pFileInfo)
+    internal static unsafe byte OnObexFileEvent(global::ObexFileInfo* pFileInfo)
     {
         string fileName = null;
         global::System.Exception exception = null;
@@ -694,9 +691,9 @@ internal partial class Module1
         try
         {
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("OPP:  OBEX_File_Event()");
-            if (*(ushort*)((nint)pFileInfo + 6) == 1696)
+            if (pFileInfo->event_code == 1696)
             {
-                fileName = new global::System.String((sbyte*)((nint)pFileInfo + 8));
+                fileName = new global::System.String(pFileInfo->file_name);
                 global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("OPP:  OBEX_File_Event(): File Received " + fileName);
                 if (fileName.IndexOf(".vcf") != -1)
                 {
@@ -770,7 +767,7 @@ internal partial class Module1
     {
         if (file_hdl != 0u)
         {
-            fclose((global::SuccUAycJTwSPu3ZZ.br*)file_hdl);
+            fclose((global::CFile*)file_hdl);
         }
     }
 
@@ -779,7 +776,7 @@ internal partial class Module1
         uint written;
         if (file_hdl != 0u)
         {
-            written = fwrite((void*)buf, 1u, bytes_to_write, (global::SuccUAycJTwSPu3ZZ.br*)file_hdl);
+            written = fwrite((void*)buf, 1u, bytes_to_write, (global::CFile*)file_hdl);
         }
         else
         {
@@ -793,7 +790,7 @@ internal partial class Module1
         uint read;
         if (file_hdl != 0u)
         {
-            read = fread((void*)buf, 1u, len, (global::SuccUAycJTwSPu3ZZ.br*)file_hdl);
+            read = fread((void*)buf, 1u, len, (global::CFile*)file_hdl);
         }
         else
         {
@@ -807,7 +804,7 @@ internal partial class Module1
         uint size = default, result;
         if (file_hdl != 0u)
         {
-            global::SuccUAycJTwSPu3ZZ.br* file = (global::SuccUAycJTwSPu3ZZ.br*)file_hdl;
+            global::CFile* file = (global::CFile*)file_hdl;
             uint position = (uint)ftell(file);
             if (position != uint.MaxValue)
             {
@@ -833,7 +830,7 @@ internal partial class Module1
         int result;
         if (file_hdl != 0u)
         {
-            result = fseek((global::SuccUAycJTwSPu3ZZ.br*)file_hdl, (int)offset, 0);
+            result = fseek((global::CFile*)file_hdl, (int)offset, 0);
         }
         else
         {

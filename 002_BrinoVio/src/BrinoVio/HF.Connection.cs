@@ -128,7 +128,7 @@ namespace BrinoVio
         {
             try
             {
-                global::h.bs* prop = (global::h.bs*)data;
+                global::ConnectionProperty* prop = (global::ConnectionProperty*)data;
                 CFBluetooth.WriteLog("HFRE:  SvcClass_Callback(): evt = 0x" + evt.ToString("X4") + ", conn = 0x" + handle.ToString("X8"));
                 if (evt == Module1.CONN_IND || evt == Module1.CONN_CFM)
                 {

@@ -47,7 +47,7 @@ namespace Connection
 		/// The stack's connection events: each goes to the callback registered for the
 		/// connection's service class, with the connection's properties as its data.
 		/// </summary>
-		internal static unsafe void OnConnectionEvent(uint conn_hdl, ushort evt, global::h.bs* prop)
+		internal static unsafe void OnConnectionEvent(uint conn_hdl, ushort evt, global::ConnectionProperty* prop)
 		{
 			try
 			{
@@ -70,7 +70,7 @@ namespace Connection
 			try
 			{
 				CFBluetooth.WriteLog("CONN:  CloseConnection(): DevHdl = 0x" + devHandle.ToString("X8"));
-				global::h.bs prop = new global::h.bs();
+				global::ConnectionProperty prop = new global::ConnectionProperty();
 				uint enumHandle = Module1.Btsdk_StartEnumConnection();
 				uint connHandle;
 				while ((connHandle = Module1.Btsdk_EnumConnection(enumHandle, &prop)) != 0)

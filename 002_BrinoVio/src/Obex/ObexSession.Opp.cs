@@ -43,7 +43,7 @@ namespace Obex
         {
             try
             {
-                global::h.bs* prop = (global::h.bs*)data;
+                global::ConnectionProperty* prop = (global::ConnectionProperty*)data;
                 CFBluetooth.WriteLog ("OBEX:  OBEXEvent(): evt = 0x" + evt.ToString ("X4"));
                 if (evt == Module1.CONN_IND || evt == Module1.CONN_CFM)
                     g_obex_devHdl = prop->device_handle;

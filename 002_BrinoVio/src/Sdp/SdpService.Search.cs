@@ -30,7 +30,7 @@ namespace Sdp
 				capabilities.SupportedMask = devHandle;
 				for (uint i = 0; i < count; i++)
 				{
-					global::d.db attributes = new global::d.db();
+					global::RemoteServiceAttributes attributes = new global::RemoteServiceAttributes();
 					if (Module1.Btsdk_GetRemoteServiceAttributes(services[i], &attributes) != 0)
 					{
 						continue;
