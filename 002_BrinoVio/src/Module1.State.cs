@@ -22,11 +22,11 @@ internal partial class Module1
     internal static unsafe sbyte* g_res_dir_path;
 
     /// <summary>The event set when a remote device's authorisation request is answered.</summary>
-    internal static unsafe void* fr;
+    internal static unsafe void* g_auth_event;
 
     /// <summary>The size of the file being received, and how much of it has come.</summary>
-    internal static uint hu;
-    internal static uint hv;
+    internal static uint g_file_size;
+    internal static uint g_file_received;
 
     // The events for which the module hands a function to the stack (the type of a registration).
     internal const ushort CB_INQUIRY_RESULT = 1;

@@ -609,7 +609,7 @@ internal partial class Module1
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("ThirdpartyAuthThread()");
             uint deviceHandle = stru->device_handle;
             uint serviceHandle = stru->service_handle;
-            SetEvent(fr);
+            SetEvent(g_auth_event);
             // Only a paired device is granted the service.
             Btsdk_AuthorizationResponse(deviceHandle, serviceHandle, (ushort)(global::Gap.GapService.IsDevicePaired(deviceHandle) ? 1 : 0));
             result = 1u;
@@ -845,18 +845,18 @@ internal partial class Module1
         {
             if (first != 0)
             {
-                hu = filesize;
+                g_file_size = filesize;
             }
             else
             {
-                hv = hv + cursize;
+                g_file_received = g_file_received + cursize;
             }
         }
         else
         {
-            hv = hv + cursize;
-            hv = 0u;
-            hu = 0u;
+            g_file_received = g_file_received + cursize;
+            g_file_received = 0u;
+            g_file_size = 0u;
         }
     }
 }

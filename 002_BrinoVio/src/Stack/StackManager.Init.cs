@@ -45,7 +45,7 @@ namespace Stack
 
 				if (!Module1.bRegisterStateUICBForThirdPartyFlag)
 				{
-					Module1.fr = Module1.CreateEventA(null, 0, 0, null);
+					Module1.g_auth_event = Module1.CreateEventA(null, 0, 0, null);
 					Module1.RegisterCallback(Module1.CB_AUTHORIZATION, new Module1.AuthorizationHandler(Module1.HandleThirdPartyAuth));
 					Module1.RegisterCallback(Module1.CB_CONNECTION_EVENT, new Module1.ConnectionHandler(ConnectionManager.OnConnectionEvent));
 					Module1.bRegisterStateUICBForThirdPartyFlag = true;
