@@ -318,11 +318,11 @@ public class BluetoothTests : IDisposable
         Start(Devices.Replace("111F,1112,110A,110C paired", "111F,110A,112F paired"));
         Capabilities.DeviceCapabilities offered = null;
         Assert.Equal(0, Sdp.SdpService.StartServiceSearch(PocketPhone, caps => offered = caps, false));
-        Assert.Equal(PocketPhone, offered.SupportedMask);
-        Assert.True(offered.Feature1);
-        Assert.False(offered.Feature2);
-        Assert.True(offered.Feature7);
-        Assert.True(offered.Feature10);
+        Assert.Equal(PocketPhone, offered.DeviceHandle);
+        Assert.True(offered.HandsFree);
+        Assert.False(offered.Headset);
+        Assert.True(offered.A2dp);
+        Assert.True(offered.Pbap);
     }
 
     [Fact]

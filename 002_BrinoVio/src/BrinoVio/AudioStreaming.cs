@@ -573,9 +573,9 @@ namespace BrinoVio
             try
             {
                 CFBluetooth.WriteLog ("A2DP:  PAIR: A2DP_SvcSearch_Event()");
-                // Without Feature7 the pairing is reported as failed (Pair with int_data 0), and
+                // Without A2DP the pairing is reported as failed (Pair with int_data 0), and
                 // both flags are dropped.
-                if (!caps.Feature7)
+                if (!caps.A2dp)
                 {
                     CFBluetooth.WriteLog ("A2DP:  PAIR: No a2dp service on this device");
                     args = new A2DPEventInfo ();
@@ -591,7 +591,7 @@ namespace BrinoVio
                 // searchDone is set before bonding and reset if BondDevice returns nonzero. On
                 // success, pairingFlag and devListFlag stay raised.
                 searchDone = true;
-                rc = GapService.BondDevice (caps.SupportedMask);
+                rc = GapService.BondDevice (caps.DeviceHandle);
                 if (rc != 0)
                 {
                     CFBluetooth.WriteLog ("A2DP:  ErrorGAP::BondDevice Failure");

@@ -2459,9 +2459,9 @@ namespace BrinoVio
             try
             {
                 CFBluetooth.WriteLog("HFRE:  PAIR: HFRE_SvcSearch_Event()");
-                // Without Feature1 or Feature2 the pairing is reported as failed; the log names
+                // Without hands-free or headset the pairing is reported as failed; the log names
                 // this as no hf/hs service. Polling is restored at once, with no pause.
-                if (!caps.Feature1 && !caps.Feature2)
+                if (!caps.HandsFree && !caps.Headset)
                 {
                     CFBluetooth.WriteLog("HFRE:  PAIR: No hf/hs service on this device");
                     noServiceInfo = new valleza.Plugins.Bluetooth.PhoneEventInfo();
@@ -2479,12 +2479,12 @@ namespace BrinoVio
                     return;
                 }
                 _HFRE_hfpSupported = true;
-                if (caps.Feature10)
+                if (caps.Pbap)
                 {
                     _HFRE_pbapSupported = true;
                 }
                 // On a zero result the flags stay set until _HFRE_PairCompleteJob clears them.
-                int bondRC = GapService.BondDevice(caps.SupportedMask);
+                int bondRC = GapService.BondDevice(caps.DeviceHandle);
                 if (bondRC != 0)
                 {
                     CFBluetooth.WriteLog("HFRE:  ErrorGAP::BondDevice Failure");
@@ -2517,11 +2517,11 @@ namespace BrinoVio
             e = null;
             try
             {
-                // Every search result marks HFP supported. PBAP is set only when Feature10 is
+                // Every search result marks HFP supported. PBAP is set only when the phone book is
                 // present, and then all call lists are fetched on a new thread.
                 _HFRE_pbapSupported = false;
                 _HFRE_hfpSupported = true;
-                if (caps.Feature10)
+                if (caps.Pbap)
                 {
                     CFBluetooth.WriteLog("HFRE: Found PBAP services");
                     _HFRE_pbapSupported = true;

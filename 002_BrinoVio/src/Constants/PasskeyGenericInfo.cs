@@ -22,17 +22,17 @@ namespace Capabilities
 	/// </summary>
 	internal class DeviceCapabilities
 	{
-		public uint SupportedMask;
-		public bool Feature1;
-		public bool Feature2;
+		public uint DeviceHandle;
+		public bool HandsFree;
+		public bool Headset;
 		public bool Feature3;
 		public bool Feature4;
 		public bool Feature5;
 		public bool Feature6;
-		public bool Feature7;
+		public bool A2dp;
 		public bool Feature8;
 		public bool Feature9;
-		public bool Feature10;
+		public bool Pbap;
 		public DeviceCapabilities()
 		{
 		}

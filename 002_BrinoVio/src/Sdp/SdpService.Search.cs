@@ -9,8 +9,8 @@ namespace Sdp
 	{
 		/// <summary>
 		/// Browses a device's services and reports what it offers to the search's callback:
-		/// SupportedMask carries the device handle, Feature1 hands-free, Feature2 headset, Feature7
-		/// A2DP and Feature10 the phone book. Returns the browse's result.
+		/// the device's handle, and whether it offers hands-free, headset, A2DP and the phone book.
+		/// Returns the browse's result.
 		/// </summary>
 		internal static unsafe int DoSearchServices(uint devHandle)
 		{
@@ -27,7 +27,7 @@ namespace Sdp
 					return ret;
 				}
 				DeviceCapabilities capabilities = new DeviceCapabilities();
-				capabilities.SupportedMask = devHandle;
+				capabilities.DeviceHandle = devHandle;
 				for (uint i = 0; i < count; i++)
 				{
 					global::RemoteServiceAttributes attributes = new global::RemoteServiceAttributes();
@@ -38,16 +38,16 @@ namespace Sdp
 					switch (attributes.service_class)
 					{
 						case 0x111F:
-							capabilities.Feature1 = true;
+							capabilities.HandsFree = true;
 							break;
 						case 0x1112:
-							capabilities.Feature2 = true;
+							capabilities.Headset = true;
 							break;
 						case 0x110A:
-							capabilities.Feature7 = true;
+							capabilities.A2dp = true;
 							break;
 						case 0x112F:
-							capabilities.Feature10 = true;
+							capabilities.Pbap = true;
 							break;
 					}
 				}
