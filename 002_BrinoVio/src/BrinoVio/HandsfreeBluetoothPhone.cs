@@ -189,8 +189,8 @@ namespace BrinoVio
                 GapService.SetPinCodeProvider(new PinCodeProvider(_HFRE_PinEvent));
                 GapService.SetPairCallback(new PairCallback(_HFRE_PairCompleteJob));
                 hfCb = new ServiceClassCallback(_HFRE_SvcClass_Callback);
-                ConnectionManager.RegisterCallback(4383, hfCb);
-                ConnectionManager.RegisterCallback(4382, hfCb);
+                ConnectionManager.RegisterCallback(HandsfreeGatewayClass, hfCb);
+                ConnectionManager.RegisterCallback(HandsfreeClass, hfCb);
                 ConnectionManager.RegisterCallback(4370, hfCb);
                 ConnectionManager.RegisterCallback(4360, hfCb);
                 // The state moves to DISCONNECTED before _HFRE_initialized is set; the public
@@ -264,8 +264,8 @@ namespace BrinoVio
                 procThread = null;
                 CFBluetooth.WriteLog("HFRE:  Destroy(): Closing server");
                 _HFRE_CloseHFPServer();
-                ConnectionManager.UnregisterCallback(4383);
-                ConnectionManager.UnregisterCallback(4382);
+                ConnectionManager.UnregisterCallback(HandsfreeGatewayClass);
+                ConnectionManager.UnregisterCallback(HandsfreeClass);
                 ConnectionManager.UnregisterCallback(4370);
                 ConnectionManager.UnregisterCallback(4360);
                 PBAP.Destroy();
@@ -1476,7 +1476,7 @@ namespace BrinoVio
                     // are the same ones registered with ConnectionManager during initialization.
                     role = *(ushort*)pArgInt;
                     CFBluetooth.WriteLog("HFRE EVENT: SLC_ESTABLISHED_IND, ROLE = 0x" + role.ToString("X4"));
-                    if (*(ushort*)pArgInt == 4382 || *(ushort*)pArgInt == 4383)
+                    if (role == HandsfreeClass || role == HandsfreeGatewayClass)
                     {
                         _HFRE_agRole = true;
                     }
