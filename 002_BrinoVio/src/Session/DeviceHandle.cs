@@ -1,5 +1,4 @@
 using System;
-using Gap;
 
 namespace Session
 {
@@ -19,24 +18,6 @@ namespace Session
 
         public static void ClearSession()
         {
-        }
-    }
-}
-
-namespace Relay
-{
-    internal class GapRelay
-    {
-        public GapRelay()
-        {
-        }
-
-        /// <summary>
-        /// Forwards straight to GapService.GetPasskeyInfo.
-        /// </summary>
-        public static void RelayPairCheck()
-        {
-            GapService.GetPasskeyInfo();
         }
     }
 }
