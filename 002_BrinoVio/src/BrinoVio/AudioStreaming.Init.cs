@@ -18,7 +18,7 @@ namespace BrinoVio
         {
             try
             {
-                @this = pBluetoothInst;
+                bluetooth = pBluetoothInst;
                 CFBluetooth.WriteLog ("A2DP:  Initialize()");
                 if (initialized)
                     return;

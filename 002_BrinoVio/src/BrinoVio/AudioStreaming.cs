@@ -17,7 +17,7 @@ namespace BrinoVio
         /// Every field is static, so all AudioStreaming instances share one connection state, and
         /// disposing any instance tears it down for all of them.
         /// </summary>
-        private static BluetoothInterface @this;
+        private static BluetoothInterface bluetooth;
 
         private static A2DPState state;
 

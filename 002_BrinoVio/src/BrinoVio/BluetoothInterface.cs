@@ -28,7 +28,7 @@ namespace BrinoVio
         private bool m_ShuttingDown;
         private bool m_ResettingChip;
         private System.Threading.Mutex m_Mutex;
-        private valleza.Plugins.Bluetooth.InitParams m_RestartInfo_1;
+        private valleza.Plugins.Bluetooth.InitParams m_RestartInfo;
 
         internal static string InboxFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) + "\\Bluetooth\\Inbox";
 
@@ -61,8 +61,7 @@ namespace BrinoVio
 
         internal int StartStackDefault(string initKey)
         {
-            int result = StartStack(initKey, "Valleza");
-            return result;
+            return StartStack(initKey, "Valleza");
         }
 
         /// <summary>
@@ -108,10 +107,10 @@ namespace BrinoVio
                 valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT: Initialize(): Running Init");
                 // Saved for ResetChip, which restores the name and discoverability after
                 // restarting the radio. InitKey is not kept.
-                m_RestartInfo_1 = new valleza.Plugins.Bluetooth.InitParams();
-                m_RestartInfo_1.DevName = string.Copy(BtInitParams.DevName);
-                m_RestartInfo_1.DiscoverableAndPairable = BtInitParams.DiscoverableAndPairable;
-                m_RestartInfo_1.ActivationKey = string.Copy(BtInitParams.ActivationKey);
+                m_RestartInfo = new valleza.Plugins.Bluetooth.InitParams();
+                m_RestartInfo.DevName = string.Copy(BtInitParams.DevName);
+                m_RestartInfo.DiscoverableAndPairable = BtInitParams.DiscoverableAndPairable;
+                m_RestartInfo.ActivationKey = string.Copy(BtInitParams.ActivationKey);
                 // A bluetooth.xml in the parent folder is moved in only when the data folder is
                 // first created.
                 if (!System.IO.Directory.Exists(valleza.Plugins.Bluetooth.CFBluetooth.DataFolder))
@@ -346,15 +345,15 @@ namespace BrinoVio
                     System.Threading.Thread.Sleep(250);
                 }
                 // An empty or null saved name leaves the adapter's current name in place.
-                if (m_RestartInfo_1.DevName != null && string.Compare(m_RestartInfo_1.DevName, "") != 0)
+                if (m_RestartInfo.DevName != null && string.Compare(m_RestartInfo.DevName, "") != 0)
                 {
-                    GapService.SetLocalDeviceName(m_RestartInfo_1.DevName);
+                    GapService.SetLocalDeviceName(m_RestartInfo.DevName);
                 }
                 valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local BDADDR: " + BluetoothNative.FormatAddress(GapService.GetLocalBdAddr()));
-                valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local Name: " + m_RestartInfo_1.DevName);
+                valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("BT:  ResetChip(): Local Name: " + m_RestartInfo.DevName);
                 GapService.ApplyLocalSettings();
                 // The same saved flag sets both discoverable and pairable.
-                GapService.SetDiscoverable(m_RestartInfo_1.DiscoverableAndPairable, m_RestartInfo_1.DiscoverableAndPairable);
+                GapService.SetDiscoverable(m_RestartInfo.DiscoverableAndPairable, m_RestartInfo.DiscoverableAndPairable);
                 eventInfo.hf_event = valleza.Plugins.Bluetooth.PhoneEvent.HF_INIT_COMPLETE;
                 eventInfo.hf_state = Phone.State;
                 eventInfo.int_data = 0UL;

@@ -11,8 +11,8 @@ namespace BrinoVio
     /// </summary>
     public class PBAP
     {
-        private static BluetoothInterface @this;
-        private static HandsfreeBluetoothPhone _HF_;
+        private static BluetoothInterface bluetooth;
+        private static HandsfreeBluetoothPhone handsfree;
         private static uint g_pbap_devHdl = 0;
         private static bool InitializeFlag = false;
 
@@ -59,8 +59,8 @@ namespace BrinoVio
 
                 // Both references are replaced before the flag check. A repeat call therefore
                 // still rebinds them, even though it returns GENERIC.
-                @this = pBluetoothInst;
-                _HF_ = pHeadsetInst;
+                bluetooth = pBluetoothInst;
+                handsfree = pHeadsetInst;
 
                 CFBluetooth.WriteLog ("PBAP:  Initialize()");
 
