@@ -519,60 +519,50 @@ internal partial class Module1
 
     internal static uint CloseMmConnection(uint dev_hdl)
     {
-        global::System.Exception exception = null;
         int result = global::valleza.Plugins.Bluetooth.BTError.GENERIC;
         try
         {
             result = global::Stack.StackManager.Bluetooth.Close();
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
         }
-        uint status = (uint)result;
-        return status;
+        return (uint)result;
     }
 
     internal static uint OpenMmConnection(uint dev_hdl)
     {
-        global::System.Exception exception = null;
         int result = global::valleza.Plugins.Bluetooth.BTError.GENERIC;
         try
         {
             result = global::Stack.StackManager.Bluetooth.StartStackDefault("");
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
         }
-        uint status = (uint)result;
-        return status;
+        return (uint)result;
     }
 
     internal static void StartInquiryCompleteThread()
     {
-        global::System.Exception exception;
         global::System.Threading.Thread thread;
         thread = null;
-        exception = null;
         try
         {
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("GAP:  Inquiry_Complete_Cb()");
             thread = new global::System.Threading.Thread(new global::System.Threading.ThreadStart(global::Relay.GapRelay.RelayPairCheck));
             thread.Start();
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
         }
     }
 
     internal static unsafe byte OnPinCodeRequest(uint dev_hdl)
     {
-        global::System.Exception exception = null;
         byte result;
         try
         {
@@ -591,9 +581,8 @@ internal partial class Module1
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("GAP:  PinCode_Request_Cb() Exiting");
             result = 1;
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
             result = 0;
         }
@@ -602,7 +591,6 @@ internal partial class Module1
 
     internal static unsafe uint HandleThirdPartyAuth(global::AuthorizationRequest* stru)
     {
-        global::System.Exception exception = null;
         uint result;
         try
         {
@@ -614,9 +602,8 @@ internal partial class Module1
             Btsdk_AuthorizationResponse(deviceHandle, serviceHandle, (ushort)(global::Gap.GapService.IsDevicePaired(deviceHandle) ? 1 : 0));
             result = 1u;
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
             result = (uint)global::valleza.Plugins.Bluetooth.BTError.NONE;
         }
@@ -625,7 +612,6 @@ internal partial class Module1
 
     internal static unsafe void OnLinkKeyNotify(uint dev_hdl, byte* link_key)
     {
-        global::System.Exception exception = null;
         try
         {
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("LinkKey_Notify_Cb()");
@@ -637,16 +623,14 @@ internal partial class Module1
             bOrigPairInProgress = false;
             global::Gap.GapService.PairHandle = 0u;
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
         }
     }
 
     internal static void OnAuthFail(uint dev_hdl)
     {
-        global::System.Exception exception = null;
         try
         {
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("Auth_Fail_Cb()");
@@ -657,9 +641,8 @@ internal partial class Module1
             bPairInProgress = false;
             bOrigPairInProgress = false;
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
         }
     }
@@ -671,14 +654,12 @@ internal partial class Module1
 
     internal static unsafe void OnObexStatusEvent(byte first, byte last, byte* filename, uint filesize, uint cursize)
     {
-        global::System.Exception exception = null;
         try
         {
             global::valleza.Plugins.Bluetooth.CFBluetooth.WriteLog("OPP:  OBEX_Status_Event()");
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
         }
     }
@@ -686,7 +667,6 @@ internal partial class Module1
     internal static unsafe byte OnObexFileEvent(global::ObexFileInfo* pFileInfo)
     {
         string fileName = null;
-        global::System.Exception exception = null;
         byte result;
         try
         {
@@ -715,9 +695,8 @@ internal partial class Module1
             }
             result = 1;
         }
-        catch (global::System.Exception ex)
+        catch (global::System.Exception exception)
         {
-            exception = ex;
             global::App.Bluetooth.Interop.BluetoothNative.WriteErrorLog(exception.Message, exception.StackTrace);
             result = 0;
         }

@@ -19,15 +19,11 @@ namespace BluetoothXml
 			string path;
 			XmlNode node;
 			XmlNode newNode;
-			Exception error;
-			Exception corruptError;
 			int num;
 
 			doc = null;
 			node = null;
 			newNode = null;
-			error = null;
-			corruptError = null;
 			try
 			{
 				// An empty field name would select the DEFAULT element itself, so it is rejected
@@ -48,12 +44,11 @@ namespace BluetoothXml
 					// left as it is.
 					node = doc.SelectSingleNode(string.Concat("APPDATA/DEVICES/PHONES/DEFAULT/", field));
 				}
-				catch (Exception innerException) when (!(innerException is System.Xml.XPath.XPathException))
+				catch (Exception corruptError) when (!(corruptError is System.Xml.XPath.XPathException))
 				{
 					// Any other failure of the lookup deletes the settings file. GetXmlFilePath then
 					// recreates it from the template, so all stored values are lost before the
 					// lookup is retried.
-					corruptError = innerException;
 					CFTools.writeError(string.Concat("Bluetooth XML FIle is Corrupt, ", corruptError.Message), corruptError.StackTrace);
 					File.Delete(path);
 					path = BluetoothXmlStore.GetXmlFilePath();
@@ -75,9 +70,8 @@ namespace BluetoothXml
 				}
 				doc.Save(path);
 			}
-			catch (Exception outerException)
+			catch (Exception error)
 			{
-				error = outerException;
 				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 				num = valleza.Plugins.Bluetooth.BTError.GENERIC;
 				return num;
@@ -93,11 +87,9 @@ namespace BluetoothXml
 			XmlNode node;
 			int num;
 
-			Exception error, corruptError;
 			path = null;
 			doc = null;
 			node = null;
-			corruptError = null;
 			try
 			{
 				// A colon-separated address has 17 characters, for example "00:11:22:33:44:55" is
@@ -124,11 +116,10 @@ namespace BluetoothXml
 						node = doc.SelectSingleNode("/APPDATA/DEVICES/A2DPSRC/DEFAULT/BDADDR");
 					}
 				}
-				catch (Exception innerException)
+				catch (Exception corruptError)
 				{
 					// The file is deleted and rebuilt from the template, which discards all stored
 					// addresses and fields.
-					corruptError = innerException;
 					CFTools.writeError(string.Concat("Bluetooth XML File is Corrupt, ", corruptError.Message), corruptError.StackTrace);
 					File.Delete(path);
 					path = BluetoothXmlStore.GetXmlFilePath();
@@ -178,9 +169,8 @@ namespace BluetoothXml
 				doc.Save(path);
 
 			}
-			catch (Exception outerException)
+			catch (Exception error)
 			{
-				error = outerException;
 				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 				num = valleza.Plugins.Bluetooth.BTError.GENERIC;
 				return num;
@@ -199,11 +189,9 @@ namespace BluetoothXml
 			string path;
 			XmlNode node;
 			string result;
-			Exception error, corruptError;
 			path = null;
 			doc = null;
 			node = null;
-			corruptError = null;
 			try
 			{
 				path = BluetoothXmlStore.GetXmlFilePath();
@@ -221,9 +209,8 @@ namespace BluetoothXml
 						node = doc.SelectSingleNode("/APPDATA/DEVICES/A2DPSRC/DEFAULT/BDADDR");
 					}
 				}
-				catch (Exception innerException)
+				catch (Exception corruptError)
 				{
-					corruptError = innerException;
 					CFTools.writeError(string.Concat("Bluetooth XML FIle is Corrupt, ", corruptError.Message), corruptError.StackTrace);
 					File.Delete(path);
 					path = BluetoothXmlStore.GetXmlFilePath();
@@ -265,9 +252,8 @@ namespace BluetoothXml
 					return result;
 				}
 			}
-			catch (Exception outerException)
+			catch (Exception error)
 			{
-				error = outerException;
 				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			// Any logged failure falls through to the placeholder rather than returning null.
@@ -285,10 +271,8 @@ namespace BluetoothXml
 			string path;
 			XmlNode node;
 			string result;
-			Exception error, corruptError;
 			doc = null;
 			node = null;
-			corruptError = null;
 			try
 			{
 				path = BluetoothXmlStore.GetXmlFilePath();
@@ -299,9 +283,8 @@ namespace BluetoothXml
 				{
 					node = doc.SelectSingleNode(string.Concat("APPDATA/DEVICES/PHONES/DEFAULT/", field));
 				}
-				catch (Exception innerException) when (!(innerException is System.Xml.XPath.XPathException))
+				catch (Exception corruptError) when (!(corruptError is System.Xml.XPath.XPathException))
 				{
-					corruptError = innerException;
 					CFTools.writeError(string.Concat("Bluetooth XML FIle is Corrupt, ", corruptError.Message), corruptError.StackTrace);
 					File.Delete(path);
 					path = BluetoothXmlStore.GetXmlFilePath();
@@ -316,9 +299,8 @@ namespace BluetoothXml
 				result = string.Copy(node.InnerText);
 				return result;
 			}
-			catch (Exception outerException)
+			catch (Exception error)
 			{
-				error = outerException;
 				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			result = string.Empty;
@@ -330,7 +312,6 @@ namespace BluetoothXml
 
 			XmlNode node;
 			XmlDocument doc;
-			Exception error;
 			StreamWriter rebuildWriter, createWriter;
 			string content;
 			FileStream rebuildStream;
@@ -341,7 +322,6 @@ namespace BluetoothXml
 			rebuildStream = null;
 			rebuildWriter = null;
 			content = null;
-			error = null;
 
 			string path = string.Concat(CFTools.AppDataPath, "\\Bluetooth\\bluetooth.xml");
 			try
@@ -391,9 +371,8 @@ namespace BluetoothXml
 					}
 				}
 			}
-			catch (Exception exception)
+			catch (Exception error)
 			{
-				error = exception;
 				BluetoothNative.WriteErrorLog(error.Message, error.StackTrace);
 			}
 			fileChecked = true;

@@ -379,7 +379,6 @@ namespace BrinoVio
         private unsafe int deinitialize ()
         {
             int result;
-            Exception e = null;
 
             CFBluetooth.WriteLog ("A2DP:  Destroy()");
 
@@ -406,9 +405,8 @@ namespace BrinoVio
 
                 return BTError.NONE;
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 BluetoothNative.WriteErrorLog (e.Message, e.StackTrace);
             }
             result = BTError.GENERIC;

@@ -212,16 +212,12 @@ namespace BrinoVio
                 CFBluetooth.WriteLog("HFRE:  Initialize(): Handsfree Module Initialized");
                 return valleza.Plugins.Bluetooth.BTError.NONE;
             }
-            catch (NullReferenceException ex)
+            catch (NullReferenceException nre)
             {
-                global::System.NullReferenceException nre;
-                nre = ex;
                 BluetoothNative.WriteErrorLog(nre.Message, nre.StackTrace);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                global::System.Exception e;
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             result = valleza.Plugins.Bluetooth.BTError.GENERIC;
@@ -309,10 +305,8 @@ namespace BrinoVio
                 _HFRE_disconnecting = false;
                 return valleza.Plugins.Bluetooth.BTError.NONE;
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                global::System.Exception e;
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return valleza.Plugins.Bluetooth.BTError.GENERIC;
@@ -348,10 +342,8 @@ namespace BrinoVio
                 _HFRE_serverOpen = false;
                 CFBluetooth.WriteLog("HFRE: HandsFree Server Closed");
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                global::System.Exception e;
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return result;
@@ -370,14 +362,8 @@ namespace BrinoVio
             DeviceInfo[] phones;
             int iSDKDown, iTryReset, iLastError, iFailCnt, i;
             bool tried;
-            global::System.Exception e;
-            global::System.Threading.ThreadAbortException tae;
-            global::System.NullReferenceException nre;
             connectErrs = null;
             phones = null;
-            nre = null;
-            tae = null;
-            e = null;
             CFBluetooth.WriteLog("HFRE: PollConnect(): Thread Running");
             try
             {
@@ -599,21 +585,18 @@ namespace BrinoVio
                     _HFRE_GenStateChangeEvent(PhoneEvent.PHONE_EVENT_ERROR, PhoneState.PHONE_DISCONNECTED, 4294967264u, "");
                 }
             }
-            catch (NullReferenceException ex)
+            catch (NullReferenceException nre)
             {
-                nre = ex;
                 BluetoothNative.WriteErrorLog(nre.Message, nre.StackTrace);
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException tae)
             {
                 // The runtime raises ThreadAbortException again at the end of this catch. After an
                 // abort, the flag resets below therefore do not run.
-                tae = ex;
                 BluetoothNative.WriteErrorLog(tae.Message, tae.StackTrace);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             try
@@ -646,8 +629,6 @@ namespace BrinoVio
         public override void CancelPollConnect()
         {
             int i;
-            global::System.Exception e;
-            e = null;
             try
             {
                 i = 0;
@@ -668,9 +649,8 @@ namespace BrinoVio
                     _HFRE_pollThread = null;
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -689,7 +669,6 @@ namespace BrinoVio
         public override int Disconnect([MarshalAs(UnmanagedType.U1)] bool synchronous)
         {
             int retVal, sd;
-            global::System.Exception e;
             retVal = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
             {
@@ -736,9 +715,8 @@ namespace BrinoVio
                     CFBluetooth.WriteLog("HFRE:  Disconnect() Failure:  " + rc.ToString());
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return retVal;
@@ -746,7 +724,6 @@ namespace BrinoVio
 
         public override int Dial(string strPhoneNumber)
         {
-            global::System.Exception e;
             try
             {
                 if (_HFRE_initialized == false)
@@ -782,9 +759,8 @@ namespace BrinoVio
                 }
                 return _HFRE_StaticDial(strPhoneNumber);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return valleza.Plugins.Bluetooth.BTError.GENERIC;
@@ -793,7 +769,6 @@ namespace BrinoVio
         public override int TransmitDTMF(byte DTMFCode)
         {
             int retVal;
-            global::System.Exception e;
             retVal = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
             {
@@ -833,9 +808,8 @@ namespace BrinoVio
                     CFBluetooth.WriteLog("HFRE:  Btsdk_HFAP_TxDTMF() Failure: " + rc.ToString());
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return retVal;
@@ -844,7 +818,6 @@ namespace BrinoVio
         public override int TransferAudio()
         {
             int retVal;
-            global::System.Exception e;
             retVal = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
             {
@@ -868,9 +841,8 @@ namespace BrinoVio
                     CFBluetooth.WriteLog("HF: ERROR TransferAudio() Failure");
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return retVal;
@@ -882,7 +854,6 @@ namespace BrinoVio
         /// </summary>
         public override int Pair(ulong hDevHdl)
         {
-            global::System.Exception e;
             int pr;
             pr = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
@@ -917,9 +888,8 @@ namespace BrinoVio
                     _HFRE_PairStarted = false;
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return pr;
@@ -928,7 +898,6 @@ namespace BrinoVio
         public override int Search([MarshalAs(UnmanagedType.U1)] bool cancel)
         {
             int result;
-            global::System.Exception e;
             result = valleza.Plugins.Bluetooth.BTError.NONE;
             try
             {
@@ -960,9 +929,8 @@ namespace BrinoVio
                     }
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return result;
@@ -971,7 +939,6 @@ namespace BrinoVio
         public override int GetPhonebook()
         {
             int retVal;
-            global::System.Exception e;
             retVal = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
             {
@@ -1006,9 +973,8 @@ namespace BrinoVio
                 }
                 retVal = valleza.Plugins.Bluetooth.BTError.NONE;
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return retVal;
@@ -1036,7 +1002,6 @@ namespace BrinoVio
         public override int SetDefaultPhone(ulong hDevHdl)
         {
             int retVal;
-            global::System.Exception e;
             retVal = -3;
             try
             {
@@ -1083,9 +1048,8 @@ namespace BrinoVio
                 _HFRE_pbapSupported = false;
                 retVal = SdpService.SearchServices(DefaultPhoneHandle, new ServiceCallback(_HFRE_ServiceSearchJob));
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             try
@@ -1102,7 +1066,6 @@ namespace BrinoVio
         {
             int result;
             DeviceInfo[] phones;
-            global::System.Exception e;
             phones = null;
             result = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
@@ -1176,9 +1139,8 @@ namespace BrinoVio
                 }
                 return valleza.Plugins.Bluetooth.BTError.NONE;
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return valleza.Plugins.Bluetooth.BTError.GENERIC;
@@ -1186,10 +1148,8 @@ namespace BrinoVio
 
         public override void AtPollSignalBattery([MarshalAs(UnmanagedType.U1)] bool on)
         {
-            global::System.Exception e;
             ServiceWorker worker;
             worker = null;
-            e = null;
             try
             {
                 // Turning on records the flag and starts a monitor thread, but only from STANDBY
@@ -1226,16 +1186,14 @@ namespace BrinoVio
                     _HFRE_bPollSignalBattery = false;
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
 
         internal static unsafe void HandleEvent(uint btConn, ushort dwEvent, byte* pArgInt, uint dwArg)
         {
-            global::System.Exception e;
             byte index;
             string extendedCmd;
             string manfId;
@@ -1249,7 +1207,6 @@ namespace BrinoVio
             extendedCmd = null;
             argIntHdr = null;
             wStr = null;
-            e = null;
             try
             {
                 // index is the first argument byte, or 255 when no argument is given. The signal
@@ -1715,9 +1672,8 @@ namespace BrinoVio
                 }
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -1725,7 +1681,6 @@ namespace BrinoVio
         private int _HFRE_TransContAudio([MarshalAs(UnmanagedType.U1)] bool transfer)
         {
             int retVal;
-            global::System.Exception e;
             retVal = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
             {
@@ -1761,9 +1716,8 @@ namespace BrinoVio
                     CFBluetooth.WriteLog("HFRE:  Btsdk_HFAP_AudioConnTrans Failure: " + rc.ToString("X4"));
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return retVal;
@@ -1783,14 +1737,12 @@ namespace BrinoVio
             string content;
             string entry;
             string filePath;
-            global::System.Exception e;
             writer = null;
             reader = null;
             created = null;
             info = null;
             content = null;
             entry = null;
-            e = null;
             try
             {
                 if (fileName == null || phoneNumber == null || phoneNumber == "")
@@ -1845,9 +1797,8 @@ namespace BrinoVio
                     CFBluetooth.CallListEvent(listType);
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -1877,7 +1828,6 @@ namespace BrinoVio
         {
             int retVal;
             sbyte* dialStr;
-            global::System.Exception e;
             retVal = valleza.Plugins.Bluetooth.BTError.GENERIC;
             try
             {
@@ -1919,9 +1869,8 @@ namespace BrinoVio
                 }
                 BluetoothNative.FreeAnsiString(dialStr);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return retVal;
@@ -1935,8 +1884,6 @@ namespace BrinoVio
         {
             int temp, i;
             string csq;
-            global::System.Exception e;
-            e = null;
             csq = null;
             try
             {
@@ -1960,9 +1907,8 @@ namespace BrinoVio
                 }
                 _HFRE_GenStateChangeEvent(PhoneEvent.PHONE_EVENT_SIGNAL, _HFRE_state, uint.Parse(csq), null);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -1975,8 +1921,6 @@ namespace BrinoVio
         {
             int temp, i, j;
             string bcs, bcl;
-            global::System.Exception e;
-            e = null;
             bcs = null;
             bcl = null;
             try
@@ -2016,9 +1960,8 @@ namespace BrinoVio
 
                 _HFRE_GenStateChangeEvent(PhoneEvent.PHONE_EVENT_BATTERY, _HFRE_state, uint.Parse(bcl), uint.Parse(bcs), null, null);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -2032,10 +1975,6 @@ namespace BrinoVio
         private static void _HFRE_ParseExtCINDQuery(string extCmd)
         {
             int i, j;
-            global::System.Exception e;
-            global::System.Exception e2;
-            e = null;
-            e2 = null;
             try
             {
                 i = 0;
@@ -2077,9 +2016,8 @@ namespace BrinoVio
                         j++;
                     }
                 }
-                catch (Exception exception)
+                catch (Exception e)
                 {
-                    e = exception;
                     CFBluetooth.WriteLog("HFRE EVENT:  ParseExtCINDQuery() EXCEPTION " + e.Message);
                 }
                 j = _HFRE_CINDSignalIndex;
@@ -2089,9 +2027,8 @@ namespace BrinoVio
                 j = _HFRE_CINDBattChgingIndex;
                 CFBluetooth.WriteLog("HFRE EVENT:  ParseExtCINDQuery() CINDBattChgingIndex = " + j.ToString());
             }
-            catch (Exception exception)
+            catch (Exception e2)
             {
-                e2 = exception;
                 BluetoothNative.WriteErrorLog(e2.Message, e2.StackTrace);
             }
         }
@@ -2106,8 +2043,6 @@ namespace BrinoVio
             int i, j;
             String signalVal, charging;
             String battVal;
-            global::System.Exception e2;
-            e2 = null;
             battVal = null;
             charging = null;
             try
@@ -2211,9 +2146,8 @@ namespace BrinoVio
                 CFBluetooth.WriteLog("HFRE EVENT:  ParseExtCIND() CINDBattChg = " + battVal);
                 CFBluetooth.WriteLog("HFRE EVENT:  ParseExtCIND() CINDBattCharging = " + charging);
             }
-            catch (Exception exception)
+            catch (Exception e2)
             {
-                e2 = exception;
                 BluetoothNative.WriteErrorLog(e2.Message, e2.StackTrace);
             }
         }
@@ -2226,8 +2160,6 @@ namespace BrinoVio
         private static void _HFRE_ParseSomething(string what)
         {
             int idx, j;
-            global::System.Exception e;
-            e = null;
             try
             {
                 idx = what.IndexOf("+CGMI:");
@@ -2249,9 +2181,8 @@ namespace BrinoVio
                 }
                 CFBluetooth.WriteLog("HFRE:  Phone Manufacturer = " + _HFRE_g_CurDevManufacture);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -2262,8 +2193,6 @@ namespace BrinoVio
         private static void _HFRE_ParseSomething2(string what)
         {
             int idx, j;
-            global::System.Exception e;
-            e = null;
             try
             {
                 idx = what.IndexOf("+CGMM:");
@@ -2285,9 +2214,8 @@ namespace BrinoVio
                 }
                 CFBluetooth.WriteLog("HFRE:  Phone Model = " + _HFRE_g_CurDevModel);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -2295,9 +2223,7 @@ namespace BrinoVio
         private static void _HFRE_GenStateChangeEvent(PhoneEvent phoneEvent, PhoneState state, uint intData, uint intExData, string strData, string strEx)
         {
             PhoneEventInfo info;
-            global::System.Exception e;
             info = null;
-            e = null;
             try
             {
                 // A STATECHANGE into the state already held is dropped, so repeated indications do
@@ -2318,9 +2244,8 @@ namespace BrinoVio
                 info.str_exdata = strEx;
                 CFBluetooth.PhoneEvent(info);
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -2332,9 +2257,7 @@ namespace BrinoVio
 
         private static void _HFRE_PballThread()
         {
-            global::System.Exception e;
             CallListType type;
-            e = null;
             // Takes the type once, at thread start.
             type = pendingCallListType;
             CFBluetooth.WriteLog("HFRE:  GetCallList()");
@@ -2363,9 +2286,8 @@ namespace BrinoVio
                     }
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -2373,9 +2295,7 @@ namespace BrinoVio
         private static void _HFRE_PairCompleteJob(uint devHandle, [MarshalAs(UnmanagedType.U1)] bool success)
         {
             PhoneEventInfo info;
-            global::System.Exception e;
             info = null;
-            e = null;
             try
             {
                 // On success the paired device becomes the stored default. The PBAP value recorded
@@ -2415,9 +2335,8 @@ namespace BrinoVio
                     _HFRE_bRestorePolling = false;
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -2425,9 +2344,7 @@ namespace BrinoVio
         private static string _HFRE_PinEvent()
         {
             PhoneEventInfo info;
-            global::System.Exception e;
             info = null;
-            e = null;
             try
             {
                 CFBluetooth.WriteLog("HFRE:  HFRE_Pin_Event()");
@@ -2440,9 +2357,8 @@ namespace BrinoVio
                 // wrote nothing. On an exception an empty string is returned.
                 return info.str_data;
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
             return string.Empty;
@@ -2452,10 +2368,8 @@ namespace BrinoVio
         {
             PhoneEventInfo bondFailInfo;
             PhoneEventInfo noServiceInfo;
-            global::System.Exception e;
             noServiceInfo = null;
             bondFailInfo = null;
-            e = null;
             try
             {
                 CFBluetooth.WriteLog("HFRE:  PAIR: HFRE_SvcSearch_Event()");
@@ -2504,17 +2418,14 @@ namespace BrinoVio
                     _HFRE_discoveryRunning = false;
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
 
         private static void _HFRE_ServiceSearchJob(DeviceCapabilities caps)
         {
-            global::System.Exception e;
-            e = null;
             try
             {
                 // Every search result marks HFP supported. PBAP is set only when the phone book is
@@ -2530,9 +2441,8 @@ namespace BrinoVio
                 }
                 CFBluetooth.WriteLog("HFRE:  HFRE_SvcSearch_Event2()");
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -2540,9 +2450,7 @@ namespace BrinoVio
         private static void _HFRE_DiscoveryEventJob(DeviceRecord device)
         {
             PhoneEventInfo info;
-            global::System.Exception e;
             info = null;
-            e = null;
             try
             {
                 info = new valleza.Plugins.Bluetooth.PhoneEventInfo();
@@ -2587,9 +2495,8 @@ namespace BrinoVio
                     _HFRE_bRestorePolling = false;
                 }
             }
-            catch (Exception exception)
+            catch (Exception e)
             {
-                e = exception;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }

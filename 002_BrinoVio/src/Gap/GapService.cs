@@ -43,7 +43,6 @@ namespace Gap
         {
             int ret = 0;
 
-            Exception e = null;
 
             try
             {
@@ -102,9 +101,8 @@ namespace Gap
                 }
 
             }
-            catch (Exception se)
+            catch (Exception e)
             {
-                e = se;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
                 Module1.bInquiryInProgress = false;
                 ret = BTError.GENERIC;
@@ -124,7 +122,6 @@ namespace Gap
         /// </summary>
         internal static int CancelSearchDevices()
         {
-            Exception e = null;
             try
             {
                 CFBluetooth.WriteLog("GAP:  CancelSearchDevices()");
@@ -158,9 +155,8 @@ namespace Gap
                  
                 Thread.Sleep(100);
             }
-            catch (Exception ce)
+            catch (Exception e)
             {
-                e = ce;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
            
@@ -174,7 +170,6 @@ namespace Gap
         internal static int BondDevice(uint devHandle)
         {
             int rc = -3;
-            Exception e = null;
             try
             {
                 if (devHandle == 0)
@@ -219,9 +214,8 @@ namespace Gap
                 CFBluetooth.WriteLog("GAP:  BondDevice() Exit");
 
             }
-            catch (Exception be)
+            catch (Exception e)
             {
-                e = be;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 			
@@ -233,30 +227,26 @@ namespace Gap
         /// </summary>
         internal static void SetPinCodeProvider(PinCodeProvider provider)
         {
-            Exception e = null;
             try
             {
                 PinCodeProvider = null;
                 PinCodeProvider = provider;
             }
-            catch (Exception pe)
+            catch (Exception e)
             {
-                e = pe;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
 
         internal static void SetPairCallback(PairCallback callback)
         {
-            Exception e = null;
             try
             {
                 PairCallback = null;
                 PairCallback = callback;
             }
-            catch (Exception pe)
+            catch (Exception e)
             {
-                e = pe;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -267,7 +257,6 @@ namespace Gap
         internal static int ResetHci()
         {
             int ret;
-			Exception e = null;
 
             ret = BTError.GENERIC;
 
@@ -282,9 +271,8 @@ namespace Gap
 					CFBluetooth.WriteLog("GAP:  ResetHCI Error : " + ret.ToString());
 				}
 			}
-			catch (Exception re)
+			catch (Exception e)
 			{
-				e = re;
 				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 
@@ -298,7 +286,6 @@ namespace Gap
 		internal static unsafe int SetLocalDeviceName(string BBname)
 		{
 			int ret = 0;
-			Exception e = null;
 
 			try
 			{
@@ -340,9 +327,8 @@ namespace Gap
 					return ret;
 				}
 			}
-			catch (Exception bbe)
+			catch (Exception e)
 			{
-				e = bbe;
 				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 			
@@ -355,7 +341,6 @@ namespace Gap
         internal static int SetDiscoverable([MarshalAs(UnmanagedType.U1)] bool DeviceDiscoverable, [MarshalAs(UnmanagedType.U1)] bool DevicePairable)
         {
             int ret;
-            Exception e = null;
             ret = BTError.GENERIC;
 
             try
@@ -409,9 +394,8 @@ namespace Gap
 					CFBluetooth.WriteLog("GAP:  SetDiscoverable() Error RC = "  +   ret.ToString());                
 				}
             }
-            catch (Exception de)
+            catch (Exception e)
             {
-                e = de;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 
@@ -429,7 +413,6 @@ namespace Gap
 		private static void checkpairTimer_Tick(object sender, ElapsedEventArgs args)
 		{
 			int x;
-			Exception e = null;
             valleza.Plugins.Bluetooth.DeviceInfo[] deviceList = null;
 			try
 			{
@@ -500,9 +483,8 @@ namespace Gap
 				
 				_isPairing = false;
 			}
-			catch (Exception pe)
+			catch (Exception e)
 			{
-				e = pe;
                 BluetoothNative.WriteErrorLog("Bluetooth GAP:  " + e.Message, e.StackTrace);
 			}
 		}
@@ -513,7 +495,6 @@ namespace Gap
 		internal static string GetUserPinCode()
 		{
 			string pin = null;
-			Exception e = null;
 			try
 			{
 				pin = "";
@@ -529,9 +510,8 @@ namespace Gap
 				CFBluetooth.WriteLog("GAP:  GetUserPinCode() Exiting");
 				return pin;
 			}
-			catch (Exception pe)
+			catch (Exception e)
 			{
-				e = pe;
 				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 

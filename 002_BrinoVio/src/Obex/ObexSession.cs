@@ -35,7 +35,6 @@ namespace Obex
             int result;
             ServiceClassCallback cb = null;
 
-            Exception e = null;
             result = BTError.GENERIC;
 
             try
@@ -69,9 +68,8 @@ namespace Obex
 
                 initialized = true;
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 BluetoothNative.WriteErrorLog (e.Message, e.StackTrace);
             }
             return result;
@@ -80,7 +78,6 @@ namespace Obex
         internal static int Destroy ()
         {
             int result;
-            Exception e = null;
 
             try
             {
@@ -103,9 +100,8 @@ namespace Obex
                 result = BTError.NONE;
                 return (result);
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 BluetoothNative.WriteErrorLog (e.Message, e.StackTrace);
             }
             result = BTError.GENERIC;
@@ -115,7 +111,6 @@ namespace Obex
 
         private unsafe static int obex_Disconnect ()
         {
-            Exception e;
             int result = 0;
 
             try
@@ -133,9 +128,8 @@ namespace Obex
                     CFBluetooth.WriteLog ("OPP:  OBEX Push Server Closed");
                 }
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                e = ex;
                 BluetoothNative.WriteErrorLog (e.Message, e.StackTrace);
             }
 

@@ -18,7 +18,6 @@ namespace Sdp
         /// </summary>
         internal static int InitSdp()
         {
-            Exception e = null;
             int ret = BTError.GENERIC;
 
             try
@@ -31,9 +30,8 @@ namespace Sdp
                 bIsSdpInitialized = true;
                 ret = BTError.NONE;
             }
-            catch (Exception ie)
+            catch (Exception e)
             {
-                e = ie;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 
@@ -45,7 +43,6 @@ namespace Sdp
         /// </summary>
         internal static void ShutdownSdp()
         {
-            Exception e = null;
 
             try
             {
@@ -54,9 +51,8 @@ namespace Sdp
 
                 bIsSdpInitialized = false;
             }
-            catch (Exception se)
+            catch (Exception e)
             {
-                e = se;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
         }
@@ -77,7 +73,6 @@ namespace Sdp
         /// </summary>
         internal static int StartServiceSearch(uint devHandle, ServiceCallback callback, [MarshalAs(UnmanagedType.U1)] bool runAsync)
         {
-            Exception e = null;
             int ret = BTError.GENERIC;
             Thread searchThread = null;
             ThreadStart searchStart = null;
@@ -114,9 +109,8 @@ namespace Sdp
                     ret = DoSearchServices(devHandle);
                 }
             }
-            catch (Exception se)
+            catch (Exception e)
             {
-                e = se;
                 BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
             }
 

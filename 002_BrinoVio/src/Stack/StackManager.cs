@@ -38,7 +38,6 @@ namespace Stack
 		/// </summary>
 		internal static unsafe int Shutdown([MarshalAs(UnmanagedType.U1)] bool bTermCB)
 		{
-			Exception e = null;
 
 			int ret = 0;
 
@@ -84,9 +83,8 @@ namespace Stack
 					CFBluetooth.WriteLog("BTPRIV:  Shutdown Successfully, BSEvent CB still connected");
 				}
 			}
-			catch (Exception he)
+			catch (Exception e)
 			{
-				e = he;
 				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 			}
 
@@ -107,7 +105,6 @@ namespace Stack
 		private static int InitializeBTCore(InitParams initParams)
 		{
 			int iInitReturn = 0, iTimeOutCount = 0;
-			Exception e = null;
 			string sLocalName = null;
 
 			try
@@ -209,9 +206,8 @@ namespace Stack
 				bIsCoreBTInitialized = true;
 				CFBluetooth.WriteLog("BTPRIV:  Core Bluetooth Initialized");
 			}
-			catch (Exception ie)
+			catch (Exception e)
 			{
-				e = ie;
 				BluetoothNative.WriteErrorLog(e.Message, e.StackTrace);
 				iInitReturn = BTError.GENERIC;
 			}
