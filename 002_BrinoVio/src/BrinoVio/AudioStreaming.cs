@@ -428,9 +428,10 @@ namespace BrinoVio
                 // A null pPara produces no event and leaves all handles untouched.
                 if (pPara != null)
                 {
-                    // pPara is read as a raw block: the device handle is the uint at byte offset
-                    // 4, and the 16-bit value at offset 12 chooses the branch below.
-                    devHdl = *(uint*)(pPara + 4);
+                    // pPara holds the connection's properties; their service class chooses the
+                    // branch below.
+                    ConnectionProperty* prop = (ConnectionProperty*)pPara;
+                    devHdl = prop->device_handle;
                     CFBluetooth.WriteLog ("A2DP:  A2DP_Connection_Event(): conn_hdl = 0x" + evt.ToString ("X8") +
                         "prop->device_handle = 0x" + devHdl.ToString ("X8"));
                     args.str_data = GapService.GetRemoteDeviceName (devHdl);
@@ -439,7 +440,7 @@ namespace BrinoVio
                     // This branch updates both the A2DP connection handle and the remote device
                     // handle. The 0x110C branch, which the logs call AVRCP, touches only the AVRCP
                     // handle.
-                    if (*(ushort*)(pPara + 12) == 0x110B)
+                    if (prop->service_class == 0x110B)
                     {
                         // mesg is shifted down by one. For example, mesg 1 gives case 0 (logged
                         // CONN_IND) and mesg 7 gives case 6 (logged CONN_CFM).
@@ -481,7 +482,7 @@ namespace BrinoVio
                                 break;
                         }
                     }
-                    else if (*(ushort*)(pPara + 12) == 0x110C)
+                    else if (prop->service_class == 0x110C)
                     {
                         count = mesg - 1;
                         switch (count)

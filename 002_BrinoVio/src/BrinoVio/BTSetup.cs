@@ -7,9 +7,9 @@ namespace BrinoVio
 {
     public partial class BTSetup : valleza.Plugins.ICFInterfaceSetup
     {   
-        public virtual int numAdvancedSetupPages { get{ int buttons = 0;return buttons;} }
+        public virtual int numAdvancedSetupPages { get { return 0; } }
         
-        public virtual int numBasicSetupPages { get { int buttons = 0; return buttons; } }
+        public virtual int numBasicSetupPages { get { return 0; } }
 
         /// <summary>
         /// Fills the host's button arrays only for page 1: two active buttons starting at
