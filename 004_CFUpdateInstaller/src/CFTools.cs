@@ -54,12 +54,12 @@ namespace CFUpdateInstaller
             }
             else
             {
-                String combButton = args[0];
+                String combined = args[0];
                 for (int i = 1; i < args.Length; i++)
                 {
-                    combButton = System.IO.Path.Combine(combButton, args[i]);
+                    combined = System.IO.Path.Combine(combined, args[i]);
                 }
-                return combButton;
+                return combined;
             }
         }
 

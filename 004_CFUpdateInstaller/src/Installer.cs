@@ -63,17 +63,17 @@ namespace CFUpdateInstaller
                 {
                     writeLog("ERROR", "LOAD CONFIG.XML", "config.xml not found or not well-formed.");
                 }
-                XmlDocument xmlDoc2 = new XmlDocument();
-                xmlDoc2.XmlResolver = null;
+                XmlDocument languageDoc = new XmlDocument();
+                languageDoc.XmlResolver = null;
                 string sLang;
                 sLang = xmlDoc.SelectSingleNode("/APPCONFIG/APPLANG")?.InnerText;
                 if (System.IO.File.Exists(Application.StartupPath + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + sLang + ".xml"))
                 {
-                    xmlDoc2.Load(Application.StartupPath + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + sLang + ".xml");
+                    languageDoc.Load(Application.StartupPath + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + sLang + ".xml");
                 }
                 else
                 {
-                    xmlDoc2.Load(Application.StartupPath + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + "English.xml");
+                    languageDoc.Load(Application.StartupPath + Path.DirectorySeparatorChar + "Languages" + Path.DirectorySeparatorChar + "English.xml");
                 }
 
                 // ==============================
@@ -90,8 +90,8 @@ namespace CFUpdateInstaller
                         {
                             FileInfo File = new FileInfo(AFile);
                             Version sortvalue = new Version();
-                            string aa = Path.GetFileNameWithoutExtension(File.Name);
-                            string[] updnamearr = aa.Split(new char[] { '-' });
+                            string updateName = Path.GetFileNameWithoutExtension(File.Name);
+                            string[] updnamearr = updateName.Split(new char[] { '-' });
                             string updateversion = updnamearr.Length > 1 ? updnamearr[1] : "";
                             string[] updateversionarr = updateversion.Split(new char[] { '.' });
 
@@ -113,7 +113,7 @@ namespace CFUpdateInstaller
                         }
                     }
 
-                    lblMain.Text = xmlDoc2.SelectSingleNode("/APPLANG/DIALOGTEXT/INSTALLINGUPDATES").InnerText;
+                    lblMain.Text = languageDoc.SelectSingleNode("/APPLANG/DIALOGTEXT/INSTALLINGUPDATES").InnerText;
                     Application.DoEvents();
                     Thread.Sleep(5000);
                     foreach (FileInfo File in slSortedFiles.Values)
@@ -125,8 +125,8 @@ namespace CFUpdateInstaller
                         if (this._requireReboot)
                         {
                             // REBOOT SYSTEM
-                            string sRestart = xmlDoc2.SelectSingleNode("/APPLANG/DIALOGTEXT/UPDATERESTART").InnerText;
-                            string sButton = xmlDoc2.SelectSingleNode("/APPLANG/BUTTONS/RESTART").InnerText;
+                            string sRestart = languageDoc.SelectSingleNode("/APPLANG/DIALOGTEXT/UPDATERESTART").InnerText;
+                            string sButton = languageDoc.SelectSingleNode("/APPLANG/BUTTONS/RESTART").InnerText;
                             MessageBox.Show(sRestart, sButton, MessageBoxButtons.OK, MessageBoxIcon.Information);
                             syscontrols.controller.ExitWindows(syscontrols.RestartOptions.Reboot, true);
                             return;
@@ -134,14 +134,14 @@ namespace CFUpdateInstaller
 
 
                     }
-                    lblMain.Text = xmlDoc2.SelectSingleNode("/APPLANG/DIALOGTEXT/RESTARTINGAPPLICATION").InnerText;
+                    lblMain.Text = languageDoc.SelectSingleNode("/APPLANG/DIALOGTEXT/RESTARTINGAPPLICATION").InnerText;
                     Application.DoEvents();
                     Thread.Sleep(1000);
                 }
                 else
                 {
                     Thread.Sleep(2000);
-                    lblMain.Text = xmlDoc2.SelectSingleNode("/APPLANG/DIALOGTEXT/NOUPDATE").InnerText;
+                    lblMain.Text = languageDoc.SelectSingleNode("/APPLANG/DIALOGTEXT/NOUPDATE").InnerText;
                     Application.DoEvents();
                     Thread.Sleep(1000);
                     writeLog("UPDATE", "CHECK", "No updates found");
