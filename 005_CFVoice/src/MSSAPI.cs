@@ -19,7 +19,7 @@ namespace CFVoice
 	{
 		#region "Private Variables"
 		private string enumcommand = "";
-		private int currentLangId = (int)CultureInfo.CreateSpecificCulture("en-US").LCID;
+		private int currentLangId = CultureInfo.CreateSpecificCulture("en-US").LCID;
 
 		private XmlDocument configxml = new XmlDocument();
 		private class vrparams
@@ -322,7 +322,7 @@ namespace CFVoice
 						if (genregrammar == null)
 							return false;
 
-						object gengenre = "";
+						object gramgenre = "";
 
 						ISpeechGrammarRule genrelist = genregrammar.Rules.Add("GenreRule", SpeechRuleAttributes.SRATopLevel | SpeechRuleAttributes.SRADynamic, 1);
 						if (genrelist == null)
@@ -332,7 +332,7 @@ namespace CFVoice
 						if (selectgenre == null)
 							return false;
 
-						genrelist.InitialState.AddWordTransition(selectgenre, LanguageReader.GetText("/APPLANG/VOICEREC/PLAYGENRE"), " ", SpeechGrammarWordType.SGLexical, null, 1, ref gengenre, 1.0F);
+						genrelist.InitialState.AddWordTransition(selectgenre, LanguageReader.GetText("/APPLANG/VOICEREC/PLAYGENRE"), " ", SpeechGrammarWordType.SGLexical, null, 1, ref gramgenre, 1.0F);
 
 						for (var i = 0; i < strings.Length; i++)
 						{
@@ -341,7 +341,7 @@ namespace CFVoice
 								CFTools.writeLog("VOICEREC", "CreateGrammar", "Adding to Genre List: " + strings[i]);
 								try
 								{
-									selectgenre.AddWordTransition(null, CleanTransitionString(strings[i]), " -.:;", SpeechGrammarWordType.SGLexical, strings[i], i + 2, ref gengenre, 1.0F);
+									selectgenre.AddWordTransition(null, CleanTransitionString(strings[i]), " -.:;", SpeechGrammarWordType.SGLexical, strings[i], i + 2, ref gramgenre, 1.0F);
 								}
 								catch (Exception ex)
 								{
