@@ -225,25 +225,25 @@ namespace Valleza.Transitions
                     {
                         int y1 = 0;
                         int y2 = h1 + 1;
-                        float i2 = this.StartScale;
+                        float scale = this.StartScale;
 
                         // The frame counter i always runs against the height and advances by
                         // StepWidth, so a StepWidth of zero or less never ends this loop unless
                         // the gap test breaks out first.
                         for (int i = 0; i < this.Bounds.Height; i = i + this.StepWidth)
                         {
-                            PaintHorizontal(h1, h2, i, newImage, i2, orgImage, y1, y2, g);
+                            PaintHorizontal(h1, h2, i, newImage, scale, orgImage, y1, y2, g);
 
                             // Zoom grows by StepWidthZoom until the scale reaches RampOut, then by
                             // the smaller StepWidthZoomRampOut, so the zoom slows as it nears full
                             // size. Growth stops once EndScale is passed, so the last scale can
                             // overshoot it by one step.
-                            if (this.Zoom && i2 < this.EndScale)
+                            if (this.Zoom && scale < this.EndScale)
                             {
-                                if (i2 >= RampOut)
-                                    i2 += this.StepWidthZoomRampOut;
+                                if (scale >= RampOut)
+                                    scale += this.StepWidthZoomRampOut;
                                 else
-                                    i2 += this.StepWidthZoom;
+                                    scale += this.StepWidthZoom;
                             }
 
                             // The loop ends once the upper half's bottom edge is above the top and
@@ -285,21 +285,21 @@ namespace Valleza.Transitions
                         // StartScale.
                         int y1 = -h1;
                         int y2 = this.Bounds.Height;
-                        float i2 = this.EndScale;
+                        float scale = this.EndScale;
 
                         // The new and old images swap places in the call, so the halves being
                         // closed are cut from newImage and the image behind them is orgImage.
                         for (int i = this.Bounds.Height; i > 0; i = i - this.StepWidth)
                         {
-                            PaintHorizontal(h1, h2, i, orgImage, i2, newImage, y1, y2, g);
+                            PaintHorizontal(h1, h2, i, orgImage, scale, newImage, y1, y2, g);
 
-                            if (this.Zoom && i2 > this.StartScale)
-                                i2 -= this.StepWidthZoom;
+                            if (this.Zoom && scale > this.StartScale)
+                                scale -= this.StepWidthZoom;
 
                             // A step can undershoot StartScale, so the scale is clamped back to it
                             // to keep the fade factor from going negative.
-                            if (this.Zoom && i2 < this.StartScale)
-                                i2 = this.StartScale;
+                            if (this.Zoom && scale < this.StartScale)
+                                scale = this.StartScale;
 
                             // The halves have met once the upper one has come down past the top
                             // and the lower one has come up past the split line.
@@ -352,20 +352,20 @@ namespace Valleza.Transitions
                     {
                         int x1 = 0;
                         int x2 = w1 + 1;
-                        float i2 = this.StartScale;
+                        float scale = this.StartScale;
 
                         for (int i = 0; i < this.Bounds.Width; i = i + this.StepWidth)
                         {
-                            PaintVertical(w1, w2, i, newImage, i2, orgImage, x1, x2, g);
+                            PaintVertical(w1, w2, i, newImage, scale, orgImage, x1, x2, g);
 
                             // Unlike the horizontal path this test uses <=, so the zoom can take
                             // one more step after reaching EndScale.
-                            if (this.Zoom && i2 <= this.EndScale)
+                            if (this.Zoom && scale <= this.EndScale)
                             {
-                                if (i2 >= RampOut)
-                                    i2 += this.StepWidthZoomRampOut;
+                                if (scale >= RampOut)
+                                    scale += this.StepWidthZoomRampOut;
                                 else
-                                    i2 += this.StepWidthZoom;
+                                    scale += this.StepWidthZoom;
                             }
 
                             if (x1 + w1 < 0 && x2 > this.Bounds.Width)
@@ -398,17 +398,17 @@ namespace Valleza.Transitions
                     {
                         int x1 = -w1;
                         int x2 = this.Bounds.Width;
-                        float i2 = this.EndScale;
+                        float scale = this.EndScale;
 
                         for (int i = this.Bounds.Width; i > 0; i = i - this.StepWidth)
                         {
-                            PaintVertical(w1, w2, i, orgImage, i2, newImage, x1, x2, g);
+                            PaintVertical(w1, w2, i, orgImage, scale, newImage, x1, x2, g);
 
-                            if (this.Zoom && i2 > this.StartScale)
-                                i2 -= this.StepWidthZoom;
+                            if (this.Zoom && scale > this.StartScale)
+                                scale -= this.StepWidthZoom;
 
-                            if (this.Zoom && i2 < this.StartScale)
-                                i2 = this.StartScale;
+                            if (this.Zoom && scale < this.StartScale)
+                                scale = this.StartScale;
 
                             // The halves have met once the left one is past the left edge and the
                             // right one has moved in past the split column.
@@ -469,7 +469,7 @@ namespace Valleza.Transitions
         /// of the upper half, which moves up from zero, and y2 is the top of the lower half, which
         /// moves down from h1 + 1.
         /// </summary>
-        private void PaintHorizontal(int h1, int h2, int i, Image newImage, float i2, Image orgImage, int y1, int y2, Graphics g)
+        private void PaintHorizontal(int h1, int h2, int i, Image newImage, float scale, Image orgImage, int y1, int y2, Graphics g)
         {
             // Each frame starts again from a copy of the background, so nothing from earlier
             // frames is left behind.
@@ -491,7 +491,7 @@ namespace Valleza.Transitions
                 // background.
                 if (this.Zoom && i >= this.ZoomStart)
                 {
-                    Matrix matrix = this.GetMatrix(i2);
+                    Matrix matrix = this.GetMatrix(scale);
                     g2.Transform = matrix;
 
                     if (this.Fade)
@@ -499,7 +499,7 @@ namespace Valleza.Transitions
                         // The fade factor is the scale minus StartScale, so the image starts at
                         // nothing and grows as it zooms. With the defaults it reaches 0.95 at full
                         // scale.
-                        using (ImageAttributes attributes = this.CreateImageAttributes(i2 - this.StartScale))
+                        using (ImageAttributes attributes = this.CreateImageAttributes(scale - this.StartScale))
                             g2.DrawImage(newImage, new Rectangle(0, 0, this.Bounds.Width, this.Bounds.Height), 0, 0, this.Bounds.Width, this.Bounds.Height, GraphicsUnit.Pixel, attributes);
                     }
                     else
@@ -544,7 +544,7 @@ namespace Valleza.Transitions
         /// This is the same frame build as PaintHorizontal, turned to run along the width: x1 is
         /// the left edge of the left half and x2 is the left edge of the right half.
         /// </summary>
-        private void PaintVertical(int w1, int w2, int i, Image newImage, float i2, Image orgImage, int x1, int x2, Graphics g)
+        private void PaintVertical(int w1, int w2, int i, Image newImage, float scale, Image orgImage, int x1, int x2, Graphics g)
         {
             Image bufferImage = new Bitmap(this.BackgroundImage);
 
@@ -559,12 +559,12 @@ namespace Valleza.Transitions
 
                 if (this.Zoom && i >= this.ZoomStart)
                 {
-                    Matrix matrix = this.GetMatrix(i2);
+                    Matrix matrix = this.GetMatrix(scale);
                     g2.Transform = matrix;
 
                     if (this.Fade)
                     {
-                        using (ImageAttributes attributes = this.CreateImageAttributes(i2 - this.StartScale))
+                        using (ImageAttributes attributes = this.CreateImageAttributes(scale - this.StartScale))
                             g2.DrawImage(newImage, new Rectangle(0, 0, this.Bounds.Width, this.Bounds.Height), 0, 0, this.Bounds.Width, this.Bounds.Height, GraphicsUnit.Pixel, attributes);
                     }
                     else
