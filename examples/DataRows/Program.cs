@@ -1,4 +1,4 @@
-// Example for 009_iPodModuleDataRows: a caller makes each table, adds typed rows, and reads and
+// Example for iPodModuleDataRows: a caller makes each table, adds typed rows, and reads and
 // changes them through the row properties.
 using System;
 using iPodModule.DataRows;
