@@ -9,7 +9,7 @@ namespace MarketRatingPlugin
     /// </summary>
     internal class RatingDialog : CFDialog
     {
-        public RatingDialog(int t, bool u)
+        public RatingDialog(int displayNumber, bool rearScreen)
         {
             // Runs before the try block, so an exception here is not logged by this constructor
             // and propagates to the caller.
@@ -18,8 +18,8 @@ namespace MarketRatingPlugin
             // still completes.
             try
             {
-                CF_displayHooks.displayNumber = t;
-                CF_displayHooks.rearScreen = u;
+                CF_displayHooks.displayNumber = displayNumber;
+                CF_displayHooks.rearScreen = rearScreen;
             }
             catch (Exception ex)
             {
@@ -106,20 +106,19 @@ namespace MarketRatingPlugin
             }
         }
 
-        public override bool CF_pluginCMLCommand(string t, string[] u, CF_ButtonState v, int w)
+        public override bool CF_pluginCMLCommand(string command, string[] strparams, CF_ButtonState state, int zone)
         {
             try
             {
                 // Normalizes the command, so "Valleza.Market.Rating.OK " becomes
                 // "market.rating.ok". Replace removes every "valleza." in the string, not only
                 // a leading one. A null command throws here, is logged, and gives false.
-                t = t.ToLower().Replace("valleza.", "").Trim();
-                string text = t;
-                switch (text)
+                command = command.ToLower().Replace("valleza.", "").Trim();
+                switch (command)
                 {
                     case "market.rating.ok":
                         // Handles only states ordered at or above Click in the enum.
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             Accept();
                         }
@@ -128,43 +127,43 @@ namespace MarketRatingPlugin
                         // return false.
                         return true;
                     case "market.rating.cancel":
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             Cancel();
                         }
                         return true;
                     case "market.rating.review":
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             EnterReview();
                         }
                         return true;
                     case "market.rating.rate1":
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             Rate1();
                         }
                         return true;
                     case "market.rating.rate2":
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             Rate2();
                         }
                         return true;
                     case "market.rating.rate3":
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             Rate3();
                         }
                         return true;
                     case "market.rating.rate4":
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             Rate4();
                         }
                         return true;
                     case "market.rating.rate5":
-                        if (v >= CF_ButtonState.Click)
+                        if (state >= CF_ButtonState.Click)
                         {
                             Rate5();
                         }
@@ -197,16 +196,16 @@ namespace MarketRatingPlugin
                 // Stays empty unless the input has text. An OK with empty or null input clears
                 // both the label and the stored review.
                 string text = "";
-                string text2;
-                string s;
-                object obj;
+                string resultValue;
+                string resultText;
+                object resultObject;
                 // If the input dialog is not confirmed with OK, the previous review is left as it
                 // was.
-                if (CF_systemDisplayDialog(CF_Dialogs.CF_SIMPLEINPUT, pluginLang.ReadField("/APPLANG/REVIEW/ENTERREVIEW"), "", null, out text2, out s, out obj, null, true, true, true, true, false, false, 1) == System.Windows.Forms.DialogResult.OK)
+                if (CF_systemDisplayDialog(CF_Dialogs.CF_SIMPLEINPUT, pluginLang.ReadField("/APPLANG/REVIEW/ENTERREVIEW"), "", null, out resultValue, out resultText, out resultObject, null, true, true, true, true, false, false, 1) == System.Windows.Forms.DialogResult.OK)
                 {
-                    if (!string.IsNullOrEmpty(text2))
+                    if (!string.IsNullOrEmpty(resultValue))
                     {
-                        text = text2;
+                        text = resultValue;
                     }
                     // The label and the stored text are updated together, so the label reopens
                     // showing what will be submitted.
