@@ -583,13 +583,12 @@ namespace WiFi
                         initWifi();
                         if (_isWifiEnabled)
                         {
-                            // 0x00004000 is the adapter option queried here and also the value
-                            // expected back when it is set. Any other result, including an error,
-                            // reports "false".
-                            adapterstat = wf.GetAdapterOption(adapter, 0x00004000);
+                            // The connect flag is expected back when it is set. Any other result,
+                            // including an error, reports "false".
+                            adapterstat = wf.GetAdapterOption(adapter, (int)WifiAux.AdapterOption.ADAPTER_CONNECTFLAG);
                             if (adapterstat > ERROR_OFFSET) writeToWifiLog("GetAdapterOption(ADAPTER_CONNECTFLAG) in CF_pluginData() \nAdapterID " + adapter.ToString(), "Return Value: " + WifiAux.HandleResult(adapterstat));
 
-                            if (adapterstat == 0x00004000) returnval = "true";
+                            if (adapterstat == (int)WifiAux.AdapterOption.CONNECTFLAG_FLAG) returnval = "true";
                             else returnval = "false";
                         }
                         break;

@@ -305,8 +305,8 @@ namespace WiFi
         }
 
         /// <summary>
-        /// Returns "True" only when the option query returns 16384 itself. Error codes and any
-        /// other value give "False". It also caches the state in autoConnectNonPref, which OK
+        /// Returns "True" only when the option query returns the connect flag itself. Error codes
+        /// and any other value give "False". It also caches the state in autoConnectNonPref, which OK
         /// writes back.
         /// </summary>
         private string ConnectNonPrefValue()
@@ -319,9 +319,7 @@ namespace WiFi
             {
                 #region ConnectNonPref
                 string reg = "ADAPTER_CONNECTFLAG";
-                // Option 16384 is queried with the same value used as the "on" value in
-                // SetAdapterOption.
-                int ret = wf.GetAdapterOption(currentAdapterId, 16384);
+                int ret = wf.GetAdapterOption(currentAdapterId, (int)WifiAux.AdapterOption.ADAPTER_CONNECTFLAG);
                 if (ret > ERROR_OFFSET)
                 {
                     CFTools.writeError
@@ -331,7 +329,7 @@ namespace WiFi
                 }
 
                 // An error return also ends up here and counts as off.
-                if (ret == 16384)
+                if (ret == (int)WifiAux.AdapterOption.CONNECTFLAG_FLAG)
                 {
                     autoConnectNonPref = true;
                     result = "True";
@@ -352,8 +350,8 @@ namespace WiFi
         }
 
         /// <summary>
-        /// Maps option 3: 2 means all types, 1 means access point only, 0 means ad hoc only. Any
-        /// other value, an error included, leaves the text empty.
+        /// Maps the network type option to its text: all types, access point only or ad hoc only.
+        /// Any other value, an error included, leaves the text empty.
         /// </summary>
         private string NetworkTypeText()
         {
@@ -365,22 +363,22 @@ namespace WiFi
             {
                 #region NetworkAccessType
                 string reg = "ADAPTER_NETTYPE";
-                int ret = wf.GetAdapterOption(currentAdapterId, 3);
+                int ret = wf.GetAdapterOption(currentAdapterId, (int)WifiAux.AdapterOption.ADAPTER_NETTYPE);
                 if (ret > ERROR_OFFSET)
                 {
                     CFTools.writeError("GetAdapterOption(" + reg + ") in readConfig()"
                         , "Return Value: " + WifiAux.HandleResult(ret));
                 }
 
-                if (ret == 2)
+                if (ret == (int)WifiAux.AdapterOption.NETTYPE_ANY)
                 {
                     result = pluginLang.ReadField("/APPLANG/WIFI/SETUP/NETWORKTYPES/ALLTYPES");
                 }
-                else if (ret == 1)
+                else if (ret == (int)WifiAux.AdapterOption.NETTYPE_APONLY)
                 {
                     result = pluginLang.ReadField("/APPLANG/WIFI/SETUP/NETWORKTYPES/ACCESSPOINT");
                 }
-                else if (ret == 0)
+                else if (ret == (int)WifiAux.AdapterOption.NETTYPE_ADHOCONLY)
                 {
                     result = pluginLang.ReadField("/APPLANG/WIFI/SETUP/NETWORKTYPES/ADHOC");
                 }
@@ -468,12 +466,12 @@ namespace WiFi
                         #region Network Adapter
                         if (updateButton4)
                         {
-                            // A value of 17 is never sent to the adapter. Unmatched or empty
+                            // NOTHING_FLAG is never sent to the adapter. Unmatched or empty
                             // selections fall into this case.
                             reg = (int)lookupNetworkTypeOption(netTypesValue);
-                            if (reg != 17)
+                            if (reg != (int)WifiAux.AdapterOption.NOTHING_FLAG)
                             {
-                                result = wf.SetAdapterOption(currentAdapterId, 3, reg);
+                                result = wf.SetAdapterOption(currentAdapterId, (int)WifiAux.AdapterOption.ADAPTER_NETTYPE, reg);
                                 if (result > ERROR_OFFSET)
                                 {
                                     CFTools.writeError("Error after "
@@ -496,12 +494,12 @@ namespace WiFi
                             #region SetConnectNonPref
                             if (autoConnectNonPref)
                             {
-                                // 16384 sets the auto-connect flag, and 0 clears it.
-                                result = wf.SetAdapterOption(currentAdapterId, 16384, 16384);
+                                // The connect flag sets auto-connect, and 0 clears it.
+                                result = wf.SetAdapterOption(currentAdapterId, (int)WifiAux.AdapterOption.ADAPTER_CONNECTFLAG, (int)WifiAux.AdapterOption.CONNECTFLAG_FLAG);
                             }
                             else
                             {
-                                result = wf.SetAdapterOption(currentAdapterId, 16384, 0);
+                                result = wf.SetAdapterOption(currentAdapterId, (int)WifiAux.AdapterOption.ADAPTER_CONNECTFLAG, 0);
                             }
 
                             if (result > ERROR_OFFSET)
