@@ -914,11 +914,11 @@ namespace WiFi
                         //      in Windows\System32 (IntelWlanAdapter.dll, IntelWlanAdapter_Vista.dll, WifiManIF.dll, etc...)
                         //      Since Windows Device Manager enabled Adapters are enumerated first, we will use the first WIFI adapter found
 
-                        string nm, gd;
+                        string adapterName, adapterGuid;
                         // A return of 1 means a GUID was read for adapter 0, and -1 means no
                         // adapter could be enumerated. The GUID and name are saved so later runs
                         // skip detection.
-                        returnval = detectWirelessAdapter(out nm, out gd);
+                        returnval = detectWirelessAdapter(out adapterName, out adapterGuid);
                         if (returnval > ERROR_OFFSET) writeToWifiLog("detectWirelessAdapter() in CF_pluginShow()", WifiAux.HandleResult(returnval));
                         if (returnval == -1)
                         {
@@ -926,9 +926,9 @@ namespace WiFi
                         }
                         else if (returnval == 1)
                         {
-                            updateConfig("/APPCONFIG/WIRELESSADAPTERNAME", nm);
-                            updateConfig("/APPCONFIG/WIRELESSADAPTERGUID", gd);
-                            _adapterGuid = gd;
+                            updateConfig("/APPCONFIG/WIRELESSADAPTERNAME", adapterName);
+                            updateConfig("/APPCONFIG/WIRELESSADAPTERGUID", adapterGuid);
+                            _adapterGuid = adapterGuid;
                             loadWirelessAdapters();
 
                             // --- run search ---

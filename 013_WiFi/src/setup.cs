@@ -45,9 +45,9 @@ namespace WiFi
         /// <summary>
         /// These flags mark rows the user changed, so OK writes only those settings.
         /// </summary>
-        private bool updateButton1 = false;
-        private bool updateButton4 = false;
-        private bool updateButton6 = false;
+        private bool displayNameChanged = false;
+        private bool networkTypeChanged = false;
+        private bool connectNonPrefChanged = false;
 
         /// <summary>
         /// Holds the config as loaded in the constructor.
@@ -458,13 +458,13 @@ namespace WiFi
                     // display name is skipped.
                     if (IsAdapterEnabled)
                     {
-                        if (updateButton1)
+                        if (displayNameChanged)
                         {
                             pluginLang.Save();
                         }
 
                         #region Network Adapter
-                        if (updateButton4)
+                        if (networkTypeChanged)
                         {
                             // NOTHING_FLAG is never sent to the adapter. Unmatched or empty
                             // selections fall into this case.
@@ -488,7 +488,7 @@ namespace WiFi
                         #endregion
 
                         #region Connect To Preferred Pref
-                        if (updateButton6)
+                        if (connectNonPrefChanged)
                         {
                              
                             #region SetConnectNonPref
@@ -589,7 +589,7 @@ namespace WiFi
 
                     pluginLang.WriteField("/APPLANG/WIFI/TITLE", gotText);
                     ButtonValue[(int)value] = gotText;
-                    updateButton1 = true;
+                    displayNameChanged = true;
 
                 }
             }
@@ -816,7 +816,7 @@ namespace WiFi
                         // The choice is only remembered here. OK converts it with
                         // lookupNetworkTypeOption and applies it.
                         netTypesValue = gotValue;
-                        updateButton4 = true;
+                        networkTypeChanged = true;
                     }
                 }
                 else
@@ -872,7 +872,7 @@ namespace WiFi
             try
             {
                 autoConnectNonPref = (bool)value;
-                updateButton6 = true;
+                connectNonPrefChanged = true;
             }
             catch (Exception ex)
             {
