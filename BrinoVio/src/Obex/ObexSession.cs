@@ -81,7 +81,7 @@ namespace Obex
 
             try
             {
-                // An uninitialized session returns NONE here, whereas Destroy returns GENERIC in
+                // An uninitialized session returns NONE here, whereas PBAP.Destroy returns GENERIC in
                 // the same case.
                 if (initialized == false)
                 {
